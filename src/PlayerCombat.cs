@@ -683,7 +683,7 @@ public class PlayerCombat : NetworkBehaviour
             EnemyAI enemy = hit.collider.GetComponentInParent<EnemyAI>();
             if (enemy != null && enemy.currentAction.Value != EnemyAI.ActionState.Dead && enemy.currentAction.Value != EnemyAI.ActionState.Spawning)
             {
-                if (enemy.archetype.Value == EnemyAI.AIState.Kamikaze)
+                if (enemy.archetype.Value == EnemyArchetype.Kamikaze)
                 {
                     _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.SpottedKamikaze, isImmediate: false);
                 }

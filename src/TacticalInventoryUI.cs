@@ -1355,15 +1355,15 @@ public class TacticalInventoryUI : NetworkBehaviour
         float firstHotbarX = dockX + 20f;
         for (int i = 0; i < 5; i++)
         {
-            Rect hRect = new Rect(firstHotbarX + (i * (hotbarSlotW + hotbarGap)), hotbarBaseY + 22f, hotbarSlotW, hotbarSlotW);
-            hotbarRects[i] = hRect;
+            Rect slotRect = new Rect(firstHotbarX + (i * (hotbarSlotW + hotbarGap)), hotbarBaseY + 22f, hotbarSlotW, hotbarSlotW);
+            hotbarRects[i] = slotRect;
             
             bool occupied = quickHotbars[i] != null && quickHotbars[i].data != null;
             Color border = occupied ? new Color(1f, 0.78f, 0.2f, 0.95f) : new Color(0.2f, 0.3f, 0.2f, 0.6f);
             Color bg = occupied ? new Color(0.08f, 0.14f, 0.08f, 0.9f) : new Color(0.04f, 0.06f, 0.04f, 0.65f);
-            DrawBorderedBox(hRect, border, bg, 1.2f);
+            DrawBorderedBox(slotRect, border, bg, 1.2f);
             
-            GUI.Label(new Rect(hRect.x + 6f, hRect.y + 4f, 30f, 18f), string.Format("[{0}]", i + 4), _hbNumberStyle);
+            GUI.Label(new Rect(slotRect.x + 6f, slotRect.y + 4f, 30f, 18f), string.Format("[{0}]", i + 4), _hbNumberStyle);
             if (occupied)
             {
                 if (!backpackItems.Contains(quickHotbars[i]) && 
@@ -1377,11 +1377,11 @@ public class TacticalInventoryUI : NetworkBehaviour
                 }
                 else
                 {
-                    Rect itemR = new Rect(hRect.x + 4f, hRect.y + 4f, hRect.width - 8f, hRect.height - 8f); 
+                    Rect itemR = new Rect(slotRect.x + 4f, slotRect.y + 4f, slotRect.width - 8f, slotRect.height - 8f); 
                     DrawItem(quickHotbars[i], itemR, true);
                     
                     // Clicking the hotbar slot itself unbinds it from quick slots (but NEVER while dragging!)
-                    if (hRect.Contains(Event.current.mousePosition) && Event.current.type == EventType.MouseDown && Event.current.button == 0 && _draggedItem == null)
+                    if (slotRect.Contains(Event.current.mousePosition) && Event.current.type == EventType.MouseDown && Event.current.button == 0 && _draggedItem == null)
                     {
                         quickHotbars[i] = null;
                         Notify("QUICK SLOT UNBOUND.");
@@ -1392,7 +1392,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             }
             else
             {
-                GUI.Label(hRect, "EMPTY", _hbTagStyle);
+                GUI.Label(slotRect, "EMPTY", _hbTagStyle);
             }
         }
 

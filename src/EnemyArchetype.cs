@@ -1,0 +1,6 @@
+public enum EnemyArchetype
+{
+    Soldier,
+    Kamikaze,
+    Civilian
+}

@@ -1,0 +1,6 @@
+public enum FireMode
+{
+    Semi,
+    Burst,
+    Auto
+}

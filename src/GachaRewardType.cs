@@ -1,0 +1,7 @@
+public enum GachaRewardType
+{
+    OperatorSkin,
+    WeaponSkin,
+    Operator,
+    Weapon
+}

@@ -1,0 +1,48 @@
+// Stand-in for the Unity engine, written for this project: Camera (its settings, Camera.main) and
+// Light, as plain holders of the values the code sets and reads.
+namespace UnityEngine
+{
+    public sealed class Camera : Behaviour
+    {
+        public float fieldOfView = 60f;
+        public float nearClipPlane = 0.3f;
+        public float farClipPlane = 1000f;
+        public float depth;
+        public int cullingMask = -1;
+        public RenderTexture targetTexture;
+
+        /// The first active, enabled camera tagged "MainCamera", else the first active, enabled camera.
+        public static Camera main
+        {
+            get
+            {
+                Camera first = null;
+                foreach (Camera c in Engine.FindAll(typeof(Camera), false))
+                {
+                    if (!c.enabled) continue;
+                    if (c.gameObject.CompareTag("MainCamera")) return c;
+                    if (first == null) first = c;
+                }
+                return first;
+            }
+        }
+    }
+
+    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
+    public enum LightShadows { None, Hard, Soft }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public Color color = Color.white;
+        public float intensity = 1f;
+        public float range = 10f;
+        public float spotAngle = 30f;
+        public float innerSpotAngle = 21.8f;
+        public LightShadows shadows = LightShadows.None;
+        public float shadowBias = 0.05f;
+        public float shadowNormalBias = 0.4f;
+        public float shadowNearPlane = 0.2f;
+        public int cullingMask = -1;
+    }
+}
