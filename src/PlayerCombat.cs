@@ -317,6 +317,7 @@ public class PlayerCombat : NetworkBehaviour
                         isDowned.Value = true;
                         currentHP.Value = 1f; // Wounded/Downed state trigger
                         PlayerStatsManager.RecordDown();
+                        MatchDebriefManager.RegisterDown();
                         CheckForSquadWipe();
                     }
                     else
@@ -762,6 +763,7 @@ public class PlayerCombat : NetworkBehaviour
                     if (reviveTimer >= REVIVE_TIME_REQUIRED)
                     {
                         ReviveServerRpc(targetCombat.NetworkObjectId);
+                        MatchDebriefManager.RegisterMedAction();
                         reviveTimer = 0f;
                     }
                 }
@@ -1393,6 +1395,7 @@ public class PlayerCombat : NetworkBehaviour
                 isDowned.Value = true;
                 currentHP.Value = 1f; // Downed trigger
                 PlayerStatsManager.RecordDown();
+                MatchDebriefManager.RegisterDown();
                 CheckForSquadWipe();
             }
             else

@@ -243,7 +243,7 @@ public class PlayerController : NetworkBehaviour
 
     private void HandleLook()
     {
-        float sens = PlayerPrefs.GetFloat("MouseSens", mouseSensitivity);
+        float sens = EconomyManager.Profile != null ? EconomyManager.Profile.mouseSens : mouseSensitivity;
         _mouseXFrame = Input.GetAxisRaw("Mouse X");
         float mouseX = _mouseXFrame * sens;
         float mouseY = Input.GetAxisRaw("Mouse Y") * sens;
