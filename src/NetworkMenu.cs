@@ -958,6 +958,7 @@ public class NetworkMenu : NetworkBehaviour
         else if (lastStateInLayout == MenuState.InGame && lastGameActiveInLayout)
         {
             DrawInGameHUD();
+            if (IsEscMenuOpen) DrawEscMenu(vw, vh);
         }
     }
 
@@ -2468,6 +2469,29 @@ public class NetworkMenu : NetworkBehaviour
         {
             GUILayout.BeginArea(new Rect(30, 30, 500, 150)); GUILayout.Label($"UPLINK ACTIVE | ID: {_networkManager.LocalClientId}", _labelStyle); GUILayout.Label("OP: " + Callsign, _labelStyle); GUILayout.EndArea();
         }
+    }
+
+    private void DrawEscMenu(float vw, float vh)
+    {
+        // Opened by the inventory's MENU button. Only the host can send the squad back to the lobby.
+        GUI.Box(new Rect(0, 0, vw, vh), "", _modalOverlayStyle);
+        float mw = 420f; float mh = 260f;
+        Rect mRect = new Rect((vw - mw) * 0.5f, (vh - mh) * 0.5f, mw, mh);
+        DrawBorderedBox(mRect, new Color(0.25f, 0.35f, 0.25f, 0.9f), new Color(0.08f, 0.11f, 0.08f, 0.98f), 2f);
+        GUILayout.BeginArea(new Rect(mRect.x + 20f, mRect.y + 20f, mRect.width - 40f, mRect.height - 40f));
+        GUILayout.BeginVertical();
+        GUILayout.Label("MIL-TEC OS // FIELD MENU", _labelStyle);
+        GUILayout.Space(15f);
+        if (DrawLayoutBtn("RESUME", _militaryBtnPrimary, "btn_esc_resume", GUILayout.Height(50f))) IsEscMenuOpen = false;
+        GUILayout.Space(10f);
+        if (_networkManager.IsServer && DrawLayoutBtn("RETURN TO LOBBY", _militaryBtnSecondary, "btn_esc_lobby", GUILayout.Height(50f)))
+        {
+            // The handler registered in SetupMessaging runs ReturnToLobbyLocal on every peer, the host included.
+            FastBufferWriter writer = new FastBufferWriter(0, Unity.Collections.Allocator.Temp);
+            _networkManager.CustomMessagingManager.SendNamedMessageToAll("ReturnLobby", writer, NetworkDelivery.ReliableSequenced);
+        }
+        GUILayout.EndVertical();
+        GUILayout.EndArea();
     }
 
     private void DrawBorderedBox(Rect rect, Color borderCol, Color fillCol, float borderWidth = 1f)
