@@ -582,7 +582,8 @@ public class NetworkMenu : NetworkBehaviour
 
         _networkManager.CustomMessagingManager.RegisterNamedMessageHandler("StartMatch", (senderId, payload) =>
         {
-            StartCoroutine(ClientDeploySequence());
+            // The host also receives its own StartMatch; DeploySequence already deployed it.
+            if (!_networkManager.IsServer) StartCoroutine(ClientDeploySequence());
         });
 
         _networkManager.CustomMessagingManager.RegisterNamedMessageHandler("ReturnLobby", (senderId, payload) =>
