@@ -311,6 +311,7 @@ public class NetworkMenu : NetworkBehaviour
                 IsGameActive = false;
                 IsEscMenuOpen = false;
                 IsGateKeeperMode = false;
+                _msgSetupDone = false;
                 _currentState = MenuState.PressAnyKey;
                 _nextModalState = ModalState.None;
                 Cursor.lockState = CursorLockMode.None;
@@ -575,8 +576,8 @@ public class NetworkMenu : NetworkBehaviour
     private bool _msgSetupDone = false;
     private void SetupMessaging()
     {
-        // Handlers are registered at most once per session. Update clears the flag when networking
-        // stops, so a later host or join registers again.
+        // Handlers are registered at most once per session. The local disconnect (or Update's
+        // fallback) clears the flag when networking stops, so a later host or join registers again.
         if (_msgSetupDone) return;
         _msgSetupDone = true;
 
