@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Reflection;
 using UnityEngine;
 
 /// Each test starts from a reset engine and a fresh persistent-data folder.
@@ -15,8 +19,48 @@ public abstract class EngineTest : IDisposable
         Debug.Quiet = true;
         Engine.Reset();
         // Like entering play mode: the game's statics start from their initial values.
-        foreach (var t in typeof(NetworkMenu).Assembly.GetTypes())
-            if (!t.IsGenericTypeDefinition) t.TypeInitializer?.Invoke(null, null);
+        RestoreStatics();
+    }
+
+    private static List<KeyValuePair<FieldInfo, object>> s_initialStatics;
+
+    private static void RestoreStatics()
+    {
+        if (s_initialStatics == null)
+        {
+            s_initialStatics = new List<KeyValuePair<FieldInfo, object>>();
+            foreach (var t in typeof(NetworkMenu).Assembly.GetTypes())
+            {
+                if (t.IsGenericTypeDefinition) continue;
+                RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+                foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (!f.IsLiteral && !f.IsInitOnly) s_initialStatics.Add(new KeyValuePair<FieldInfo, object>(f, Fresh(f.GetValue(null))));
+            }
+        }
+        foreach (var p in s_initialStatics) p.Key.SetValue(null, Fresh(p.Value));
+    }
+
+    /// A new copy of a static's initial value, so no test sees another's collections or variables.
+    private static object Fresh(object v)
+    {
+        if (v == null || v is string || v.GetType().IsValueType) return v;
+        var t = v.GetType();
+        if (v is Array a) return a.Clone();
+        if (v is IDictionary d)
+        {
+            var nd = (IDictionary)Activator.CreateInstance(t);
+            foreach (DictionaryEntry e in d) nd.Add(e.Key, e.Value);
+            return nd;
+        }
+        if (v is IList l)
+        {
+            var nl = (IList)Activator.CreateInstance(t);
+            foreach (var x in l) nl.Add(x);
+            return nl;
+        }
+        if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Unity.Netcode.NetworkVariable<>))
+            return Activator.CreateInstance(t, t.GetProperty("Value").GetValue(v), t.GetField("ReadPerm").GetValue(v), t.GetField("WritePerm").GetValue(v));
+        return v;
     }
 
     public virtual void Dispose()
