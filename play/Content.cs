@@ -167,7 +167,7 @@ namespace Highway.Play
 
             // ---- weapons ----
             Rifle = Weapon("M4 Carbine", WeaponCategory.Rifle, WeaponTier.Tier2, AmmoCaliber.Caliber_5_56_45, 4, 2, 2400, "m4_tiger", "Tiger Stripe", SkinRarity.Rare);
-            Rifle.description = "Standard issue 5.56 carbine. Reliable at medium range.";
+            Rifle.description = "Standard issue 5.56 carbine. Reliable at medium range, fed from any STANAG magazine and forgiving in the hands of a new recruit.";
             Rifle.maxCapacity = 30;
             Rifle.defaultMagazine = RifleMag;
             Rifle.ammoBoxTemplate = RifleAmmo;
@@ -259,7 +259,7 @@ namespace Highway.Play
             viper.name = "VIPER";
             viper.operatorName = "VIPER";
             viper.operatorClass = OperatorClass.Assault;
-            viper.description = "Front-line rifleman. Steady hands with carbines.";
+            viper.description = "Front-line rifleman. Steady hands with carbines, first through the door and the last to fall back when the convoy takes fire.";
             viper.skins = new List<SkinVariant> { Variant("default", "Standard", SkinRarity.Common), Variant("viper_desert", "Desert Hawk", SkinRarity.Epic) };
             viper.skinSprite = viper.skins[0].bodySprite;
             viper.portraitSprite = viper.skins[0].portraitSprite;
