@@ -490,7 +490,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             {
                 if (quickHotbars[i] != null && quickHotbars[i].data != null)
                 {
-                    if (quickHotbars[i].currentAmmo <= 0 || !backpackItems.Contains(quickHotbars[i]))
+                    if (quickHotbars[i] != _draggedItem && (quickHotbars[i].currentAmmo <= 0 || !backpackItems.Contains(quickHotbars[i])))
                     {
                         string savedName = quickHotbars[i].data.itemName;
                         InventoryItem replacement = backpackItems.Find(b => b != null && b.data != null && b.data.itemName == savedName && b.currentAmmo > 0);
@@ -1703,7 +1703,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         if (item == equippedPistol) { UnequipToBackpack(ref equippedPistol); return; }
         if (item == equippedHelmet) { UnequipToBackpack(ref equippedHelmet); return; }
         if (item == equippedVest) { UnequipToBackpack(ref equippedVest); return; }
-        if (item == equippedTactical) { UnequipToBackpack(ref equippedTactical); return; }
+        if (item == equippedTactical) { equippedTactical = null; return; } // the tactical item is already in the backpack
 
         if (item.data.type == ItemType.Weapon)
         {
@@ -1929,7 +1929,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             else if (pistolRect.Contains(m)) { if (_draggedItem.data.type == ItemType.Weapon && _draggedItem.data is WeaponData && (_draggedItem.data as WeaponData).category == WeaponCategory.Pistol) { if (equippedPistol == null || equippedPistol.data == null) { equippedPistol = _draggedItem; smolDone = true; } else Notify("PISTOL SLOT OCCUPIED!"); } else Notify("SLOT EXCLUSIVELY FOR PISTOLS!"); }
             else if (hR.Contains(m)) { if (_draggedItem.data.equipSlot == EquipSlot.Helmet) { if (equippedHelmet == null || equippedHelmet.data == null) { equippedHelmet = _draggedItem; smolDone = true; } else Notify("HELMET SLOT OCCUPIED!"); } else Notify("NOT A HELMET ITEM!"); }
             else if (vR.Contains(m)) { if (_draggedItem.data.equipSlot == EquipSlot.Vest) { if (equippedVest == null || equippedVest.data == null) { equippedVest = _draggedItem; smolDone = true; } else Notify("VEST SLOT OCCUPIED!"); } else Notify("NOT A VEST ITEM!"); }
-            else if (tacRect.Contains(m)) { if (_draggedItem.data.type == ItemType.Explosive || _draggedItem.data is ExplosiveData) { equippedTactical = _draggedItem; smolDone = true; } else Notify("NOT A TACTICAL ITEM!"); }
+            else if (tacRect.Contains(m)) { if (_draggedItem.data.type == ItemType.Explosive || _draggedItem.data is ExplosiveData) { backpackItems.Add(_draggedItem); equippedTactical = _draggedItem; smolDone = true; } else Notify("NOT A TACTICAL ITEM!"); }
             else if (m.x >= gX && m.x <= gX + (backpackCols * cellSize) && m.y >= backY && m.y <= backY + (backpackRows * cellSize)) 
             { 
                 int nx = Mathf.FloorToInt((m.x - gX) / cellSize); int ny = Mathf.FloorToInt((m.y - backY) / cellSize); 
