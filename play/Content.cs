@@ -112,6 +112,19 @@ namespace Highway.Play
             return go;
         }
 
+        // First-person view model: a sprite body with the named "Socket_" points for attachments.
+        private static GameObject ViewPrefab(string name, Texture2D art, params string[] sockets)
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<SpriteRenderer>().sprite = Sprite.Create(art, new Rect(0, 0, art.width, art.height), new Vector2(0.5f, 0.5f), 100f);
+            foreach (string socket in sockets)
+            {
+                GameObject point = new GameObject(socket);
+                point.transform.SetParent(go.transform, false);
+            }
+            return go;
+        }
+
         private static GameObject Decal(string name)
         {
             GameObject go = Prefab(name, "Decal");
@@ -176,6 +189,8 @@ namespace Highway.Play
             Rifle.damage = 30f; Rifle.range = 150f; Rifle.armorPenetration = 1;
             Rifle.fireRate = 0.1f; Rifle.reloadTime = 2f; Rifle.bulletSpeed = 400f; Rifle.bulletDrop = 1f;
             Rifle.hipSpread = 0.04f; Rifle.adsSpread = 0.01f;
+            Rifle.viewPrefab = ViewPrefab("View_M4_Carbine", Rifle.icon, "Socket_Sight", "Socket_Laser", "Socket_Muzzle");
+            Rifle.skins[1].viewPrefab = ViewPrefab("View_M4_Tiger", Rifle.skins[1].icon, "Socket_Sight", "Socket_Laser", "Socket_Muzzle");
 
             Pistol = Weapon("P226 Pistol", WeaponCategory.Pistol, WeaponTier.Tier1, AmmoCaliber.Caliber_9_19, 2, 1, 800, "p226_gold", "Gold Plate", SkinRarity.Legendary);
             Pistol.description = "Compact 9mm sidearm.";
@@ -225,11 +240,13 @@ namespace Highway.Play
             Sight.attachmentArchetype = AttachmentArchetype.Sight;
             Sight.adsZoomMultiplier = 2f;
             Sight.adsSpeedModifier = 0.95f;
+            Sight.attachmentViewPrefab = ViewPrefab("View_Red_Dot_Sight", Sight.icon);
             Flashlight = Item<ItemData>("Tactical Flashlight", ItemType.Attachment, 1, 1, 250);
             Flashlight.attachmentArchetype = AttachmentArchetype.Laser;
             Flashlight.isFlashlight = true;
             Flashlight.lightRange = 40f;
             Flashlight.lightAngle = 50f;
+            Flashlight.attachmentViewPrefab = ViewPrefab("View_Tactical_Flashlight", Flashlight.icon);
 
             Helmet = Item<ItemData>("Combat Helmet", ItemType.Armor, 2, 2, 600, 3);
             Helmet.equipSlot = EquipSlot.Helmet;
