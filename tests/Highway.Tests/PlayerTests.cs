@@ -134,4 +134,154 @@ public class PlayerTests : SceneTest
         Assert.False(pc.isStaminaExhausted);
         Assert.True(pc.currentStamina >= 25f);
     }
+
+    [Fact]
+    public void LeftControlCrouchesAndSlidesOutOfASprint()
+    {
+        Deploy();
+        Key(KeyCode.LeftControl);
+        Assert.True(pc.isCrouching);
+        Assert.Equal(1.5f, Speed(KeyCode.W), 1);
+        Assert.Equal(1.04f, cam.transform.localPosition.y, 2);
+        Assert.Equal(2f * 0.52f, pc.GetComponent<CharacterController>().height, 1);
+        Key(KeyCode.LeftControl);
+        Assert.False(pc.isCrouching);
+
+        Hold(KeyCode.W, KeyCode.LeftShift);
+        Engine.Wait(1f);
+        float stamina = pc.currentStamina;
+        CommandShell.PressKey(KeyCode.LeftControl);
+        Assert.True(pc.isSliding);
+        Assert.Equal(stamina - 20f, pc.currentStamina, 0);
+        Assert.Contains(AudioSystem.OneShots, s => s.clip.name == "action_Vault");
+        Assert.True(Moved(0.25f) / 0.25f > 5f);
+        Engine.Wait(0.6f);
+        Assert.False(pc.isSliding);
+        Assert.True(pc.isCrouching);
+        Release(KeyCode.W, KeyCode.LeftShift);
+    }
+
+    [Fact]
+    public void SpaceJumpsForStaminaThenWaitsOutTheCooldown()
+    {
+        Deploy();
+        Key(KeyCode.Space);
+        Assert.Equal(100f - 15f, pc.currentStamina, 0);
+        Engine.Step(10);
+        Assert.True(pc.transform.position.y > 0.5f);
+        Engine.Wait(1f);
+        Assert.Equal(0f, pc.transform.position.y, 1);
+
+        Key(KeyCode.Space);
+        Engine.Step(10);
+        Assert.Equal(0f, pc.transform.position.y, 1);
+        Engine.Wait(1.5f);
+        Key(KeyCode.Space);
+        Engine.Step(10);
+        Assert.True(pc.transform.position.y > 0.5f);
+        Engine.Wait(3f);
+
+        Key(KeyCode.LeftControl);
+        Key(KeyCode.Space);
+        Engine.Step(10);
+        Assert.Equal(0f, pc.transform.position.y, 1);
+    }
+
+    [Fact]
+    public void SpaceVaultsOntoALedgeAhead()
+    {
+        Deploy();
+        var ledge = new GameObject("Ledge");
+        ledge.transform.position = new Vector3(0f, 0.5f, 1.5f);
+        ledge.AddComponent<BoxCollider>().size = new Vector3(4f, 1f, 1f);
+
+        CommandShell.PressKey(KeyCode.Space);
+        Assert.Contains(AudioSystem.OneShots, s => s.clip.name == "action_Vault");
+        Engine.Wait(0.5f);
+        Assert.Equal(1.05f, pc.transform.position.y, 1);
+        Assert.True(pc.transform.position.z > 1f);
+        Assert.True(pc.currentStamina < 90f);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void CameraLeansWidensOnSprintAndDipsOnLanding()
+    {
+        Deploy();
+        Hold(KeyCode.Q);
+        Engine.Wait(1f);
+        Assert.Equal(-0.4f, cam.transform.localPosition.x, 1);
+        Assert.Equal(12f, cam.transform.localEulerAngles.z, 0);
+        Release(KeyCode.Q);
+        Hold(KeyCode.E);
+        Engine.Wait(1f);
+        Assert.Equal(0.4f, cam.transform.localPosition.x, 1);
+        Release(KeyCode.E);
+        Engine.Wait(1f);
+
+        Hold(KeyCode.W, KeyCode.LeftShift);
+        Engine.Wait(1f);
+        // PlayerCombat eases the same field of view back to 60 each frame, so the sprint's
+        // +3.5 settles between the two.
+        Assert.InRange(cam.fieldOfView, 61f, 63.5f);
+        Release(KeyCode.W, KeyCode.LeftShift);
+        Engine.Wait(1f);
+        Assert.Equal(60f, cam.fieldOfView, 0);
+
+        Key(KeyCode.Space);
+        float lowest = float.MaxValue;
+        var landing = new List<AudioSystem.OneShot>();
+        for (int i = 0; i < 60; i++)
+        {
+            landing.AddRange(Shots(1));
+            lowest = Mathf.Min(lowest, cam.transform.localPosition.y);
+        }
+        Assert.True(lowest < 1.7f, "dip " + lowest);
+        Assert.Contains(landing, s => s.clip.name.StartsWith("step_") && Mathf.Approximately(s.volume, 0.85f));
+        Engine.Wait(1f);
+        Assert.Equal(1.76f, cam.transform.localPosition.y, 1);
+    }
+
+    [Fact]
+    public void FootstepsPayMoneyAndRecordTheDistance()
+    {
+        Deploy();
+        int money = EconomyManager.Profile.totalMoney;
+        float stats = StatsDistance();
+        float match = MatchDebriefManager.MatchDistance;
+        Vector3 start = pc.transform.position;
+
+        Hold(KeyCode.W);
+        var steps = Shots(300).Where(s => s.clip.name.StartsWith("step_")).ToList();
+        Release(KeyCode.W);
+        Engine.Wait(1f);
+        float walked = Vector3.Distance(start, pc.transform.position);
+
+        Assert.Equal((int)(walked / 1.4f), steps.Count);
+        Assert.All(steps, s => Assert.Equal(0.6f, s.volume, 2));
+        int paid = EconomyManager.Profile.totalMoney - money;
+        Assert.InRange(paid, 10 * steps.Count, 30 * steps.Count);
+        Assert.InRange(StatsDistance() - stats, walked - 1.4f, walked);
+        Assert.InRange(MatchDebriefManager.MatchDistance - match, walked - 1.4f, walked);
+    }
+
+    private float StatsDistance()
+    {
+        string path = System.IO.Path.Combine(DataPath, "stats.json");
+        return System.IO.File.Exists(path) ? JsonUtility.FromJson<PlayerStatsData>(System.IO.File.ReadAllText(path)).totalDistanceMeters : 0f;
+    }
+
+    [Fact]
+    public void ThePlayerCameraHasTheOnlyListenerAndTheRetroLook()
+    {
+        Deploy();
+        Assert.Equal("PlayerLocalCamera", cam.name);
+        Assert.Same(pc.transform, cam.transform.parent);
+        var listeners = Object.FindObjectsByType<AudioListener>(FindObjectsSortMode.None);
+        Assert.Single(listeners);
+        Assert.Same(cam.gameObject, listeners[0].gameObject);
+        var retro = cam.GetComponent<RetroTerminalVisuals>();
+        Assert.Equal(640, retro.targetHorizontalResolution);
+        Assert.Equal(360, cam.targetTexture.height);
+    }
 }
