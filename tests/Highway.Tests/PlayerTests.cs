@@ -284,4 +284,103 @@ public class PlayerTests : SceneTest
         Assert.Equal(640, retro.targetHorizontalResolution);
         Assert.Equal(360, cam.targetTexture.height);
     }
+
+    // ---------------- PlayerSkinManager ----------------
+
+    [Fact]
+    public void TheChosenOperatorsValuesAreApplied()
+    {
+        SkinData ghost = Highway.Play.Content.Operators[1];
+        ghost.scaleMultiplier = 1.2f;
+        ghost.jumpStaminaCost = 20f;
+        NetworkMenu.SelectedSkinIndex = 1;
+        Deploy();
+
+        Assert.Equal(1, pc.GetComponent<PlayerSkinManager>().currentSkinIndex.Value);
+        Assert.Equal((3.3f, 5f, 1.8f), (pc.walkSpeed, pc.sprintSpeed, pc.crouchSpeed));
+        Assert.Equal((130f, 15f, 20f), (pc.maxStamina, pc.staminaRegen, pc.jumpStaminaCost));
+        Assert.Equal(1.2f, combat.aimSettleDuration);
+        var cc = pc.GetComponent<CharacterController>();
+        Assert.Equal(2.4f, cc.height, 2);
+        Assert.Equal(0.42f, cc.radius, 2);
+        Assert.Equal(2.4f * 0.88f, cam.transform.localPosition.y, 2);
+        Assert.Equal(90f, combat.currentHP.Value);
+        Assert.Equal(90f, combat.GetMaxHP());
+        Assert.Equal(1.2f, pc.transform.Find("VisualSprite").localScale.z, 2);
+        Assert.Equal(3.3f, Speed(KeyCode.W), 1);
+    }
+
+    [Fact]
+    public void SkinCrouchAndWeaponAreKeptInNetworkVariables()
+    {
+        Deploy();
+        var skin = pc.GetComponent<PlayerSkinManager>();
+        Assert.Equal(0, skin.currentSkinIndex.Value);
+        Assert.Equal("M4 Carbine", skin.currentWeaponName.Value.ToString());
+        Assert.False(skin.isCrouchingNet.Value);
+
+        Key(KeyCode.LeftControl);
+        Assert.True(skin.isCrouchingNet.Value);
+        Key(KeyCode.Alpha3);
+        Engine.Wait(2f);
+        Assert.Equal("P226 Pistol", skin.currentWeaponName.Value.ToString());
+
+        // A pick made in the menu during the match reaches the variable and the stats.
+        NetworkMenu.SelectedSkinIndex = 1;
+        Engine.Step(1);
+        Assert.Equal(1, skin.currentSkinIndex.Value);
+        Assert.Equal(3.3f, pc.walkSpeed);
+
+        // The owner never sees its own body or held-weapon sprite.
+        Assert.False(skin.playerSpriteRenderer.enabled);
+        Assert.False(skin.weaponSpriteRenderer.enabled);
+    }
+
+    [Fact]
+    public void AnotherPlayersBodyAnimatesAndHoldsItsWeapon()
+    {
+        Deploy();
+        // MatchDebriefManager (on the player prefab) destroys the whole object of a second
+        // instance in Awake, so the local one steps aside while the other player wakes.
+        MatchDebriefManager local = MatchDebriefManager.Instance;
+        MatchDebriefManager.Instance = null;
+        GameObject other = Object.Instantiate(NetworkManager.Singleton.NetworkConfig.PlayerPrefab, new Vector3(3f, 0f, 0f), Quaternion.identity);
+        MatchDebriefManager.Instance = local;
+        other.GetComponent<NetworkObject>().SpawnWithOwnership(1);
+        var skin = other.GetComponent<PlayerSkinManager>();
+        Transform body = skin.playerSpriteRenderer.transform;
+        Engine.Step(1);
+        Assert.True(skin.playerSpriteRenderer.enabled);
+        Assert.False(skin.weaponSpriteRenderer.enabled);
+
+        skin.currentWeaponName.Value = "M4 Carbine";
+        Assert.True(skin.weaponSpriteRenderer.enabled);
+        Assert.Equal("icon_M4_Carbine", skin.weaponSpriteRenderer.sprite.texture.name);
+        Assert.Equal(Vector3.one * 0.35f, skin.weaponTransform.localScale);
+
+        // Breathing at rest: the height swings a little around 1.
+        var heights = new List<float>();
+        for (int i = 0; i < 90; i++) { Engine.Step(1); heights.Add(body.localScale.y); }
+        Assert.InRange(heights.Max() - heights.Min(), 0.01f, 0.05f);
+
+        // Sprinting (6 m/s): steps squash the body and ghosts trail it.
+        for (int i = 0; i < 30; i++) { other.transform.position += Vector3.forward * 0.1f; Engine.Step(1); }
+        Assert.True(body.localScale.y < 0.97f);
+        Assert.Contains(Engine.LiveObjects(), o => o.name == "GhostTrail");
+        Engine.Wait(1f);
+        Assert.DoesNotContain(Engine.LiveObjects(), o => o.name == "GhostTrail");
+
+        skin.isCrouchingNet.Value = true;
+        Engine.Wait(1f);
+        Assert.Equal(0.65f, body.localScale.y, 2);
+        skin.isCrouchingNet.Value = false;
+
+        // A hit flinches and reddens the body.
+        other.GetComponent<PlayerCombat>().currentHP.Value -= 30f;
+        Engine.Step(1);
+        Assert.True(skin.playerSpriteRenderer.color.g < 0.5f);
+        Engine.Wait(1.5f);
+        Assert.Equal(Color.white, skin.playerSpriteRenderer.color);
+        Assert.Empty(Engine.Exceptions);
+    }
 }
