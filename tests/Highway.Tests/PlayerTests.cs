@@ -383,4 +383,101 @@ public class PlayerTests : SceneTest
         Assert.Equal(Color.white, skin.playerSpriteRenderer.color);
         Assert.Empty(Engine.Exceptions);
     }
+
+    // ---------------- PlayerWeaponViewModel ----------------
+
+    private Transform Holder() { return cam.transform.Find("ViewModel_Holder"); }
+
+    [Fact]
+    public void TheSkinsViewModelCarriesItsAttachmentsAndFlashesAtTheMuzzle()
+    {
+        EconomyManager.Profile.SetEquippedWeaponSkinId("M4 Carbine", "m4_tiger");
+        Deploy();
+        Transform holder = Holder();
+        Transform body = holder.Find("View_M4_Tiger(m4_tiger)");
+        Assert.NotNull(body);
+        Assert.Equal("icon_m4_tiger", body.GetComponent<SpriteRenderer>().sprite.texture.name);
+
+        InventoryItem rifle = combat.GetActiveWeapon();
+        rifle.attachments[0] = new InventoryItem(Highway.Play.Content.Sight, 0, 0);
+        rifle.attachments[1] = new InventoryItem(Highway.Play.Content.Flashlight, 0, 0);
+        Engine.Step(1);
+        Transform sight = body.Find("Socket_Sight/Attachment_Sight");
+        Assert.NotNull(sight);
+        Assert.Equal(new Vector3(0.07f, 0.07f, 0.07f), sight.localScale);
+        Assert.NotNull(body.Find("Socket_Laser/Attachment_Laser"));
+
+        var view = pc.GetComponent<PlayerWeaponViewModel>();
+        Vector3 muzzle = body.Find("Socket_Muzzle").position;
+        Assert.Equal(muzzle, view.GetTrueMuzzlePosition());
+
+        Engine.Wait(1f);
+        Vector3 rest = holder.localPosition;
+        Hold(KeyCode.Mouse0);
+        Engine.Step(1);
+        Release(KeyCode.Mouse0);
+        GameObject flash = Engine.LiveObjects().First(o => o.name == "MuzzleFlash_FX");
+        Assert.True(flash.activeSelf);
+        Assert.True(Vector3.Distance(muzzle, flash.transform.position) < 0.05f);
+        Assert.True(holder.localPosition.z < rest.z - 0.01f, "kicked back");
+        Engine.Step(3);
+        Assert.False(flash.activeSelf);
+        Engine.Wait(1f);
+        Assert.Equal(rest.z, holder.localPosition.z, 2);
+    }
+
+    [Fact]
+    public void TheViewModelHidesForPanelsAndSwitching()
+    {
+        Deploy();
+        Transform holder = Holder();
+        Assert.NotNull(holder.Find("View_M4_Carbine(weapon_default)"));
+
+        Key(KeyCode.Tab);
+        Assert.True(TacticalInventoryUI.IsLocalOpen);
+        Assert.False(holder.gameObject.activeSelf);
+        Assert.Null(holder.Find("View_M4_Carbine(weapon_default)"));
+        Key(KeyCode.Tab);
+        Assert.True(holder.gameObject.activeSelf);
+        Assert.NotNull(holder.Find("View_M4_Carbine(weapon_default)"));
+
+        Key(KeyCode.Alpha3);
+        Assert.True(combat.isSwitching);
+        Assert.False(holder.gameObject.activeSelf);
+        Engine.Wait(2f);
+        Assert.True(holder.gameObject.activeSelf);
+        Assert.Equal(0, holder.childCount - 1); // the pistol has no view prefab: only MuzzlePoint
+    }
+
+    [Fact]
+    public void TheViewModelSwaysBobsAndAvoidsWalls()
+    {
+        Deploy();
+        Transform holder = Holder();
+        Engine.Wait(1f);
+        var hip = new Vector3(0.25f, -0.35f, 0.5f);
+        Assert.True(Vector3.Distance(hip, holder.localPosition) < 0.01f);
+
+        for (int i = 0; i < 10; i++) Look(50f, 0f);
+        Assert.True(holder.localPosition.x < hip.x - 0.01f, "sway against the look");
+        Engine.Wait(1f);
+
+        Hold(KeyCode.W);
+        var xs = new List<float>();
+        for (int i = 0; i < 60; i++) { Engine.Step(1); xs.Add(holder.localPosition.x); }
+        Assert.True(xs.Max() - xs.Min() > 0.02f, "bob");
+        Hold(KeyCode.LeftShift);
+        Engine.Wait(1f);
+        Assert.True(Vector3.Distance(new Vector3(0.2f, -0.6f, 0.4f), holder.localPosition) < 0.08f, "sprint pose");
+        Release(KeyCode.W, KeyCode.LeftShift);
+        Engine.Wait(1.5f);
+
+        var wall = new GameObject("Wall");
+        wall.transform.position = pc.transform.position + pc.transform.forward * 1f + Vector3.up;
+        wall.transform.rotation = pc.transform.rotation;
+        wall.AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 0.2f);
+        Engine.Wait(1f);
+        Assert.True(holder.localPosition.y < hip.y - 0.1f, "pulled down from the wall");
+        Assert.Empty(Engine.Exceptions);
+    }
 }
