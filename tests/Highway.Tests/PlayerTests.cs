@@ -480,4 +480,143 @@ public class PlayerTests : SceneTest
         Assert.True(holder.localPosition.y < hip.y - 0.1f, "pulled down from the wall");
         Assert.Empty(Engine.Exceptions);
     }
+
+    // ---------------- PlayerHUD ----------------
+
+    private static bool Drawn(string kind, string text) { return GUISystem.Screen.Exists(e => e.kind == kind && e.text == text); }
+
+    [Fact]
+    public void TheHudShowsVitalsPortraitAndArmour()
+    {
+        Deploy();
+        foreach (string tag in new[] { "H\nP", "S\nT\nM", "H\nU\nN", "H\n2\nO" }) Assert.True(Drawn("label", tag), tag);
+        Assert.True(Drawn("texture", "portrait_default"));
+        Assert.True(Drawn("label", "100"));
+
+        combat.currentHP.Value = 60f;
+        var inv = pc.GetComponent<TacticalInventoryUI>();
+        inv.equippedHelmet = new InventoryItem(Highway.Play.Content.Helmet, 0, 0, 3);
+        Engine.Step(1);
+        Assert.True(Drawn("label", "60"));
+        Assert.True(Drawn("texture", "icon_Combat_Helmet"));
+        Assert.True(Drawn("label", "x3"));
+
+        NetworkMenu.MutatorDisableSurvival = true;
+        Engine.Step(1);
+        Assert.False(Drawn("label", "H\nU\nN"));
+        Assert.False(Drawn("label", "H\n2\nO"));
+    }
+
+    [Fact]
+    public void TheWeaponDockShowsSlotsCaliberModeQuickSlotsAndAmmo()
+    {
+        Deploy();
+        foreach (string t in new[] { "SIG", "LAS", "MUZ", "5.56.45", "SEMI [1]", "[ G ]", "[ 4 ]", "[ 5 ]", "x100", "M4 CARBINE", "30", " / 30" })
+            Assert.True(OnScreen(t), t);
+        Assert.False(Drawn("label", "STO"));
+        Assert.True(OnScreen("MAGS: 2 [ ■2 ▰0 ▱0 ▭0 ▢0 ]"));
+
+        Key(KeyCode.X);
+        Assert.True(OnScreen("AUTO [>>>]"));
+        InventoryItem rifle = combat.GetActiveWeapon();
+        rifle.attachments[0] = new InventoryItem(Highway.Play.Content.Sight, 0, 0);
+        Engine.Step(1);
+        Assert.False(Drawn("label", "SIG"));
+        Assert.True(Drawn("texture", "icon_Red_Dot_Sight"));
+
+        var inv = pc.GetComponent<TacticalInventoryUI>();
+        inv.equippedPrimary = inv.equippedSecondary = inv.equippedPistol = null;
+        Engine.Step(2);
+        Assert.True(OnScreen("UNARMED // NO WEAPON"));
+        Assert.False(OnScreen("5.56.45"));
+    }
+
+    private PlayerCombat SpawnOtherPlayer(Vector3 at)
+    {
+        // MatchDebriefManager (on the player prefab) destroys the whole object of a second
+        // instance in Awake, so the local one steps aside while the other player wakes.
+        MatchDebriefManager local = MatchDebriefManager.Instance;
+        MatchDebriefManager.Instance = null;
+        GameObject other = Object.Instantiate(NetworkManager.Singleton.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
+        MatchDebriefManager.Instance = local;
+        other.GetComponent<NetworkObject>().SpawnWithOwnership(1);
+        return other.GetComponent<PlayerCombat>();
+    }
+
+    [Fact]
+    public void TheCentreWidgetsShowSwitchingReloadingHealingAndRevive()
+    {
+        Deploy();
+        Key(KeyCode.Alpha3);
+        Assert.True(OnScreen("SWITCHING GEAR"));
+        Engine.Wait(2f);
+        Assert.False(OnScreen("SWITCHING GEAR"));
+        Key(KeyCode.R);
+        Assert.True(OnScreen("RELOADING SERVICE WEAPON"));
+        Engine.Wait(3f);
+        Assert.False(OnScreen("RELOADING"));
+
+        combat.currentHP.Value = 50f;
+        Key(KeyCode.Alpha4);
+        Assert.True(OnScreen("APPLYING MEDICAL CARE"));
+        Engine.Wait(4f);
+        Assert.False(OnScreen("APPLYING MEDICAL CARE"));
+
+        // The revive ray skips the "Player" layer that play/ puts the player prefab on.
+        PlayerCombat mate = SpawnOtherPlayer(pc.transform.position + pc.transform.forward * 1.5f);
+        mate.gameObject.layer = LayerMask.NameToLayer("Default");
+        mate.isDowned.Value = true;
+        Engine.Step(2);
+        Assert.True(OnScreen("HOLD [ F ] TO REVIVE OPERATIVE"));
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void TheCrosshairShowsForALaserAtTheHipOrASightThatKeepsItInAds()
+    {
+        Deploy();
+        InventoryItem rifle = combat.GetActiveWeapon();
+        Assert.False(OnScreen("[ + ]"));
+        rifle.attachments[1] = new InventoryItem(Highway.Play.Content.Flashlight, 0, 0);
+        Engine.Step(1);
+        Assert.False(OnScreen("[ + ]"));
+
+        ItemData laser = ScriptableObject.CreateInstance<ItemData>();
+        laser.itemName = "Laser";
+        laser.type = ItemType.Attachment;
+        laser.attachmentArchetype = AttachmentArchetype.Laser;
+        rifle.attachments[1] = new InventoryItem(laser, 0, 0);
+        Engine.Step(1);
+        Assert.True(OnScreen("[ + ]"));
+        Hold(KeyCode.Mouse1);
+        Engine.Step(2);
+        Assert.False(OnScreen("[ + ]"));
+
+        Highway.Play.Content.Sight.showCrosshairInADS = true;
+        rifle.attachments[0] = new InventoryItem(Highway.Play.Content.Sight, 0, 0);
+        Engine.Step(1);
+        Assert.True(OnScreen("[ + ]"));
+        Release(KeyCode.Mouse1);
+    }
+
+    [Fact]
+    public void TheHudReadsOutDistanceAndOnF3TheSpeed()
+    {
+        Deploy();
+        Assert.True(Drawn("label", "0 M"));
+        Assert.False(OnScreen("VELOCITY"));
+        Key(KeyCode.F3);
+        Assert.True(Drawn("label", "VELOCITY: 0.0 M/S"));
+        Assert.True(Drawn("label", "MODIFIER: 1.00X"));
+
+        Hold(KeyCode.W);
+        Engine.Wait(4f);
+        Assert.True(Drawn("label", "VELOCITY: 3.0 M/S"));
+        Release(KeyCode.W);
+        Engine.Wait(1f);
+        Assert.True(Drawn("label", HighwayManager.Instance.localDistance.ToString("F0") + " M"));
+        Assert.InRange(HighwayManager.Instance.localDistance, 11f, 13f);
+        Key(KeyCode.F3);
+        Assert.False(OnScreen("VELOCITY"));
+    }
 }
