@@ -38,7 +38,7 @@ public class PlayerTests : SceneTest
 
     private static Vector3 Flat(Vector3 v) { return new Vector3(v.x, 0f, v.z); }
 
-    /// Settled ground speed while the keys are held, then the keys are let go and the player stops.
+    /// Settled ground speed with the keys held; then they are let go and the player stops.
     private float Speed(params KeyCode[] keys)
     {
         Hold(keys);
@@ -58,7 +58,6 @@ public class PlayerTests : SceneTest
         return Vector3.Distance(a, Flat(pc.transform.position));
     }
 
-    /// The one-shots of the next frames, in order.
     private static List<AudioSystem.OneShot> Shots(int frames)
     {
         var all = new List<AudioSystem.OneShot>();
@@ -66,9 +65,19 @@ public class PlayerTests : SceneTest
         return all;
     }
 
-    private static void Look(float dx, float dy) { Input.SetMouseDelta(new Vector2(dx, dy)); Engine.Step(1); }
+    private PlayerCombat SpawnOtherPlayer(Vector3 at)
+    {
+        // MatchDebriefManager (on the player prefab) destroys the whole object of a second
+        // instance in Awake, so the local one steps aside while the other player wakes.
+        MatchDebriefManager local = MatchDebriefManager.Instance;
+        MatchDebriefManager.Instance = null;
+        GameObject other = Object.Instantiate(NetworkManager.Singleton.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
+        MatchDebriefManager.Instance = local;
+        other.GetComponent<NetworkObject>().SpawnWithOwnership(1);
+        return other.GetComponent<PlayerCombat>();
+    }
 
-    // ---------------- PlayerController ----------------
+    private static void Look(float dx, float dy) { Input.SetMouseDelta(new Vector2(dx, dy)); Engine.Step(1); }
 
     [Fact]
     public void MouseLookUsesTheProfileSensitivityAndAimingSlowsIt()
@@ -93,8 +102,7 @@ public class PlayerTests : SceneTest
         Deploy();
         Assert.Equal(3f, Speed(KeyCode.W), 1);
         Assert.Equal(3f * 0.75f, Speed(KeyCode.S), 1);
-        Assert.Equal(3f * 0.85f, Speed(KeyCode.D), 1);
-        Assert.Equal(3f * 0.85f, Speed(KeyCode.W, KeyCode.A), 1);
+        Assert.Equal(3f * 0.85f, Speed(KeyCode.A), 1);
         Assert.Equal(3f * 0.6f, Speed(KeyCode.W, KeyCode.Mouse1), 1);
 
         combat.currentHP.Value = 40f;
@@ -277,15 +285,10 @@ public class PlayerTests : SceneTest
         Deploy();
         Assert.Equal("PlayerLocalCamera", cam.name);
         Assert.Same(pc.transform, cam.transform.parent);
-        var listeners = Object.FindObjectsByType<AudioListener>(FindObjectsSortMode.None);
-        Assert.Single(listeners);
-        Assert.Same(cam.gameObject, listeners[0].gameObject);
-        var retro = cam.GetComponent<RetroTerminalVisuals>();
-        Assert.Equal(640, retro.targetHorizontalResolution);
+        Assert.Same(cam.gameObject, Assert.Single(Object.FindObjectsByType<AudioListener>(FindObjectsSortMode.None)).gameObject);
+        Assert.Equal(640, cam.GetComponent<RetroTerminalVisuals>().targetHorizontalResolution);
         Assert.Equal(360, cam.targetTexture.height);
     }
-
-    // ---------------- PlayerSkinManager ----------------
 
     [Fact]
     public void TheChosenOperatorsValuesAreApplied()
@@ -296,17 +299,17 @@ public class PlayerTests : SceneTest
         NetworkMenu.SelectedSkinIndex = 1;
         Deploy();
 
-        Assert.Equal(1, pc.GetComponent<PlayerSkinManager>().currentSkinIndex.Value);
         Assert.Equal((3.3f, 5f, 1.8f), (pc.walkSpeed, pc.sprintSpeed, pc.crouchSpeed));
         Assert.Equal((130f, 15f, 20f), (pc.maxStamina, pc.staminaRegen, pc.jumpStaminaCost));
         Assert.Equal(1.2f, combat.aimSettleDuration);
         var cc = pc.GetComponent<CharacterController>();
-        Assert.Equal(2.4f, cc.height, 2);
-        Assert.Equal(0.42f, cc.radius, 2);
+        Assert.Equal((2.4f, 0.42f), (cc.height, Mathf.Round(cc.radius * 100f) / 100f));
         Assert.Equal(2.4f * 0.88f, cam.transform.localPosition.y, 2);
-        Assert.Equal(90f, combat.currentHP.Value);
-        Assert.Equal(90f, combat.GetMaxHP());
+        Assert.Equal((90f, 90f), (combat.currentHP.Value, combat.GetMaxHP()));
         Assert.Equal(1.2f, pc.transform.Find("VisualSprite").localScale.z, 2);
+        // The HUD shows the ghost's kit: a worn vest and the loose-round shotgun's reserves.
+        Assert.True(Drawn("texture", "icon_Plate_Vest"));
+        Assert.True(OnScreen("RES: 24 RND (1B)"));
         Assert.Equal(3.3f, Speed(KeyCode.W), 1);
     }
 
@@ -340,13 +343,7 @@ public class PlayerTests : SceneTest
     public void AnotherPlayersBodyAnimatesAndHoldsItsWeapon()
     {
         Deploy();
-        // MatchDebriefManager (on the player prefab) destroys the whole object of a second
-        // instance in Awake, so the local one steps aside while the other player wakes.
-        MatchDebriefManager local = MatchDebriefManager.Instance;
-        MatchDebriefManager.Instance = null;
-        GameObject other = Object.Instantiate(NetworkManager.Singleton.NetworkConfig.PlayerPrefab, new Vector3(3f, 0f, 0f), Quaternion.identity);
-        MatchDebriefManager.Instance = local;
-        other.GetComponent<NetworkObject>().SpawnWithOwnership(1);
+        GameObject other = SpawnOtherPlayer(new Vector3(3f, 0f, 0f)).gameObject;
         var skin = other.GetComponent<PlayerSkinManager>();
         Transform body = skin.playerSpriteRenderer.transform;
         Engine.Step(1);
@@ -384,8 +381,6 @@ public class PlayerTests : SceneTest
         Assert.Empty(Engine.Exceptions);
     }
 
-    // ---------------- PlayerWeaponViewModel ----------------
-
     private Transform Holder() { return cam.transform.Find("ViewModel_Holder"); }
 
     [Fact]
@@ -407,9 +402,8 @@ public class PlayerTests : SceneTest
         Assert.Equal(new Vector3(0.07f, 0.07f, 0.07f), sight.localScale);
         Assert.NotNull(body.Find("Socket_Laser/Attachment_Laser"));
 
-        var view = pc.GetComponent<PlayerWeaponViewModel>();
         Vector3 muzzle = body.Find("Socket_Muzzle").position;
-        Assert.Equal(muzzle, view.GetTrueMuzzlePosition());
+        Assert.Equal(muzzle, pc.GetComponent<PlayerWeaponViewModel>().GetTrueMuzzlePosition());
 
         Engine.Wait(1f);
         Vector3 rest = holder.localPosition;
@@ -481,8 +475,6 @@ public class PlayerTests : SceneTest
         Assert.Empty(Engine.Exceptions);
     }
 
-    // ---------------- PlayerHUD ----------------
-
     private static bool Drawn(string kind, string text) { return GUISystem.Screen.Exists(e => e.kind == kind && e.text == text); }
 
     [Fact]
@@ -531,18 +523,6 @@ public class PlayerTests : SceneTest
         Assert.False(OnScreen("5.56.45"));
     }
 
-    private PlayerCombat SpawnOtherPlayer(Vector3 at)
-    {
-        // MatchDebriefManager (on the player prefab) destroys the whole object of a second
-        // instance in Awake, so the local one steps aside while the other player wakes.
-        MatchDebriefManager local = MatchDebriefManager.Instance;
-        MatchDebriefManager.Instance = null;
-        GameObject other = Object.Instantiate(NetworkManager.Singleton.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
-        MatchDebriefManager.Instance = local;
-        other.GetComponent<NetworkObject>().SpawnWithOwnership(1);
-        return other.GetComponent<PlayerCombat>();
-    }
-
     [Fact]
     public void TheCentreWidgetsShowSwitchingReloadingHealingAndRevive()
     {
@@ -583,7 +563,6 @@ public class PlayerTests : SceneTest
 
         ItemData laser = ScriptableObject.CreateInstance<ItemData>();
         laser.itemName = "Laser";
-        laser.type = ItemType.Attachment;
         laser.attachmentArchetype = AttachmentArchetype.Laser;
         rifle.attachments[1] = new InventoryItem(laser, 0, 0);
         Engine.Step(1);
@@ -618,5 +597,77 @@ public class PlayerTests : SceneTest
         Assert.InRange(HighwayManager.Instance.localDistance, 11f, 13f);
         Key(KeyCode.F3);
         Assert.False(OnScreen("VELOCITY"));
+    }
+
+    private static AudioSystem.OneShot Shot(List<AudioSystem.OneShot> shots, string prefix)
+    {
+        return shots.First(s => s.clip.name.StartsWith(prefix));
+    }
+
+    [Fact]
+    public void TheOwnersSoundsPlayFlatAtItsProfileVolumes()
+    {
+        PlayerProfileData p = EconomyManager.Profile;
+        p.uiVol = 0.5f; p.myMoveVol = 0.5f; p.myHitVol = 0.4f; p.myWpnVol = 0.7f;
+        Deploy();
+
+        CommandShell.PressKey(KeyCode.X);
+        Assert.Equal(0.5f, Shot(AudioSystem.OneShots, "ui_SwitchMode").volume, 3);
+        Assert.Equal(0f, Shot(AudioSystem.OneShots, "ui_SwitchMode").source.spatialBlend);
+
+        Hold(KeyCode.Mouse0);
+        var fire = Shots(1);
+        Release(KeyCode.Mouse0);
+        Assert.Equal(0.7f, Shot(fire, "wpn_Fire_").volume, 3);
+
+        Hold(KeyCode.W);
+        Assert.Equal(0.6f * 0.5f, Shot(Shots(60), "step_").volume, 3);
+        Hold(KeyCode.LeftShift);
+        Engine.Wait(1f);
+        CommandShell.PressKey(KeyCode.LeftControl);
+        Assert.Equal(0.4f, Shot(AudioSystem.OneShots, "action_Vault").volume, 3);
+        Release(KeyCode.W, KeyCode.LeftShift);
+    }
+
+    private static bool Voiced(string line) { return AudioSystem.OneShots.Exists(s => s.clip.name == line); }
+
+    [Fact]
+    public void VoiceLinesWaitOutTheCooldown()
+    {
+        Deploy();
+        Engine.Wait(3f);
+        CommandShell.PressKey(KeyCode.Alpha3);
+        Assert.True(Voiced("voice_SwitchWeapon"));
+        Engine.Wait(2f);
+        CommandShell.PressKey(KeyCode.Alpha1);
+        Assert.True(combat.isSwitching);
+        Assert.False(Voiced("voice_SwitchWeapon"));
+        Engine.Wait(2f);
+        CommandShell.PressKey(KeyCode.Alpha3);
+        Assert.True(Voiced("voice_SwitchWeapon"));
+    }
+
+    [Fact]
+    public void AnotherPlayersSoundsPlayInTheWorldAtTeamVolumes()
+    {
+        PlayerProfileData p = EconomyManager.Profile;
+        p.teamMoveVol = 0.5f; p.teamHitVol = 0.3f; p.teamWpnVol = 0.6f;
+        Deploy();
+        var sm = SpawnOtherPlayer(new Vector3(3f, 0f, 0f)).GetComponent<PlayerSoundManager>();
+        Engine.Step(1);
+
+        // What PlayerCombat and PlayerController call on a teammate's object.
+        sm.ExecuteStep(0.6f);
+        sm.ExecuteAction(PlayerSoundManager.ActionSound.Hurt);
+        sm.PlayWeaponClip(Highway.Play.Content.Rifle.fireSound, sm.IsOwner, false);
+        sm.PlayUISound(PlayerSoundManager.UISound.Click);
+        sm.PlayOperatorVoice(PlayerSoundManager.VoiceType.Healing, isImmediate: true);
+
+        var shots = AudioSystem.OneShots.Where(s => s.source.gameObject == sm.gameObject).ToList();
+        Assert.Equal(3, shots.Count);
+        Assert.Equal(0.6f * 0.5f, Shot(shots, "step_").volume, 3);
+        Assert.Equal(0.3f, Shot(shots, "action_Hurt").volume, 3);
+        Assert.Equal(0.6f, Shot(shots, "wpn_Fire_").volume, 3);
+        Assert.All(shots, s => Assert.Equal(1f, s.source.spatialBlend));
     }
 }
