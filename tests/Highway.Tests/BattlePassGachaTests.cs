@@ -9,13 +9,6 @@ public class BattlePassGachaTests : SceneTest
 {
     private static PlayerProfileData P => EconomyManager.Profile;
 
-    // IsOpen = false compiles to no type initializer, so EngineTest's static reset misses it.
-    public override void Dispose()
-    {
-        GachaUI.IsOpen = BattlePassUI.IsOpen = false;
-        base.Dispose();
-    }
-
     private PlayerProfileData Saved()
     {
         return JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(Path.Combine(DataPath, "profile.json")));

@@ -14,13 +14,6 @@ public class PlayerTests : SceneTest
     private Camera cam;
 
     // Statics that start at their default value are not reset by EngineTest's type initialisers.
-    public override void Dispose()
-    {
-        NetworkMenu.MutatorIncreasedSpeed = false;
-        NetworkMenu.MutatorDisableSurvival = false;
-        base.Dispose();
-    }
-
     private void Deploy()
     {
         Key(KeyCode.Space);
