@@ -24,7 +24,7 @@ drag X1 Y1 X2 Y2 | drag ""A"" ""B""   press at one place, move, release at the o
 scroll X Y DY     mouse wheel at a point               type ""TEXT""  type into the focused field
 screen [TEXT]     print the last frame's drawn elements, only those containing TEXT if given
 audio             print playing sources and this frame's one-shots
-objects [TEXT]    print live GameObjects (name, position, active)
+objects [TEXT]    print live GameObjects (name, position, rotation, sprite, active)
 help | quit";
 
         /// Runs commands until the input ends, `quit` or Application.Quit.
@@ -92,7 +92,13 @@ help | quit";
                     {
                         if (args.Count > 1 && g.name.IndexOf(args[1], StringComparison.OrdinalIgnoreCase) < 0) continue;
                         var p = g.transform.position;
-                        output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.##}, {2:0.##}, {3:0.##}){4}", g.name, p.x, p.y, p.z, g.activeInHierarchy ? "" : " inactive"));
+                        var r = g.transform.eulerAngles;
+                        var sr = g.GetComponent<SpriteRenderer>();
+                        Sprite sp = sr != null && Object.IsAlive(sr.sprite) ? sr.sprite : null;
+                        output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.##}, {2:0.##}, {3:0.##}){4}{5}{6}", g.name, p.x, p.y, p.z,
+                            Quaternion.Angle(g.transform.rotation, Quaternion.identity) < 0.05f ? "" : string.Format(CultureInfo.InvariantCulture, " rot ({0:0.#}, {1:0.#}, {2:0.#})", r.x, r.y, r.z),
+                            sp == null ? "" : " sprite \"" + (!string.IsNullOrEmpty(sp.name) || sp.texture == null ? sp.name : sp.texture.name) + "\"",
+                            g.activeInHierarchy ? "" : " inactive"));
                     }
                     break;
                 case "help": output.WriteLine(Help); break;
