@@ -11,19 +11,14 @@ namespace UnityEngine
         public int cullingMask = -1;
         public RenderTexture targetTexture;
 
-        /// The first active, enabled camera tagged "MainCamera", else the first active, enabled camera.
+        /// The first active, enabled camera tagged "MainCamera", else null (as Unity).
         public static Camera main
         {
             get
             {
-                Camera first = null;
                 foreach (Camera c in Engine.FindAll(typeof(Camera), false))
-                {
-                    if (!c.enabled) continue;
-                    if (c.gameObject.CompareTag("MainCamera")) return c;
-                    if (first == null) first = c;
-                }
-                return first;
+                    if (c.enabled && c.gameObject.CompareTag("MainCamera")) return c;
+                return null;
             }
         }
     }
