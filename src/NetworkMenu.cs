@@ -533,6 +533,7 @@ public class NetworkMenu : NetworkBehaviour
         // out-of-range index records the generic name.
         SkinData localSkin = (availableSkins != null && SelectedSkinIndex >= 0 && SelectedSkinIndex < availableSkins.Length) ? availableSkins[SelectedSkinIndex] : null;
         PlayerStatsManager.RecordDeployment(localSkin != null ? localSkin.GetBaseOperatorName() : "Operative");
+        MatchDebriefManager.ResetMatchStats();
 
         if (LoadingScreen.Instance != null) LoadingScreen.Instance.Show("> GENERATING SECTOR MATRIX...");
         yield return null;
@@ -565,6 +566,7 @@ public class NetworkMenu : NetworkBehaviour
 
         SkinData localSkin = (availableSkins != null && SelectedSkinIndex >= 0 && SelectedSkinIndex < availableSkins.Length) ? availableSkins[SelectedSkinIndex] : null;
         PlayerStatsManager.RecordDeployment(localSkin != null ? localSkin.GetBaseOperatorName() : "Operative");
+        MatchDebriefManager.ResetMatchStats();
 
         if (LoadingScreen.Instance != null) LoadingScreen.Instance.Show("> SYNCHRONIZING WITH HOST...");
         _currentState = MenuState.InGame;
