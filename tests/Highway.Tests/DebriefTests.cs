@@ -1,0 +1,234 @@
+using System.Collections.Generic;
+using System.Reflection;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// Match end: the match counters, the reports and awards, the debrief screen, quit and redeploy.
+public class DebriefTests : SceneTest
+{
+    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+
+    PlayerCombat combat;
+
+    static NetworkManager Net { get { return NetworkManager.Singleton; } }
+    static int Money { get { return EconomyManager.Profile.totalMoney; } }
+
+    void Deploy()
+    {
+        Key(KeyCode.Space);
+        Click("OPEN LOBBY");
+        Engine.Step(2);
+        Click("DEPLOY SQUAD");
+        Engine.Wait(1.5f);
+        combat = Net.SpawnManager.GetLocalPlayerObject().GetComponent<PlayerCombat>();
+    }
+
+    // A grenade thrown at the player's own feet.
+    void GrenadeAtOwnFeet()
+    {
+        Input.SetMouseDelta(new Vector2(0f, -2000f));
+        Engine.Step(2);
+        Key(KeyCode.G);
+        Engine.Wait(4f);
+    }
+
+    // A second player, client 1, connected and spawned beside the host's. MatchDebriefManager
+    // (on the player prefab) destroys the whole object of a second instance in Awake, so the local
+    // one steps aside while the other player wakes.
+    PlayerCombat Teammate(Vector3 at)
+    {
+        MatchDebriefManager local = MatchDebriefManager.Instance;
+        MatchDebriefManager.Instance = null;
+        GameObject mate = Object.Instantiate(Net.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
+        MatchDebriefManager.Instance = local;
+        NetworkObject no = mate.GetComponent<NetworkObject>();
+        no.SpawnWithOwnership(1);
+        var client = new NetworkClient { ClientId = 1, PlayerObject = no };
+        var t = typeof(NetworkManager);
+        ((Dictionary<ulong, NetworkClient>)t.GetField("m_Clients", Any).GetValue(Net))[1] = client;
+        ((List<ulong>)t.GetField("m_ClientIds", Any).GetValue(Net)).Add(1);
+        ((List<NetworkClient>)t.GetField("m_ClientList", Any).GetValue(Net)).Add(client);
+        return mate.GetComponent<PlayerCombat>();
+    }
+
+    [Fact]
+    public void ShotsWalkingKillsMedsAndPurchasesFeedTheMatchCounters()
+    {
+        EconomyManager.Profile.totalMoney = 1000;
+        Deploy();
+        CommandShell.Click(new Vector2(960f, 540f), 0);
+        Assert.Equal(1, MatchDebriefManager.MatchBulletsFired);
+        Assert.Equal(1, MatchDebriefManager.MatchWeaponShots["M4 Carbine"]);
+
+        Input.Press(KeyCode.W);
+        Engine.Wait(3f);
+        Input.Release(KeyCode.W);
+        Engine.Wait(0.5f);
+        Assert.InRange(MatchDebriefManager.MatchDistance, 6f, 12f);
+
+        EnemyAI enemy = Object.FindFirstObjectByType<EnemyAI>();
+        enemy.TakeDamage(1000f, 3, 0);
+        Assert.Equal(1, MatchDebriefManager.MatchKills);
+
+        combat.currentHP.Value = 50f;
+        Key(KeyCode.Alpha4);
+        Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
+        Engine.Wait(4f);
+
+        int before = Money;
+        Key(KeyCode.Tab);
+        Click("SHOP");
+        Engine.Step(1);
+        Click("ADD"); // the front-most ADD: STANAG MAGAZINE, $60
+        Engine.Step(1);
+        Click("CHECKOUT");
+        Assert.Equal(60, MatchDebriefManager.MatchMoneySpent);
+        Assert.Equal(before - 60, Money);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void ADownBesideATeammateAndAReviveAreCounted()
+    {
+        Deploy();
+        PlayerCombat mate = Teammate(combat.transform.position + combat.transform.forward * 1.5f);
+        // The revive ray skips the "Player" layer that play/ puts the player prefab on.
+        mate.gameObject.layer = LayerMask.NameToLayer("Default");
+        Engine.Step(1);
+
+        // With a teammate standing, a lethal hit downs the player instead of ending the match.
+        combat.TakeHitServerRpc(500f);
+        Assert.True(combat.isDowned.Value);
+        Assert.False(PlayerCombat.IsMatchLost.Value);
+        Assert.Equal(1, MatchDebriefManager.MatchDowns);
+
+        combat.isDowned.Value = false;
+        mate.isDowned.Value = true;
+        Input.Press(KeyCode.F);
+        Engine.Wait(5.2f);
+        Input.Release(KeyCode.F);
+        Assert.False(mate.isDowned.Value);
+        Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void LosingCollectsEveryReportThenAwardsStarsMvpAndPaysTheBonusOnce()
+    {
+        Deploy();
+        PlayerCombat mate = Teammate(new Vector3(3f, 0f, 0f));
+        // The squad walks past 200 m in well under 45 s.
+        combat.transform.position += Vector3.forward * 260f;
+        Engine.Step(2);
+        MatchDebriefManager.MatchBulletsFired = 60;
+        MatchDebriefManager.MatchDistance = 260f;
+        MatchDebriefManager.MatchKills = 3;
+        int before = Money;
+
+        PlayerCombat.IsMatchLost.Value = true;
+        Engine.Step(1);
+        // The host's report waits for client 1's.
+        Assert.False(MatchDebriefManager.DebriefReady);
+        Assert.Empty(MatchDebriefManager.SquadReports);
+
+        mate.GetComponent<MatchDebriefManager>().SubmitMatchReportServerRpc(new MatchPlayerReport
+        {
+            clientId = 1, callsign = "MATE", operativeName = "GHOST", kills = 5, distanceWalked = 100f, revivesAndMeds = 2, moneySpent = 1500, favoriteWeapon = "P226 Pistol"
+        });
+        Assert.True(MatchDebriefManager.DebriefReady && MatchDebriefManager.SquadQualified);
+        MatchPlayerReport me = MatchDebriefManager.SquadReports.Find(r => r.clientId == 0);
+        MatchPlayerReport other = MatchDebriefManager.SquadReports.Find(r => r.clientId == 1);
+        // The host: bullets, distance and ironclad (no downs past 200 m); the mate takes the kills.
+        Assert.True(me.wonBullets && me.wonDistance && me.wonDowns && !me.wonKills && !me.wonMeds && !me.wonMoney);
+        Assert.True(other.wonKills && other.wonMeds && other.wonMoney && !other.wonDistance && !other.wonDowns);
+        Assert.Equal(3, me.totalStarsWon);
+        Assert.Equal(3, other.totalStarsWon);
+        // A tie in stars goes to the first report.
+        Assert.True(me.isOverallMVP && !other.isOverallMVP);
+        Assert.Equal(25000, me.totalBonusEarned);
+        Assert.Equal(15000, other.totalBonusEarned);
+        Assert.Equal(before + 25000, Money);
+        Assert.Equal(before + 25000, JsonUtility.FromJson<PlayerProfileData>(System.IO.File.ReadAllText(System.IO.Path.Combine(DataPath, "profile.json"))).totalMoney);
+
+        // A second broadcast pays nothing more.
+        MatchDebriefManager.Instance.OnMatchEnded();
+        mate.GetComponent<MatchDebriefManager>().SubmitMatchReportServerRpc(other);
+        Assert.Equal(before + 25000, Money);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void TheDebriefShowsTheCardsTheQualificationAndThePersonalBest()
+    {
+        EconomyManager.Profile.maxDistanceRecord = 321f;
+        Deploy();
+        CommandShell.Click(new Vector2(960f, 540f), 0);
+        Engine.Wait(45f);
+        GrenadeAtOwnFeet();
+
+        Assert.True(PlayerCombat.IsMatchLost.Value);
+        foreach (var t in new[] { "SQUAD ELIMINATED // AFTER ACTION DEBRIEFING", "SECTOR DISTANCE: 0 M  |  PERSONAL BEST: 321 M", "[ MISSION QUALIFIED: HONORS ACTIVE ]",
+            "CALLSIGN: OPERATIVE", "(YOU)", "OP: VIPER", "1 RNDS", "M4 CARBINE", "0 KILLS", "0 TIMES", "★ 0 AWARDS", "+$0", "QUIT TO LOBBY", "REDEPLOY NEXT SEED" })
+            Assert.True(OnScreen(t), t);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void TimeInTheLobbyDoesNotQualifyTheSquad()
+    {
+        Key(KeyCode.Space);
+        Click("OPEN LOBBY");
+        Engine.Wait(50f);
+        Click("DEPLOY SQUAD");
+        Engine.Wait(1.5f);
+        MatchDebriefManager.MatchBulletsFired = 60;
+        int before = Money;
+        GrenadeAtOwnFeet();
+
+        Assert.False(MatchDebriefManager.SquadQualified);
+        Assert.True(OnScreen("[ DISQUALIFIED: MINIMUM SECTOR DISTANCE (200M) NOT REACHED ]"));
+        Assert.True(OnScreen("[ REWARDS DISABLED: NOT QUALIFIED ]"));
+        Assert.Equal(0, MatchDebriefManager.SquadReports[0].totalStarsWon);
+        Assert.Equal(before, Money);
+    }
+
+    [Fact]
+    public void RedeployHostsANewSeedAndQuitReturnsToTheMenu()
+    {
+        Deploy();
+        GrenadeAtOwnFeet();
+        LoadingScreen loading = LoadingScreen.Instance;
+        HighwayManager oldWorld = HighwayManager.Instance;
+        Click("REDEPLOY NEXT SEED");
+        Assert.True(NetworkMenu.AutoHostNext);
+        Assert.True(OnScreen("TERMINATING SECURE CONNECTION..."));
+        // The loading screen stays up until the scene loads again.
+        while (oldWorld != null)
+        {
+            Assert.True(OnScreen("TERMINATING SECURE CONNECTION...") || OnScreen("GENERATING NEW WORLD SEED..."));
+            Engine.Step(1);
+        }
+        Assert.Same(loading, LoadingScreen.Instance);
+        Engine.Step(2);
+        Assert.False(NetworkMenu.AutoHostNext);
+        Assert.True(Net.IsHost);
+        Assert.False(PlayerCombat.IsMatchLost.Value);
+        Assert.True(OnScreen("DEPLOY SQUAD"));
+        Assert.Empty(Object.FindObjectsByType<PlayerHUD.RestartSequenceRunner>(FindObjectsSortMode.None));
+
+        Click("DEPLOY SQUAD");
+        Engine.Wait(1.5f);
+        GrenadeAtOwnFeet();
+        Click("QUIT TO LOBBY");
+        Engine.Wait(1.6f);
+        Assert.True(OnScreen("RETURNING TO MIL-TEC OS ROOT..."));
+        Engine.Wait(0.5f);
+        Assert.False(Net.IsListening);
+        Assert.False(NetworkMenu.AutoHostNext);
+        Assert.True(OnScreen("PRESS ANY KEY OR CLICK TO START"));
+        Assert.False(OnScreen("RETURNING TO MIL-TEC OS ROOT..."));
+        Assert.Empty(Engine.Exceptions);
+    }
+}
