@@ -18,6 +18,7 @@ public abstract class EngineTest : IDisposable
         Environment.SetEnvironmentVariable("UNITY_DATA_PATH", DataPath);
         Debug.Quiet = true;
         Engine.Reset();
+        UnityEngine.Random.InitState(1);
         // Like entering play mode: the game's statics start from their initial values.
         RestoreStatics();
     }

@@ -117,6 +117,7 @@ namespace UnityEngine
         private float m_WaitUntilTime = -1f;
         private Coroutine m_WaitFor;
         internal bool m_Done;
+        internal int m_LastFrame = -1;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -133,8 +134,10 @@ namespace UnityEngine
         /// Runs the routine until its next yield. Returns false once it has ended.
         internal void Advance()
         {
-            if (m_Done) return;
+            // A routine runs at most once a frame: one started this frame resumes next frame.
+            if (m_Done || m_LastFrame == Engine.FrameCount) return;
             if (Waiting()) return;
+            m_LastFrame = Engine.FrameCount;
             m_WaitUntilTime = -1f; m_WaitFor = null;
             while (m_Stack.Count > 0)
             {
