@@ -171,7 +171,7 @@ namespace Highway.Play
             Rifle.maxCapacity = 30;
             Rifle.defaultMagazine = RifleMag;
             Rifle.ammoBoxTemplate = RifleAmmo;
-            Rifle.allowedFireModes = new List<FireMode> { FireMode.Semi, FireMode.Auto };
+            Rifle.allowedFireModes = new List<FireMode> { FireMode.Semi, FireMode.Auto, FireMode.Burst };
             Rifle.availableSlots = new List<AttachmentArchetype> { AttachmentArchetype.Sight, AttachmentArchetype.Laser, AttachmentArchetype.Muzzle };
             Rifle.damage = 30f; Rifle.range = 150f; Rifle.armorPenetration = 1;
             Rifle.fireRate = 0.1f; Rifle.reloadTime = 2f; Rifle.bulletSpeed = 400f; Rifle.bulletDrop = 1f;
