@@ -95,7 +95,7 @@ public class CombatTests : SceneTest
         Input.Press(KeyCode.Mouse0);
         var heard = Run(1);
         Input.Release(KeyCode.Mouse0);
-        heard.AddRange(Run(1));
+        heard.AddRange(Run(3));
         return heard;
     }
 
@@ -252,6 +252,141 @@ public class CombatTests : SceneTest
         var heard = Shoot();
         Assert.True(Heard(heard, "voice_OutOfAmmo"));
         Assert.False(Heard(heard, "wpn_Fire_M4_Carbine"));
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    // ---------------------------------------------------------------- bullets and enemies
+
+    [Fact]
+    public void BulletsDropHitCollidersAndLeaveMarksThatFade()
+    {
+        Deploy();
+        EconomyManager.Profile.worldEnvVol = 0.4f;
+
+        // In flight the bullet's fall speed grows by bulletDrop (1 m/s2 for the rifle) each second.
+        Set(pc, "_verticalRotation", -20f);
+        Engine.Step(1);
+        Shoot();
+        PhysicalBullet bullet = All<PhysicalBullet>().Single();
+        float vy = Get<Vector3>(bullet, "_velocity").y;
+        Engine.Wait(0.5f);
+        Assert.Equal(vy - 0.5f, Get<Vector3>(bullet, "_velocity").y, 2);
+        Engine.Wait(5f);
+        Assert.Empty(All<PhysicalBullet>());
+        Set(pc, "_verticalRotation", 0f);
+
+        // A wall: the bullet stops there with a hole (1 to 3 marks) and the hit sound at the world volume.
+        GameObject wall = new GameObject("Wall");
+        wall.transform.position = new Vector3(0f, 1.5f, 10f);
+        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 3f, 1f);
+        AimDownSights();
+        float pitch = Pitch(pc);
+        Quaternion yaw = pc.transform.rotation;
+        var heard = Shoot();
+        Assert.Empty(All<PhysicalBullet>());
+        Assert.Contains(heard, h => h.clip.name == "hit_Env" && h.source.gameObject.name == "BulletHitSound" && h.volume == 0.4f);
+        Assert.InRange(Count("BulletHole(Clone)"), 1, 3);
+        Assert.Equal(0, Count("BloodSplat(Clone)"));
+        Vector3 hitPoint = GameObject.Find("BulletHitSound").transform.position;
+        Assert.Equal(9.5f, hitPoint.z, 2);
+        GameObject hole = Engine.LiveObjects().Where(g => g.name == "BulletHole(Clone)").OrderBy(g => (g.transform.position - hitPoint).sqrMagnitude).First();
+        Assert.Same(wall.transform, hole.transform.parent);
+
+        // Hit again at the same spot 15 s later: that mark is kept 20 s from then, not from the first hit.
+        Engine.Wait(15f);
+        Set(pc, "_verticalRotation", pitch);
+        pc.transform.rotation = yaw;
+        Engine.Step(1);
+        Shoot();
+        Engine.Wait(9f);
+        Assert.True(hole != null);
+        Engine.Wait(12f);
+        Assert.True(hole == null);
+        Assert.Equal(0, Count("BulletHole(Clone)"));
+        Release(KeyCode.Mouse1);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void FleshHitsBleedAndTheHostsBulletsHurtEnemiesAndPlayers()
+    {
+        Deploy();
+        EnemyAI elite = SpawnEnemy(new Vector3(0f, 0f, 10f), EnemyAI.EnemyTier.Tier3_Elite);
+        Engine.Wait(1.1f);
+        AimDownSights();
+        var heard = Shoot();
+        Assert.True(Heard(heard, "hit_Flesh"));
+        Assert.Equal(0, Count("BulletHole(Clone)"));
+        // Blood on the road under the hit (and maybe splashes beside it), none on the body.
+        Assert.Contains(Engine.LiveObjects(), g => g.name == "BloodSplat(Clone)" && Mathf.Abs(g.transform.position.y) < 0.05f && Mathf.Abs(g.transform.position.z - 9.6f) < 0.3f);
+        // The rifle's penetration 1 is below the elite's armour 2: 30 damage is halved.
+        Assert.Equal(150f - 15f, Health(elite));
+
+        elite.NetworkObject.Despawn();
+        PlayerCombat mate = AddMate(new Vector3(0f, 0f, 10f));
+        Engine.Wait(0.5f);
+        Set(pc, "_verticalRotation", 5.4f);
+        Engine.Step(1);
+        Shoot();
+        Engine.Step(2);
+        Assert.Equal(70f, mate.currentHP.Value);
+        Release(KeyCode.Mouse1);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void EnemiesDieByTierAndArmourCreditTheKillAndDespawn()
+    {
+        Deploy();
+        EnemyAI rebel = SpawnEnemy(new Vector3(0f, 0f, 10f), EnemyAI.EnemyTier.Tier1_Rebel);
+        Engine.Wait(1.1f);
+        AimDownSights();
+        Shoot();
+        Engine.Wait(0.3f);
+        Assert.Equal(30f, Health(rebel));
+        Shoot();
+        Engine.Step(2);
+        Assert.Equal(EnemyAI.ActionState.Dead, rebel.currentAction.Value);
+        Assert.Equal(1, MatchDebriefManager.MatchKills);
+        Assert.Equal(1, Stats().totalEnemiesKilled);
+        Assert.Equal(1, PlayerStatsData.GetValue(Stats().tierKills, "Tier1_Rebel"));
+        Engine.Wait(3.5f);
+        Assert.True(rebel != null);
+        Engine.Wait(0.6f);
+        Assert.True(rebel == null);
+
+        // Health 100 and armour 1 for a mercenary, 150 and 2 for an elite; below the armour, half.
+        EnemyAI merc = SpawnEnemy(new Vector3(20f, 0f, 10f), EnemyAI.EnemyTier.Tier2_Mercenary);
+        EnemyAI elite = SpawnEnemy(new Vector3(24f, 0f, 10f), EnemyAI.EnemyTier.Tier3_Elite);
+        merc.TakeDamage(99f, 1, 0);
+        elite.TakeDamage(200f, 1, 0);
+        Assert.Equal(1f, Health(merc));
+        Assert.Equal(50f, Health(elite));
+        merc.TakeDamage(2f, 0, ulong.MaxValue);
+        elite.TakeDamage(50f, 2, 0);
+        Assert.Equal(EnemyAI.ActionState.Dead, merc.currentAction.Value);
+        Assert.Equal(EnemyAI.ActionState.Dead, elite.currentAction.Value);
+        // An unknown attacker's kill is nobody's.
+        Assert.Equal(2, MatchDebriefManager.MatchKills);
+        Assert.Equal(1, PlayerStatsData.GetValue(Stats().tierKills, "Tier3_Elite"));
+        Release(KeyCode.Mouse1);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void TheCrosshairOnAnEnemyCallsOutItsTierOrAKamikaze()
+    {
+        Deploy();
+        EnemyAI merc = SpawnEnemy(new Vector3(0f, 0f, 15f), EnemyAI.EnemyTier.Tier2_Mercenary);
+        // Not while it is still spawning.
+        Assert.False(Run(30).Exists(h => h.clip.name.StartsWith("voice_Spotted")));
+        Assert.True(Heard(Run(60), "voice_SpottedTier2"));
+        merc.NetworkObject.Despawn();
+        Engine.Wait(3f);
+        SpawnEnemy(new Vector3(0f, 0f, 15f), EnemyAI.EnemyTier.Tier3_Elite, EnemyArchetype.Kamikaze);
+        var heard = Run(90);
+        Assert.True(Heard(heard, "voice_SpottedKamikaze"));
+        Assert.False(Heard(heard, "voice_SpottedTier3"));
         Assert.Empty(Engine.Exceptions);
     }
 }
