@@ -389,4 +389,154 @@ public class CombatTests : SceneTest
         Assert.False(Heard(heard, "voice_SpottedTier3"));
         Assert.Empty(Engine.Exceptions);
     }
+
+    // ---------------------------------------------------------------- hits, down, revive, fog
+
+    [Fact]
+    public void HelmetThenVestAbsorbHitsAndTheRestHurts()
+    {
+        Deploy();
+        inv.equippedHelmet = new InventoryItem(Content.Helmet, 0, 0, 3);
+        inv.equippedVest = new InventoryItem(Content.Vest, 0, 0, 5);
+        string Notice() { return Get<string>(inv, "_notification"); }
+        int Sounds(string clip) { return AudioSystem.OneShots.Count(h => h.clip.name == clip); }
+
+        // A hit costs armorDamage points of durability, the helmet's first.
+        combat.TakeHitServerRpc(30f, 2);
+        Assert.Equal(1, inv.equippedHelmet.currentAmmo);
+        Assert.Equal("HELMET ABSORBED HIT!", Notice());
+        Assert.Equal(1, Sounds("action_ArmorHit"));
+        Engine.Step(1);
+
+        combat.TakeHitServerRpc(30f, 3);
+        Assert.Null(inv.equippedHelmet);
+        Assert.Equal(3, inv.equippedVest.currentAmmo);
+        Assert.Equal("VEST ABSORBED HIT!", Notice());
+        Assert.Equal(2, Sounds("action_ArmorHit"));
+        Assert.Equal(100f, combat.currentHP.Value);
+        Engine.Step(1);
+
+        // What the armour could not take passes on in proportion: 1 of 4 points, a quarter of 40.
+        combat.TakeHitServerRpc(40f, 4);
+        Assert.Null(inv.equippedVest);
+        Assert.Equal("VEST DESTROYED!", Notice());
+        Assert.Equal(1, Sounds("action_Hurt"));
+        Assert.Equal(90f, combat.currentHP.Value);
+        combat.TakeHitServerRpc(20f, 1);
+        Assert.Equal(70f, combat.currentHP.Value);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void DownedWhileATeammateStandsTheMatchIsLostWhenNoneDoes()
+    {
+        Deploy();
+        PlayerCombat mate = AddMate(new Vector3(3f, 0f, 0f));
+        Engine.Step(1);
+        combat.TakeHitServerRpc(500f, 1);
+        Assert.True(combat.isDowned.Value);
+        Assert.Equal(1f, combat.currentHP.Value);
+        Assert.False(PlayerCombat.IsMatchLost.Value);
+        Assert.Equal(1, Stats().totalDowns);
+        Assert.Equal(1, MatchDebriefManager.MatchDowns);
+        Assert.True(Heard(Run(2), "action_Downed"));
+        Assert.True(OnScreen("CRITICAL CONDITION - AWAITING REVIVE"));
+        Assert.Equal(2, combat.activeSlot);
+
+        mate.TakeHitServerRpc(500f, 1);
+        Assert.True(mate.isDowned.Value);
+        Assert.True(PlayerCombat.IsMatchLost.Value);
+        Assert.Equal(1, Stats().totalDeaths);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void AloneTheMatchIsLostAtZeroHealth()
+    {
+        Deploy();
+        combat.TakeHitServerRpc(500f, 1);
+        Engine.Step(2);
+        Assert.True(PlayerCombat.IsMatchLost.Value);
+        Assert.False(combat.isDowned.Value);
+        Assert.Equal(0f, combat.currentHP.Value);
+        Assert.Equal(1, Stats().totalDeaths);
+        Assert.Equal(0, Stats().totalDowns);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void HungerAndThirstDrainAndAnEmptyOneCostsHealth()
+    {
+        Deploy();
+        combat.currentHunger.Value = 50f;
+        combat.currentWater.Value = 50f;
+        Engine.Wait(10f);
+        Assert.Equal(50f - 10f * 0.05556f, combat.currentHunger.Value, 2);
+        Assert.Equal(50f - 10f * 0.11111f, combat.currentWater.Value, 2);
+        Assert.Equal(100f, combat.currentHP.Value);
+
+        combat.currentWater.Value = 0f;
+        Engine.Wait(2f);
+        Assert.Equal(97f, combat.currentHP.Value, 1);
+        combat.currentHunger.Value = 0f;
+        Engine.Wait(2f);
+        Assert.Equal(91f, combat.currentHP.Value, 1);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void HoldingFOnADownedTeammateFor5SecondsRaisesThem()
+    {
+        Deploy();
+        PlayerCombat mate = AddMate(pc.transform.position + pc.transform.forward * 1.5f);
+        Engine.Step(1);
+        mate.TakeHitServerRpc(500f, 1);
+        Assert.True(mate.isDowned.Value);
+        Set(pc, "_verticalRotation", 30f);
+        Engine.Step(2);
+        Assert.Same(mate, combat.targetToRevive);
+        Assert.True(OnScreen("HOLD [ F ] TO REVIVE OPERATIVE"));
+
+        // Letting go starts the count again.
+        Hold(KeyCode.F);
+        Engine.Wait(3f);
+        Release(KeyCode.F);
+        Assert.Equal(0f, combat.reviveTimer);
+        Hold(KeyCode.F);
+        Engine.Wait(4.9f);
+        Assert.True(mate.isDowned.Value);
+        Engine.Wait(0.1f);
+        Release(KeyCode.F);
+        Assert.False(mate.isDowned.Value);
+        Assert.Equal(25f, mate.currentHP.Value);
+        Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void FiveSecondsPastTheSafeZoneInTheFogDownsAPlayer()
+    {
+        Deploy();
+        AddMate(new Vector3(3f, 0f, 0f));
+        Engine.Step(2);
+        Assert.Equal(60f, HighwayManager.Instance.safeZoneFrontZ.Value, 1);
+
+        pc.transform.position = new Vector3(0f, 0f, 65f);
+        Engine.Wait(2f);
+        Assert.True(OnScreen("WARNING: SIGNAL LOST IN FOG"));
+        Assert.True(OnScreen("RETURN TO SQUAD OR FACE TERMINATION: 3.0s"));
+        // Back in the zone the count starts again.
+        pc.transform.position = new Vector3(0f, 0f, 50f);
+        Engine.Step(2);
+        Assert.Equal(0f, combat.fogTimer);
+        Assert.False(OnScreen("WARNING: SIGNAL LOST IN FOG"));
+
+        pc.transform.position = new Vector3(0f, 0f, 65f);
+        Engine.Wait(4.9f);
+        Assert.False(combat.isDowned.Value);
+        Engine.Wait(0.2f);
+        Assert.True(combat.isDowned.Value);
+        Assert.False(OnScreen("WARNING: SIGNAL LOST IN FOG"));
+        Assert.Empty(Engine.Exceptions);
+    }
 }
