@@ -539,4 +539,190 @@ public class CombatTests : SceneTest
         Assert.False(OnScreen("WARNING: SIGNAL LOST IN FOG"));
         Assert.Empty(Engine.Exceptions);
     }
+
+    // ---------------------------------------------------------------- reload, light, grenade
+
+    [Fact]
+    public void RSwapsInTheFirstLoadedMagazineOverTheReloadTime()
+    {
+        Deploy();
+        InventoryItem rifle = combat.GetActiveWeapon();
+        InventoryItem oldMag = rifle.attachedMagazine;
+        oldMag.currentAmmo = 10;
+        InventoryItem fresh = inv.GetMagFor(AmmoCaliber.Caliber_5_56_45);
+        int fx = fresh.gridX, fy = fresh.gridY;
+
+        Input.Press(KeyCode.R);
+        var heard = Run(1);
+        Input.Release(KeyCode.R);
+        Assert.True(combat.isReloading);
+        Assert.True(Heard(heard, "mag_Out_Rifle") && Heard(heard, "voice_Reloading"));
+        Assert.Null(rifle.attachedMagazine);
+        Assert.DoesNotContain(fresh, inv.backpackItems);
+        // The old magazine's place is kept: nothing else may be put there meanwhile.
+        Assert.Same(oldMag, combat.TempMag);
+        Assert.Equal((fx, fy), (combat.MagSwapX, combat.MagSwapY));
+        InventoryItem other = new InventoryItem(Content.RifleMag, 0, 0, 30);
+        Assert.True(inv.TryAddExistingItem(other));
+        Assert.False(other.gridX < fx + 1 && other.gridX + 1 > fx && other.gridY < fy + 2 && other.gridY + 2 > fy);
+        Key(KeyCode.Tab);
+        Assert.True(OnScreen("RESERVED"));
+        Key(KeyCode.Tab);
+
+        // Rifle 2 s + magazine 2 s.
+        Engine.Wait(3.8f);
+        Assert.True(combat.isReloading);
+        heard = Run(12);
+        Assert.False(combat.isReloading);
+        Assert.True(Heard(heard, "mag_In_Rifle"));
+        Assert.Same(fresh, rifle.attachedMagazine);
+        Assert.Contains(oldMag, inv.backpackItems);
+        Assert.Equal((fx, fy), (oldMag.gridX, oldMag.gridY));
+
+        // A click cancels: both magazines go back to the backpack, the rifle is left empty.
+        Key(KeyCode.R);
+        InventoryItem next = combat.TempMag != null ? Get<InventoryItem>(combat, "_magToLoad") : null;
+        Assert.NotNull(next);
+        Engine.Wait(1f);
+        Click(960, 540);
+        Assert.False(combat.isReloading);
+        Assert.Null(rifle.attachedMagazine);
+        Assert.Contains(fresh, inv.backpackItems);
+        Assert.Contains(next, inv.backpackItems);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    static void Click(float x, float y) { CommandShell.Click(new Vector2(x, y), 0); }
+
+    [Fact]
+    public void ALooseRoundWeaponLoadsRoundByRoundFromAmmoBoxes()
+    {
+        Deploy();
+        InventoryItem shotgun = new InventoryItem(Content.Shotgun, 0, 0, 2);
+        inv.equippedPrimary = shotgun;
+        Engine.Step(1);
+
+        Input.Press(KeyCode.R);
+        var heard = Run(1);
+        Input.Release(KeyCode.R);
+        Assert.False(combat.isReloading);
+        Assert.True(Heard(heard, "voice_OutOfAmmo"));
+        Assert.Equal("NO AMMO IN BACKPACK!", Get<string>(inv, "_notification"));
+
+        // Two boxes: the first runs dry and goes, the next one tops the weapon up to 6.
+        InventoryItem small = new InventoryItem(Content.ShellBox, 0, 0, 3);
+        InventoryItem big = new InventoryItem(Content.ShellBox, 0, 0, 24);
+        inv.TryAddExistingItem(small);
+        inv.TryAddExistingItem(big);
+        Key(KeyCode.R);
+        Assert.True(combat.isReloading);
+        heard = Run(30);
+        Assert.Equal(3, shotgun.currentAmmo);
+        Assert.True(Heard(heard, "ui_LoadAmmo"));
+        Engine.Wait(1.5f);
+        Assert.Equal(6, shotgun.currentAmmo);
+        Assert.DoesNotContain(small, inv.backpackItems);
+        Assert.Equal(23, big.currentAmmo);
+        Assert.False(combat.isReloading);
+
+        // A click stops it between rounds.
+        shotgun.currentAmmo = 0;
+        Key(KeyCode.R);
+        Engine.Wait(1.1f);
+        Click(960, 540);
+        Engine.Wait(1f);
+        Assert.False(combat.isReloading);
+        Assert.Equal(2, shotgun.currentAmmo);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void AFittedFlashlightLightsTheSpotLightThroughItsNetworkVariables()
+    {
+        Deploy();
+        InventoryItem rifle = combat.GetActiveWeapon();
+        Light light = Get<Light>(combat, "_tacticalLight");
+        Assert.Equal(LightType.Spot, light.type);
+        Assert.False(light.enabled);
+
+        rifle.attachments[1] = new InventoryItem(Content.Flashlight, 0, 0);
+        Engine.Step(2);
+        Assert.True(combat.isTacticalLightOn.Value);
+        Assert.True(light.enabled);
+        Assert.Equal(40f, light.range);
+        Assert.Equal(50f, light.spotAngle);
+
+        Content.Flashlight.lightRange = 25f;
+        Content.Flashlight.lightAngle = 30f;
+        Engine.Step(2);
+        Assert.Equal(25f, combat.tacticalLightRange.Value);
+        Assert.Equal(30f, light.spotAngle);
+
+        // Another player's light follows that player's variables.
+        PlayerCombat mate = AddMate(new Vector3(3f, 0f, 0f));
+        Engine.Step(1);
+        Light mateLight = Get<Light>(mate, "_tacticalLight");
+        Assert.False(mateLight.enabled);
+        mate.tacticalLightRange.Value = 33f;
+        mate.isTacticalLightOn.Value = true;
+        Engine.Step(1);
+        Assert.True(mateLight.enabled);
+        Assert.Equal(33f, mateLight.range);
+
+        rifle.attachments.Remove(1);
+        Engine.Step(2);
+        Assert.False(combat.isTacticalLightOn.Value);
+        Assert.False(light.enabled);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void GThrowsAGrenadeThatBlastsWhatIsNearAfterItsFuse()
+    {
+        Deploy();
+        EconomyManager.Profile.worldEnvVol = 0.7f;
+        EnemyAI rebel = SpawnEnemy(new Vector3(0f, 0f, 16f), EnemyAI.EnemyTier.Tier1_Rebel);
+        EnemyAI elite = SpawnEnemy(new Vector3(1f, 0f, 19f), EnemyAI.EnemyTier.Tier3_Elite);
+        EnemyAI far = SpawnEnemy(new Vector3(0f, 0f, 30f), EnemyAI.EnemyTier.Tier1_Rebel);
+        PlayerCombat mate = AddMate(new Vector3(-2f, 0f, 15f));
+        InventoryItem first = inv.equippedTactical;
+        InventoryItem second = new InventoryItem(Content.Grenade, 0, 0, 1);
+        inv.TryAddExistingItem(second);
+        Engine.Wait(1.1f);
+
+        Input.Press(KeyCode.G);
+        var heard = Run(1);
+        Input.Release(KeyCode.G);
+        Assert.True(Heard(heard, "ui_Grab"));
+        NetworkExplosive grenade = All<NetworkExplosive>().Single();
+        // The stack of one is used up: the next is equipped in its place.
+        Assert.DoesNotContain(first, inv.backpackItems);
+        Assert.Same(second, inv.equippedTactical);
+        Assert.DoesNotContain(first, inv.quickHotbars);
+        Assert.Equal("AUTO-EQUIPPED NEXT: Frag Grenade", Get<string>(inv, "_notification"));
+
+        Engine.Wait(2.8f);
+        Assert.True(grenade != null);
+        Vector3 at = grenade.transform.position;
+        Assert.InRange(at.z, 14f, 16.5f);
+        Engine.Wait(0.3f);
+        Assert.True(grenade == null);
+
+        // 150 falling off to nothing at 6 m.
+        float Blast(Component c) { return 150f * (1f - Vector3.Distance(at, c.transform.position) / 6f); }
+        Assert.Equal(EnemyAI.ActionState.Dead, rebel.currentAction.Value);
+        Assert.Equal(150f - Blast(elite), Health(elite), 1);
+        Assert.Equal(60f, Health(far));
+        Assert.Equal(100f - Blast(mate), mate.currentHP.Value, 1);
+        Assert.Equal(100f, combat.currentHP.Value);
+        Assert.Equal(1, MatchDebriefManager.MatchKills);
+
+        AudioSource boom = GameObject.Find("ExplosionSound").GetComponent<AudioSource>();
+        Assert.Equal("fx_Explosion", boom.clip.name);
+        Assert.True(boom.isPlaying);
+        Assert.Equal(0.7f, boom.volume);
+        Engine.Wait(1.7f);
+        Assert.Null(GameObject.Find("ExplosionSound"));
+        Assert.Empty(Engine.Exceptions);
+    }
 }
