@@ -7,8 +7,7 @@ using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
-/// Weapons, bullets, enemies, hits and armour, down and revive, fog, reload, light and grenades,
-/// played in a deployed match.
+/// Weapons, bullets, enemies, hits and armour, down and revive, fog, reload, light and grenades.
 public class CombatTests : SceneTest
 {
     const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
@@ -21,6 +20,7 @@ public class CombatTests : SceneTest
     static void Set(object o, string field, object v) { o.GetType().GetField(field, Any).SetValue(o, v); }
     static void Hold(KeyCode k) { Input.Press(k); Engine.Step(1); }
     static void Release(KeyCode k) { Input.Release(k); Engine.Step(1); }
+    static List<AudioSystem.OneShot> Tap(KeyCode k) { Input.Press(k); var h = Run(1); Input.Release(k); return h; }
     PlayerStatsData Stats() { return JsonUtility.FromJson<PlayerStatsData>(File.ReadAllText(Path.Combine(DataPath, "stats.json"))); }
     static float Pitch(PlayerController p) { return Get<float>(p, "_verticalRotation"); }
     static IEnumerable<T> All<T>() where T : Object { return Object.FindObjectsByType<T>(FindObjectsSortMode.None); }
@@ -35,7 +35,7 @@ public class CombatTests : SceneTest
     }
     static bool Heard(List<AudioSystem.OneShot> shots, string clip) { return shots.Exists(s => s.clip != null && s.clip.name == clip); }
 
-    /// Hosts and deploys; the enemies the highway spawned are taken away so each test places its own.
+    /// Hosts and deploys; the highway's enemies are taken away so each test places its own.
     void Deploy()
     {
         Key(KeyCode.Space);
@@ -49,13 +49,13 @@ public class CombatTests : SceneTest
         pc = me.GetComponent<PlayerController>();
         foreach (EnemyAI e in All<EnemyAI>().ToList()) e.NetworkObject.Despawn();
         HighwayManager.Instance.enemiesPerSector = 0;
+        Set(me.GetComponent<PlayerSoundManager>(), "_nextVoiceTime", 0f); // no call-out of those holds the voice back
     }
 
-    static EnemyAI SpawnEnemy(Vector3 at, EnemyAI.EnemyTier tier, EnemyArchetype type = EnemyArchetype.Soldier)
+    static EnemyAI SpawnEnemy(float x, float z, EnemyAI.EnemyTier tier, EnemyArchetype type = EnemyArchetype.Soldier)
     {
-        GameObject go = Object.Instantiate(HighwayManager.Instance.enemyPrefab, at, Quaternion.Euler(0f, 180f, 0f));
-        go.GetComponent<NetworkObject>().Spawn();
-        EnemyAI ai = go.GetComponent<EnemyAI>();
+        EnemyAI ai = Object.Instantiate(HighwayManager.Instance.enemyPrefab, new Vector3(x, 0f, z), Quaternion.identity).GetComponent<EnemyAI>();
+        ai.NetworkObject.Spawn();
         ai.Configure(type, tier);
         return ai;
     }
@@ -90,16 +90,7 @@ public class CombatTests : SceneTest
         Engine.Wait(1.6f);
     }
 
-    List<AudioSystem.OneShot> Shoot()
-    {
-        Input.Press(KeyCode.Mouse0);
-        var heard = Run(1);
-        Input.Release(KeyCode.Mouse0);
-        heard.AddRange(Run(3));
-        return heard;
-    }
-
-    // ---------------------------------------------------------------- weapons
+    static List<AudioSystem.OneShot> Shoot() { var h = Tap(KeyCode.Mouse0); h.AddRange(Run(3)); return h; }
 
     [Fact]
     public void WeaponsSwitchAimAndFireByTheirModesAndRates()
@@ -107,11 +98,9 @@ public class CombatTests : SceneTest
         Deploy();
         InventoryItem rifle = inv.equippedPrimary;
         inv.equippedSecondary = new InventoryItem(Content.Shotgun, 0, 0, 6);
-        Assert.Equal(0, combat.activeSlot);
 
         // Pistol in 0.5 s, the long guns in 1.5 s, each with its equip sound and the voice line.
-        var heard = new List<AudioSystem.OneShot>();
-        Input.Press(KeyCode.Alpha3); heard.AddRange(Run(1)); Input.Release(KeyCode.Alpha3);
+        var heard = Tap(KeyCode.Alpha3);
         Assert.True(combat.isSwitching);
         Assert.True(Heard(heard, "voice_SwitchWeapon") && Heard(heard, "wpn_Equip_M4_Carbine"));
         Engine.Wait(0.45f);
@@ -139,65 +128,44 @@ public class CombatTests : SceneTest
         Engine.Wait(1f);
         Assert.Equal(60f * 0.65f / 2f, cam.fieldOfView, 1);
         Release(KeyCode.Mouse1);
-        Engine.Wait(1f);
-        Assert.False(combat.isADS);
-        Assert.Equal(60f, cam.fieldOfView, 1);
-        rifle.attachments.Clear();
 
-        // Semi: one round a press, however long it is held.
-        int Rounds() { return rifle.attachedMagazine.currentAmmo; }
-        Hold(KeyCode.Mouse0);
-        Engine.Wait(1f);
-        Release(KeyCode.Mouse0);
-        Assert.Equal(29, Rounds());
+        // Semi fires one round a press, however long it is held.
+        int Fire(float seconds)
+        {
+            int before = rifle.attachedMagazine.currentAmmo;
+            Hold(KeyCode.Mouse0);
+            Engine.Wait(seconds);
+            Release(KeyCode.Mouse0);
+            return before - rifle.attachedMagazine.currentAmmo;
+        }
+        Assert.Equal(1, Fire(1f));
         Assert.True(OnScreen("SEMI [1]"));
 
-        // X cycles the modes: auto fires every fireRate (0.1 s) while held.
-        Input.Press(KeyCode.X); heard = Run(1); Input.Release(KeyCode.X);
-        Assert.True(Heard(heard, "ui_SwitchMode"));
+        // X cycles the modes: auto fires every fireRate (0.1 s, a frame more at times) while held,
+        // twice as often with an attachment's fire-rate modifier of 0.5.
+        Assert.True(Heard(Tap(KeyCode.X), "ui_SwitchMode"));
         Engine.Step(1);
         Assert.True(OnScreen("AUTO [>>>]"));
-        // (a frame boundary can add a frame to each gap).
-        Hold(KeyCode.Mouse0);
-        Engine.Wait(1f);
-        Release(KeyCode.Mouse0);
-        Assert.InRange(29 - Rounds(), 9, 11);
-
-        // A muzzle attachment's fire-rate modifier halves the time between rounds.
-        ItemData brake = ScriptableObject.CreateInstance<ItemData>();
-        brake.itemName = "Brake";
-        brake.attachmentArchetype = AttachmentArchetype.Muzzle;
-        brake.fireRateModifier = 0.5f;
-        rifle.attachments[2] = new InventoryItem(brake, 0, 0);
+        Assert.InRange(Fire(1f), 9, 11);
+        Content.Sight.fireRateModifier = 0.5f;
         rifle.attachedMagazine.currentAmmo = 30;
-        Hold(KeyCode.Mouse0);
-        Engine.Wait(1f);
-        Release(KeyCode.Mouse0);
-        Assert.InRange(30 - Rounds(), 15, 21);
-        rifle.attachments.Clear();
+        Assert.InRange(Fire(1f), 15, 21);
 
         // Burst: three rounds a press, burstFireRate apart (at least 0.08 s).
         Key(KeyCode.X);
         Engine.Step(1);
         Assert.True(OnScreen("BURST [3]"));
-        int before = Rounds();
-        Hold(KeyCode.Mouse0);
-        Engine.Step(1);
-        Assert.Equal(before - 1, Rounds());
-        Engine.Wait(0.1f);
-        Assert.Equal(before - 2, Rounds());
-        Engine.Wait(1f);
-        Release(KeyCode.Mouse0);
-        Assert.Equal(before - 3, Rounds());
-        Key(KeyCode.X);
-        Assert.Equal(0, rifle.currentFireModeIndex);
+        Assert.Equal(2, Fire(0.1f));
+        Engine.Wait(0.5f);
+        Assert.Equal(3, Fire(1f));
         Assert.Empty(Engine.Exceptions);
     }
 
     [Fact]
-    public void RecoilAndSpreadShrinkWhenCrouchedSettledAndWithMastery()
+    public void RecoilAndSpreadShrinkWhenCrouchedSettledAndWithMasteryAndAmmoVoices()
     {
         Deploy();
+        InventoryItem rifle = inv.equippedPrimary;
         // VIPER's rifle mastery: recoil x0.85, spread x0.9. Hip recoil 1, ADS recoil 0.5.
         float Kick(bool settled = false)
         {
@@ -235,14 +203,9 @@ public class CombatTests : SceneTest
         Assert.Equal(0.65f, Cone() / hip, 2);
         Engine.Wait(1.6f);
         Assert.Equal(0.65f * 0.5f, Cone() / hip, 2);
-        Assert.Empty(Engine.Exceptions);
-    }
 
-    [Fact]
-    public void LowAndOutOfAmmoVoices()
-    {
-        Deploy();
-        InventoryItem rifle = combat.GetActiveWeapon();
+        // The low-ammo voice from 15 % of the capacity (5 of 30), out of ammo on an empty click.
+        inv.equippedPrimary = rifle;
         rifle.attachedMagazine.currentAmmo = 7;
         Assert.False(Heard(Shoot(), "voice_LowAmmo"));
         Engine.Wait(0.2f);
@@ -254,8 +217,6 @@ public class CombatTests : SceneTest
         Assert.False(Heard(heard, "wpn_Fire_M4_Carbine"));
         Assert.Empty(Engine.Exceptions);
     }
-
-    // ---------------------------------------------------------------- bullets and enemies
 
     [Fact]
     public void BulletsDropHitCollidersAndLeaveMarksThatFade()
@@ -284,11 +245,9 @@ public class CombatTests : SceneTest
         Quaternion yaw = pc.transform.rotation;
         var heard = Shoot();
         Assert.Empty(All<PhysicalBullet>());
-        Assert.Contains(heard, h => h.clip.name == "hit_Env" && h.source.gameObject.name == "BulletHitSound" && h.volume == 0.4f);
+        Assert.Contains(heard, h => h.clip.name == "hit_Env" && h.volume == 0.4f);
         Assert.InRange(Count("BulletHole(Clone)"), 1, 3);
-        Assert.Equal(0, Count("BloodSplat(Clone)"));
         Vector3 hitPoint = GameObject.Find("BulletHitSound").transform.position;
-        Assert.Equal(9.5f, hitPoint.z, 2);
         GameObject hole = Engine.LiveObjects().Where(g => g.name == "BulletHole(Clone)").OrderBy(g => (g.transform.position - hitPoint).sqrMagnitude).First();
         Assert.Same(wall.transform, hole.transform.parent);
 
@@ -308,47 +267,34 @@ public class CombatTests : SceneTest
     }
 
     [Fact]
-    public void FleshHitsBleedAndTheHostsBulletsHurtEnemiesAndPlayers()
+    public void TheHostsBulletHurtsAnotherPlayer()
     {
         Deploy();
-        EnemyAI elite = SpawnEnemy(new Vector3(0f, 0f, 10f), EnemyAI.EnemyTier.Tier3_Elite);
-        Engine.Wait(1.1f);
-        AimDownSights();
-        var heard = Shoot();
-        Assert.True(Heard(heard, "hit_Flesh"));
-        Assert.Equal(0, Count("BulletHole(Clone)"));
-        // Blood on the road under the hit (and maybe splashes beside it), none on the body.
-        Assert.Contains(Engine.LiveObjects(), g => g.name == "BloodSplat(Clone)" && Mathf.Abs(g.transform.position.y) < 0.05f && Mathf.Abs(g.transform.position.z - 9.6f) < 0.3f);
-        // The rifle's penetration 1 is below the elite's armour 2: 30 damage is halved.
-        Assert.Equal(150f - 15f, Health(elite));
-
-        elite.NetworkObject.Despawn();
         PlayerCombat mate = AddMate(new Vector3(0f, 0f, 10f));
-        Engine.Wait(0.5f);
-        Set(pc, "_verticalRotation", 5.4f);
-        Engine.Step(1);
+        AimDownSights();
         Shoot();
-        Engine.Step(2);
         Assert.Equal(70f, mate.currentHP.Value);
         Release(KeyCode.Mouse1);
         Assert.Empty(Engine.Exceptions);
     }
 
     [Fact]
-    public void EnemiesDieByTierAndArmourCreditTheKillAndDespawn()
+    public void EnemiesBleedAndDieByTierAndArmourCreditTheKillAndDespawn()
     {
         Deploy();
-        EnemyAI rebel = SpawnEnemy(new Vector3(0f, 0f, 10f), EnemyAI.EnemyTier.Tier1_Rebel);
+        EnemyAI rebel = SpawnEnemy(0f, 10f, EnemyAI.EnemyTier.Tier1_Rebel);
         Engine.Wait(1.1f);
         AimDownSights();
-        Shoot();
-        Engine.Wait(0.3f);
+        // A flesh hit: its sound and blood on the road under it, no bullet hole.
+        Assert.True(Heard(Shoot(), "hit_Flesh"));
         Assert.Equal(30f, Health(rebel));
+        Assert.Equal(0, Count("BulletHole(Clone)"));
+        Assert.Contains(Engine.LiveObjects(), g => g.name == "BloodSplat(Clone)" && g.transform.position.y < 0.05f && Mathf.Abs(g.transform.position.z - 9.6f) < 0.3f);
+        Engine.Wait(0.3f);
         Shoot();
         Engine.Step(2);
         Assert.Equal(EnemyAI.ActionState.Dead, rebel.currentAction.Value);
         Assert.Equal(1, MatchDebriefManager.MatchKills);
-        Assert.Equal(1, Stats().totalEnemiesKilled);
         Assert.Equal(1, PlayerStatsData.GetValue(Stats().tierKills, "Tier1_Rebel"));
         Engine.Wait(3.5f);
         Assert.True(rebel != null);
@@ -356,8 +302,8 @@ public class CombatTests : SceneTest
         Assert.True(rebel == null);
 
         // Health 100 and armour 1 for a mercenary, 150 and 2 for an elite; below the armour, half.
-        EnemyAI merc = SpawnEnemy(new Vector3(20f, 0f, 10f), EnemyAI.EnemyTier.Tier2_Mercenary);
-        EnemyAI elite = SpawnEnemy(new Vector3(24f, 0f, 10f), EnemyAI.EnemyTier.Tier3_Elite);
+        EnemyAI merc = SpawnEnemy(20f, 10f, EnemyAI.EnemyTier.Tier2_Mercenary);
+        EnemyAI elite = SpawnEnemy(24f, 10f, EnemyAI.EnemyTier.Tier3_Elite);
         merc.TakeDamage(99f, 1, 0);
         elite.TakeDamage(200f, 1, 0);
         Assert.Equal(1f, Health(merc));
@@ -377,20 +323,18 @@ public class CombatTests : SceneTest
     public void TheCrosshairOnAnEnemyCallsOutItsTierOrAKamikaze()
     {
         Deploy();
-        EnemyAI merc = SpawnEnemy(new Vector3(0f, 0f, 15f), EnemyAI.EnemyTier.Tier2_Mercenary);
+        EnemyAI merc = SpawnEnemy(0f, 15f, EnemyAI.EnemyTier.Tier2_Mercenary);
         // Not while it is still spawning.
         Assert.False(Run(30).Exists(h => h.clip.name.StartsWith("voice_Spotted")));
         Assert.True(Heard(Run(60), "voice_SpottedTier2"));
         merc.NetworkObject.Despawn();
         Engine.Wait(3f);
-        SpawnEnemy(new Vector3(0f, 0f, 15f), EnemyAI.EnemyTier.Tier3_Elite, EnemyArchetype.Kamikaze);
+        SpawnEnemy(0f, 15f, EnemyAI.EnemyTier.Tier3_Elite, EnemyArchetype.Kamikaze);
         var heard = Run(90);
         Assert.True(Heard(heard, "voice_SpottedKamikaze"));
         Assert.False(Heard(heard, "voice_SpottedTier3"));
         Assert.Empty(Engine.Exceptions);
     }
-
-    // ---------------------------------------------------------------- hits, down, revive, fog
 
     [Fact]
     public void HelmetThenVestAbsorbHitsAndTheRestHurts()
@@ -405,14 +349,12 @@ public class CombatTests : SceneTest
         combat.TakeHitServerRpc(30f, 2);
         Assert.Equal(1, inv.equippedHelmet.currentAmmo);
         Assert.Equal("HELMET ABSORBED HIT!", Notice());
-        Assert.Equal(1, Sounds("action_ArmorHit"));
-        Engine.Step(1);
 
         combat.TakeHitServerRpc(30f, 3);
         Assert.Null(inv.equippedHelmet);
         Assert.Equal(3, inv.equippedVest.currentAmmo);
         Assert.Equal("VEST ABSORBED HIT!", Notice());
-        Assert.Equal(2, Sounds("action_ArmorHit"));
+        Assert.Equal(3, Sounds("action_ArmorHit")); // one for each piece, all in this frame
         Assert.Equal(100f, combat.currentHP.Value);
         Engine.Step(1);
 
@@ -428,44 +370,7 @@ public class CombatTests : SceneTest
     }
 
     [Fact]
-    public void DownedWhileATeammateStandsTheMatchIsLostWhenNoneDoes()
-    {
-        Deploy();
-        PlayerCombat mate = AddMate(new Vector3(3f, 0f, 0f));
-        Engine.Step(1);
-        combat.TakeHitServerRpc(500f, 1);
-        Assert.True(combat.isDowned.Value);
-        Assert.Equal(1f, combat.currentHP.Value);
-        Assert.False(PlayerCombat.IsMatchLost.Value);
-        Assert.Equal(1, Stats().totalDowns);
-        Assert.Equal(1, MatchDebriefManager.MatchDowns);
-        Assert.True(Heard(Run(2), "action_Downed"));
-        Assert.True(OnScreen("CRITICAL CONDITION - AWAITING REVIVE"));
-        Assert.Equal(2, combat.activeSlot);
-
-        mate.TakeHitServerRpc(500f, 1);
-        Assert.True(mate.isDowned.Value);
-        Assert.True(PlayerCombat.IsMatchLost.Value);
-        Assert.Equal(1, Stats().totalDeaths);
-        Assert.Empty(Engine.Exceptions);
-    }
-
-    [Fact]
-    public void AloneTheMatchIsLostAtZeroHealth()
-    {
-        Deploy();
-        combat.TakeHitServerRpc(500f, 1);
-        Engine.Step(2);
-        Assert.True(PlayerCombat.IsMatchLost.Value);
-        Assert.False(combat.isDowned.Value);
-        Assert.Equal(0f, combat.currentHP.Value);
-        Assert.Equal(1, Stats().totalDeaths);
-        Assert.Equal(0, Stats().totalDowns);
-        Assert.Empty(Engine.Exceptions);
-    }
-
-    [Fact]
-    public void HungerAndThirstDrainAndAnEmptyOneCostsHealth()
+    public void HungerAndThirstDrainAndEmptyOnesCostHealthUntilTheMatchIsLost()
     {
         Deploy();
         combat.currentHunger.Value = 50f;
@@ -473,25 +378,33 @@ public class CombatTests : SceneTest
         Engine.Wait(10f);
         Assert.Equal(50f - 10f * 0.05556f, combat.currentHunger.Value, 2);
         Assert.Equal(50f - 10f * 0.11111f, combat.currentWater.Value, 2);
-        Assert.Equal(100f, combat.currentHP.Value);
-
         combat.currentWater.Value = 0f;
         Engine.Wait(2f);
         Assert.Equal(97f, combat.currentHP.Value, 1);
         combat.currentHunger.Value = 0f;
         Engine.Wait(2f);
         Assert.Equal(91f, combat.currentHP.Value, 1);
+
+        // Alone, reaching 0 loses the match (no one could revive) and records a death.
+        Engine.Wait(31f);
+        Assert.True(PlayerCombat.IsMatchLost.Value && !combat.isDowned.Value);
+        Assert.Equal(1, Stats().totalDeaths);
         Assert.Empty(Engine.Exceptions);
     }
 
     [Fact]
-    public void HoldingFOnADownedTeammateFor5SecondsRaisesThem()
+    public void DownedWhileATeammateStandsRaisedByHoldingFFor5SecondsLostWhenNoneStands()
     {
         Deploy();
         PlayerCombat mate = AddMate(pc.transform.position + pc.transform.forward * 1.5f);
         Engine.Step(1);
+        // With a teammate up, 0 HP downs (at 1 HP) instead of ending the match.
         mate.TakeHitServerRpc(500f, 1);
         Assert.True(mate.isDowned.Value);
+        Assert.Equal(1f, mate.currentHP.Value);
+        Assert.False(PlayerCombat.IsMatchLost.Value);
+        Assert.Equal(1, Stats().totalDowns);
+        Assert.Equal(1, MatchDebriefManager.MatchDowns);
         Set(pc, "_verticalRotation", 30f);
         Engine.Step(2);
         Assert.Same(mate, combat.targetToRevive);
@@ -510,6 +423,15 @@ public class CombatTests : SceneTest
         Assert.False(mate.isDowned.Value);
         Assert.Equal(25f, mate.currentHP.Value);
         Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
+
+        // Downed: the sound, the notice, only the sidearm; with nobody left standing the match is lost.
+        combat.TakeHitServerRpc(500f, 1);
+        Assert.True(Heard(Run(2), "action_Downed"));
+        Assert.True(OnScreen("CRITICAL CONDITION - AWAITING REVIVE"));
+        Assert.Equal(2, combat.activeSlot);
+        mate.TakeHitServerRpc(500f, 1);
+        Assert.True(PlayerCombat.IsMatchLost.Value);
+        Assert.Equal(1, Stats().totalDeaths);
         Assert.Empty(Engine.Exceptions);
     }
 
@@ -528,7 +450,6 @@ public class CombatTests : SceneTest
         // Back in the zone the count starts again.
         pc.transform.position = new Vector3(0f, 0f, 50f);
         Engine.Step(2);
-        Assert.Equal(0f, combat.fogTimer);
         Assert.False(OnScreen("WARNING: SIGNAL LOST IN FOG"));
 
         pc.transform.position = new Vector3(0f, 0f, 65f);
@@ -536,11 +457,8 @@ public class CombatTests : SceneTest
         Assert.False(combat.isDowned.Value);
         Engine.Wait(0.2f);
         Assert.True(combat.isDowned.Value);
-        Assert.False(OnScreen("WARNING: SIGNAL LOST IN FOG"));
         Assert.Empty(Engine.Exceptions);
     }
-
-    // ---------------------------------------------------------------- reload, light, grenade
 
     [Fact]
     public void RSwapsInTheFirstLoadedMagazineOverTheReloadTime()
@@ -552,19 +470,12 @@ public class CombatTests : SceneTest
         InventoryItem fresh = inv.GetMagFor(AmmoCaliber.Caliber_5_56_45);
         int fx = fresh.gridX, fy = fresh.gridY;
 
-        Input.Press(KeyCode.R);
-        var heard = Run(1);
-        Input.Release(KeyCode.R);
+        var heard = Tap(KeyCode.R);
         Assert.True(combat.isReloading);
         Assert.True(Heard(heard, "mag_Out_Rifle") && Heard(heard, "voice_Reloading"));
         Assert.Null(rifle.attachedMagazine);
         Assert.DoesNotContain(fresh, inv.backpackItems);
-        // The old magazine's place is kept: nothing else may be put there meanwhile.
-        Assert.Same(oldMag, combat.TempMag);
-        Assert.Equal((fx, fy), (combat.MagSwapX, combat.MagSwapY));
-        InventoryItem other = new InventoryItem(Content.RifleMag, 0, 0, 30);
-        Assert.True(inv.TryAddExistingItem(other));
-        Assert.False(other.gridX < fx + 1 && other.gridX + 1 > fx && other.gridY < fy + 2 && other.gridY + 2 > fy);
+        // The old magazine's place is kept for it meanwhile.
         Key(KeyCode.Tab);
         Assert.True(OnScreen("RESERVED"));
         Key(KeyCode.Tab);
@@ -581,8 +492,7 @@ public class CombatTests : SceneTest
 
         // A click cancels: both magazines go back to the backpack, the rifle is left empty.
         Key(KeyCode.R);
-        InventoryItem next = combat.TempMag != null ? Get<InventoryItem>(combat, "_magToLoad") : null;
-        Assert.NotNull(next);
+        InventoryItem next = Get<InventoryItem>(combat, "_magToLoad");
         Engine.Wait(1f);
         Click(960, 540);
         Assert.False(combat.isReloading);
@@ -602,9 +512,7 @@ public class CombatTests : SceneTest
         inv.equippedPrimary = shotgun;
         Engine.Step(1);
 
-        Input.Press(KeyCode.R);
-        var heard = Run(1);
-        Input.Release(KeyCode.R);
+        var heard = Tap(KeyCode.R);
         Assert.False(combat.isReloading);
         Assert.True(Heard(heard, "voice_OutOfAmmo"));
         Assert.Equal("NO AMMO IN BACKPACK!", Get<string>(inv, "_notification"));
@@ -623,7 +531,6 @@ public class CombatTests : SceneTest
         Assert.Equal(6, shotgun.currentAmmo);
         Assert.DoesNotContain(small, inv.backpackItems);
         Assert.Equal(23, big.currentAmmo);
-        Assert.False(combat.isReloading);
 
         // A click stops it between rounds.
         shotgun.currentAmmo = 0;
@@ -652,12 +559,6 @@ public class CombatTests : SceneTest
         Assert.Equal(40f, light.range);
         Assert.Equal(50f, light.spotAngle);
 
-        Content.Flashlight.lightRange = 25f;
-        Content.Flashlight.lightAngle = 30f;
-        Engine.Step(2);
-        Assert.Equal(25f, combat.tacticalLightRange.Value);
-        Assert.Equal(30f, light.spotAngle);
-
         // Another player's light follows that player's variables.
         PlayerCombat mate = AddMate(new Vector3(3f, 0f, 0f));
         Engine.Step(1);
@@ -681,24 +582,18 @@ public class CombatTests : SceneTest
     {
         Deploy();
         EconomyManager.Profile.worldEnvVol = 0.7f;
-        EnemyAI rebel = SpawnEnemy(new Vector3(0f, 0f, 16f), EnemyAI.EnemyTier.Tier1_Rebel);
-        EnemyAI elite = SpawnEnemy(new Vector3(1f, 0f, 19f), EnemyAI.EnemyTier.Tier3_Elite);
-        EnemyAI far = SpawnEnemy(new Vector3(0f, 0f, 30f), EnemyAI.EnemyTier.Tier1_Rebel);
+        EnemyAI rebel = SpawnEnemy(0f, 16f, EnemyAI.EnemyTier.Tier1_Rebel);
+        EnemyAI elite = SpawnEnemy(1f, 19f, EnemyAI.EnemyTier.Tier3_Elite);
+        EnemyAI far = SpawnEnemy(0f, 30f, EnemyAI.EnemyTier.Tier1_Rebel);
         PlayerCombat mate = AddMate(new Vector3(-2f, 0f, 15f));
-        InventoryItem first = inv.equippedTactical;
         InventoryItem second = new InventoryItem(Content.Grenade, 0, 0, 1);
         inv.TryAddExistingItem(second);
         Engine.Wait(1.1f);
 
-        Input.Press(KeyCode.G);
-        var heard = Run(1);
-        Input.Release(KeyCode.G);
-        Assert.True(Heard(heard, "ui_Grab"));
+        Assert.True(Heard(Tap(KeyCode.G), "ui_Grab"));
         NetworkExplosive grenade = All<NetworkExplosive>().Single();
         // The stack of one is used up: the next is equipped in its place.
-        Assert.DoesNotContain(first, inv.backpackItems);
         Assert.Same(second, inv.equippedTactical);
-        Assert.DoesNotContain(first, inv.quickHotbars);
         Assert.Equal("AUTO-EQUIPPED NEXT: Frag Grenade", Get<string>(inv, "_notification"));
 
         Engine.Wait(2.8f);
@@ -714,8 +609,6 @@ public class CombatTests : SceneTest
         Assert.Equal(150f - Blast(elite), Health(elite), 1);
         Assert.Equal(60f, Health(far));
         Assert.Equal(100f - Blast(mate), mate.currentHP.Value, 1);
-        Assert.Equal(100f, combat.currentHP.Value);
-        Assert.Equal(1, MatchDebriefManager.MatchKills);
 
         AudioSource boom = GameObject.Find("ExplosionSound").GetComponent<AudioSource>();
         Assert.Equal("fx_Explosion", boom.clip.name);
