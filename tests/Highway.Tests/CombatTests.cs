@@ -10,14 +10,11 @@ using Xunit;
 /// Weapons, bullets, enemies, hits and armour, down and revive, fog, reload, light and grenades.
 public class CombatTests : SceneTest
 {
-    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
 
     PlayerCombat combat;
     TacticalInventoryUI inv;
     PlayerController pc;
 
-    static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
-    static void Set(object o, string field, object v) { o.GetType().GetField(field, Any).SetValue(o, v); }
     static void Hold(KeyCode k) { Input.Press(k); Engine.Step(1); }
     static void Release(KeyCode k) { Input.Release(k); Engine.Step(1); }
     static List<AudioSystem.OneShot> Tap(KeyCode k) { Input.Press(k); var h = Run(1); Input.Release(k); return h; }
@@ -61,25 +58,6 @@ public class CombatTests : SceneTest
     }
 
     static float Health(EnemyAI ai) { return Get<float>(ai, "_health"); }
-
-    /// A second player (client 1) connected to this host, standing at a point.
-    static PlayerCombat AddMate(Vector3 at)
-    {
-        NetworkManager nm = NetworkManager.Singleton;
-        var client = new NetworkClient { ClientId = 1 };
-        Get<Dictionary<ulong, NetworkClient>>(nm, "m_Clients")[1] = client;
-        Get<List<ulong>>(nm, "m_ClientIds").Add(1);
-        Get<List<NetworkClient>>(nm, "m_ClientList").Add(client);
-        // MatchDebriefManager (on the player prefab) destroys a second instance's object in Awake.
-        MatchDebriefManager local = MatchDebriefManager.Instance;
-        MatchDebriefManager.Instance = null;
-        GameObject go = Object.Instantiate(nm.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
-        MatchDebriefManager.Instance = local;
-        NetworkObject no = go.GetComponent<NetworkObject>();
-        no.SpawnWithOwnership(1);
-        client.PlayerObject = no;
-        return go.GetComponent<PlayerCombat>();
-    }
 
     /// Aims a little below the horizon (at a body ahead), aiming down sights and settled.
     void AimDownSights()
@@ -270,7 +248,7 @@ public class CombatTests : SceneTest
     public void TheHostsBulletHurtsAnotherPlayer()
     {
         Deploy();
-        PlayerCombat mate = AddMate(new Vector3(0f, 0f, 10f));
+        PlayerCombat mate = AddTeammate(new Vector3(0f, 0f, 10f));
         AimDownSights();
         Shoot();
         Assert.Equal(70f, mate.currentHP.Value);
@@ -396,7 +374,7 @@ public class CombatTests : SceneTest
     public void DownedWhileATeammateStandsRaisedByHoldingFFor5SecondsLostWhenNoneStands()
     {
         Deploy();
-        PlayerCombat mate = AddMate(pc.transform.position + pc.transform.forward * 1.5f);
+        PlayerCombat mate = AddTeammate(pc.transform.position + pc.transform.forward * 1.5f);
         Engine.Step(1);
         // With a teammate up, 0 HP downs (at 1 HP) instead of ending the match.
         mate.TakeHitServerRpc(500f, 1);
@@ -439,7 +417,7 @@ public class CombatTests : SceneTest
     public void FiveSecondsPastTheSafeZoneInTheFogDownsAPlayer()
     {
         Deploy();
-        AddMate(new Vector3(3f, 0f, 0f));
+        AddTeammate(new Vector3(3f, 0f, 0f));
         Engine.Step(2);
         Assert.Equal(60f, HighwayManager.Instance.safeZoneFrontZ.Value, 1);
 
@@ -560,7 +538,7 @@ public class CombatTests : SceneTest
         Assert.Equal(50f, light.spotAngle);
 
         // Another player's light follows that player's variables.
-        PlayerCombat mate = AddMate(new Vector3(3f, 0f, 0f));
+        PlayerCombat mate = AddTeammate(new Vector3(3f, 0f, 0f));
         Engine.Step(1);
         Light mateLight = Get<Light>(mate, "_tacticalLight");
         Assert.False(mateLight.enabled);
@@ -585,7 +563,7 @@ public class CombatTests : SceneTest
         EnemyAI rebel = SpawnEnemy(0f, 16f, EnemyAI.EnemyTier.Tier1_Rebel);
         EnemyAI elite = SpawnEnemy(1f, 19f, EnemyAI.EnemyTier.Tier3_Elite);
         EnemyAI far = SpawnEnemy(0f, 30f, EnemyAI.EnemyTier.Tier1_Rebel);
-        PlayerCombat mate = AddMate(new Vector3(-2f, 0f, 15f));
+        PlayerCombat mate = AddTeammate(new Vector3(-2f, 0f, 15f));
         InventoryItem second = new InventoryItem(Content.Grenade, 0, 0, 1);
         inv.TryAddExistingItem(second);
         Engine.Wait(1.1f);

@@ -8,7 +8,6 @@ using Object = UnityEngine.Object;
 /// Match end: the match counters, the reports and awards, the debrief screen, quit and redeploy.
 public class DebriefTests : SceneTest
 {
-    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
 
     PlayerCombat combat;
 
@@ -32,25 +31,6 @@ public class DebriefTests : SceneTest
         Engine.Step(2);
         Key(KeyCode.G);
         Engine.Wait(4f);
-    }
-
-    // A second player, client 1, connected and spawned beside the host's. MatchDebriefManager
-    // (on the player prefab) destroys the whole object of a second instance in Awake, so the local
-    // one steps aside while the other player wakes.
-    PlayerCombat Teammate(Vector3 at)
-    {
-        MatchDebriefManager local = MatchDebriefManager.Instance;
-        MatchDebriefManager.Instance = null;
-        GameObject mate = Object.Instantiate(Net.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
-        MatchDebriefManager.Instance = local;
-        NetworkObject no = mate.GetComponent<NetworkObject>();
-        no.SpawnWithOwnership(1);
-        var client = new NetworkClient { ClientId = 1, PlayerObject = no };
-        var t = typeof(NetworkManager);
-        ((Dictionary<ulong, NetworkClient>)t.GetField("m_Clients", Any).GetValue(Net))[1] = client;
-        ((List<ulong>)t.GetField("m_ClientIds", Any).GetValue(Net)).Add(1);
-        ((List<NetworkClient>)t.GetField("m_ClientList", Any).GetValue(Net)).Add(client);
-        return mate.GetComponent<PlayerCombat>();
     }
 
     [Fact]
@@ -93,7 +73,7 @@ public class DebriefTests : SceneTest
     public void ADownBesideATeammateAndAReviveAreCounted()
     {
         Deploy();
-        PlayerCombat mate = Teammate(combat.transform.position + combat.transform.forward * 1.5f);
+        PlayerCombat mate = AddTeammate(combat.transform.position + combat.transform.forward * 1.5f);
         // The revive ray skips the "Player" layer that play/ puts the player prefab on.
         mate.gameObject.layer = LayerMask.NameToLayer("Default");
         Engine.Step(1);
@@ -118,7 +98,7 @@ public class DebriefTests : SceneTest
     public void LosingCollectsEveryReportThenAwardsStarsMvpAndPaysTheBonusOnce()
     {
         Deploy();
-        PlayerCombat mate = Teammate(new Vector3(3f, 0f, 0f));
+        PlayerCombat mate = AddTeammate(new Vector3(3f, 0f, 0f));
         // The squad walks past 200 m in well under 45 s.
         combat.transform.position += Vector3.forward * 260f;
         Engine.Step(2);

@@ -84,4 +84,28 @@ public abstract class SceneTest : EngineTest
     protected static bool OnScreen(string text) { return GUISystem.Screen.Exists(e => e.text != null && e.text.Contains(text)); }
     protected static void Click(string text, int n = 1) { CommandShell.Click(CommandShell.Find(text, n).rect.center, 0); }
     protected static void Key(KeyCode k) { CommandShell.PressKey(k); Engine.Step(1); }
+
+    protected const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+    protected static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
+    protected static void Set(object o, string field, object v) { o.GetType().GetField(field, Any).SetValue(o, v); }
+
+    /// A second player (client 1) connected to this host, standing at a point. The stand-in runs
+    /// one process, so the client is entered in the manager's tables by hand.
+    protected static PlayerCombat AddTeammate(Vector3 at)
+    {
+        var nm = Unity.Netcode.NetworkManager.Singleton;
+        var client = new Unity.Netcode.NetworkClient { ClientId = 1 };
+        Get<Dictionary<ulong, Unity.Netcode.NetworkClient>>(nm, "m_Clients")[1] = client;
+        Get<List<ulong>>(nm, "m_ClientIds").Add(1);
+        Get<List<Unity.Netcode.NetworkClient>>(nm, "m_ClientList").Add(client);
+        // MatchDebriefManager (on the player prefab) destroys a second instance's object in Awake.
+        MatchDebriefManager local = MatchDebriefManager.Instance;
+        MatchDebriefManager.Instance = null;
+        GameObject go = UnityEngine.Object.Instantiate(nm.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
+        MatchDebriefManager.Instance = local;
+        var no = go.GetComponent<Unity.Netcode.NetworkObject>();
+        no.SpawnWithOwnership(1);
+        client.PlayerObject = no;
+        return go.GetComponent<PlayerCombat>();
+    }
 }

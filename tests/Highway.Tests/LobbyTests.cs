@@ -11,11 +11,9 @@ using Xunit;
 /// Host, join by IP, deploy, loading screen, escape menu, return to lobby.
 public class LobbyTests : SceneTest
 {
-    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
 
     static NetworkManager Net { get { return NetworkManager.Singleton; } }
     static NetworkMenu Menu { get { return UnityEngine.Object.FindFirstObjectByType<NetworkMenu>(); } }
-    static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
     static bool Enabled(string text) { return !CommandShell.Find(text).disabled; }
 
     // The handlers the menu registered on the current CustomMessagingManager.

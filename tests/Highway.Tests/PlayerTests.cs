@@ -58,18 +58,6 @@ public class PlayerTests : SceneTest
         return all;
     }
 
-    private PlayerCombat SpawnOtherPlayer(Vector3 at)
-    {
-        // MatchDebriefManager (on the player prefab) destroys the whole object of a second
-        // instance in Awake, so the local one steps aside while the other player wakes.
-        MatchDebriefManager local = MatchDebriefManager.Instance;
-        MatchDebriefManager.Instance = null;
-        GameObject other = Object.Instantiate(NetworkManager.Singleton.NetworkConfig.PlayerPrefab, at, Quaternion.identity);
-        MatchDebriefManager.Instance = local;
-        other.GetComponent<NetworkObject>().SpawnWithOwnership(1);
-        return other.GetComponent<PlayerCombat>();
-    }
-
     private static void Look(float dx, float dy) { Input.SetMouseDelta(new Vector2(dx, dy)); Engine.Step(1); }
 
     [Fact]
@@ -336,7 +324,7 @@ public class PlayerTests : SceneTest
     public void AnotherPlayersBodyAnimatesAndHoldsItsWeapon()
     {
         Deploy();
-        GameObject other = SpawnOtherPlayer(new Vector3(3f, 0f, 0f)).gameObject;
+        GameObject other = AddTeammate(new Vector3(3f, 0f, 0f)).gameObject;
         var skin = other.GetComponent<PlayerSkinManager>();
         Transform body = skin.playerSpriteRenderer.transform;
         Engine.Step(1);
@@ -536,7 +524,7 @@ public class PlayerTests : SceneTest
         Assert.False(OnScreen("APPLYING MEDICAL CARE"));
 
         // The revive ray skips the "Player" layer that play/ puts the player prefab on.
-        PlayerCombat mate = SpawnOtherPlayer(pc.transform.position + pc.transform.forward * 1.5f);
+        PlayerCombat mate = AddTeammate(pc.transform.position + pc.transform.forward * 1.5f);
         mate.gameObject.layer = LayerMask.NameToLayer("Default");
         mate.isDowned.Value = true;
         Engine.Step(2);
@@ -646,7 +634,7 @@ public class PlayerTests : SceneTest
         PlayerProfileData p = EconomyManager.Profile;
         p.teamMoveVol = 0.5f; p.teamHitVol = 0.3f; p.teamWpnVol = 0.6f;
         Deploy();
-        var sm = SpawnOtherPlayer(new Vector3(3f, 0f, 0f)).GetComponent<PlayerSoundManager>();
+        var sm = AddTeammate(new Vector3(3f, 0f, 0f)).GetComponent<PlayerSoundManager>();
         Engine.Step(1);
 
         // What PlayerCombat and PlayerController call on a teammate's object.
