@@ -95,8 +95,8 @@ help | quit";
                         var r = g.transform.eulerAngles;
                         var sr = g.GetComponent<SpriteRenderer>();
                         Sprite sp = sr != null && Object.IsAlive(sr.sprite) ? sr.sprite : null;
-                        output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.##}, {2:0.##}, {3:0.##}){4}{5}{6}", g.name, p.x, p.y, p.z,
-                            Quaternion.Angle(g.transform.rotation, Quaternion.identity) < 0.05f ? "" : string.Format(CultureInfo.InvariantCulture, " rot ({0:0.#}, {1:0.#}, {2:0.#})", r.x, r.y, r.z),
+                        output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.##;-0.##;0}, {2:0.##;-0.##;0}, {3:0.##;-0.##;0}){4}{5}{6}", g.name, p.x, p.y, p.z,
+                            Quaternion.Angle(g.transform.rotation, Quaternion.identity) < 0.05f ? "" : string.Format(CultureInfo.InvariantCulture, " rot ({0:0.#;-0.#;0}, {1:0.#;-0.#;0}, {2:0.#;-0.#;0})", r.x, r.y, r.z),
                             sp == null ? "" : " sprite \"" + (!string.IsNullOrEmpty(sp.name) || sp.texture == null ? sp.name : sp.texture.name) + "\"",
                             g.activeInHierarchy ? "" : " inactive"));
                     }
