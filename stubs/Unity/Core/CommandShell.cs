@@ -71,7 +71,6 @@ help | quit";
                     {
                         var p = new Vector2(F(args, 1), F(args, 2));
                         Input.SetPointer(p);
-                        Input.SetScroll(new Vector2(0, F(args, 3)));
                         GUISystem.Enqueue(new GuiInput { type = EventType.ScrollWheel, position = p, delta = new Vector2(0, F(args, 3)) });
                         Engine.Step(1);
                         break;

@@ -256,14 +256,8 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; } = Engine.FrameTime;
-        public static float unscaledDeltaTime { get { return Engine.FrameTime; } }
-        public static float unscaledTime { get { return time; } }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup { get { return time; } }
-        public static int frameCount { get { return Engine.FrameCount; } }
-        internal static void Advance(float dt) { deltaTime = dt * timeScale; time += deltaTime; }
-        internal static void Reset() { time = 0f; deltaTime = Engine.FrameTime; timeScale = 1f; }
+        internal static void Advance(float dt) { deltaTime = dt; time += dt; }
+        internal static void Reset() { time = 0f; deltaTime = Engine.FrameTime; }
     }
 
     public static class Debug

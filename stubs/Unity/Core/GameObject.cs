@@ -47,7 +47,6 @@ namespace UnityEngine
                 return p == null || p.gameObject.activeInHierarchy;
             }
         }
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -89,9 +88,7 @@ namespace UnityEngine
                 if (Object.IsAlive(c) && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return m_Components.Where(c => Object.IsAlive(c) && c is T).Cast<T>().ToArray(); }
-        public Component[] GetComponents(Type type) { return m_Components.Where(c => Object.IsAlive(c) && type.IsInstanceOfType(c)).ToArray(); }
 
         internal IEnumerable<GameObject> SelfAndDescendants()
         {
@@ -131,22 +128,10 @@ namespace UnityEngine
             }
             return default(T);
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = m_Transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
 
         public static GameObject Find(string name)
         {
             return Engine.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-        }
-
-        public void SendMessage(string methodName)
-        {
-            foreach (var c in m_Components.ToArray()) if (c is MonoBehaviour mb) Engine.Invoke(mb, methodName);
         }
     }
 }

@@ -22,23 +22,15 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
         private static Vector2 s_MouseDelta;
-        private static Vector2 s_Scroll;
         private static Vector2 s_ScreenPoint;
 
-        /// Mouse position in screen pixels, origin bottom left (as Unity reports it).
-        public static Vector3 mousePosition { get { return new Vector3(s_ScreenPoint.x, Screen.height - s_ScreenPoint.y, 0f); } }
-        public static Vector2 mouseScrollDelta { get { return s_Scroll; } }
-        public static bool anyKey { get { return s_Held.Count > 0; } }
         public static bool anyKeyDown { get { return s_Down.Count > 0; } }
 
         public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return s_Up.Contains(key); }
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
 
         public static float GetAxisRaw(string axisName)
         {
@@ -48,11 +40,9 @@ namespace UnityEngine
                 case "Vertical": return Pair(KeyCode.W, KeyCode.S) + Pair(KeyCode.UpArrow, KeyCode.DownArrow);
                 case "Mouse X": return s_MouseDelta.x * 0.1f;
                 case "Mouse Y": return s_MouseDelta.y * 0.1f;
-                case "Mouse ScrollWheel": return s_Scroll.y * 0.1f;
             }
             throw new System.ArgumentException("Input Axis " + axisName + " is not setup.");
         }
-        public static float GetAxis(string axisName) { return Mathf.Clamp(GetAxisRaw(axisName), -1000f, 1000f); }
         private static float Pair(KeyCode plus, KeyCode minus) { return (GetKey(plus) ? 1f : 0f) - (GetKey(minus) ? 1f : 0f); }
 
         private static KeyCode ButtonKey(string buttonName)
@@ -70,19 +60,17 @@ namespace UnityEngine
         }
         public static bool GetButton(string buttonName) { return GetKey(ButtonKey(buttonName)); }
         public static bool GetButtonDown(string buttonName) { return GetKeyDown(ButtonKey(buttonName)); }
-        public static bool GetButtonUp(string buttonName) { return GetKeyUp(ButtonKey(buttonName)); }
 
         // ---- driver side ----
         public static void Press(KeyCode key) { if (s_Held.Add(key)) s_Down.Add(key); }
-        public static void Release(KeyCode key) { if (s_Held.Remove(key)) s_Up.Add(key); }
+        public static void Release(KeyCode key) { s_Held.Remove(key); }
         /// Moves the pointer to a screen point (origin top left, as the driver's commands give it).
         public static void SetPointer(Vector2 screenTopLeft) { s_ScreenPoint = screenTopLeft; }
         public static Vector2 Pointer { get { return s_ScreenPoint; } }
         /// Mouse movement for the coming frame, in pixels (x right, y up).
         public static void SetMouseDelta(Vector2 delta) { s_MouseDelta = delta; }
-        public static void SetScroll(Vector2 delta) { s_Scroll = delta; }
 
-        internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); s_MouseDelta = Vector2.zero; s_Scroll = Vector2.zero; }
+        internal static void EndFrame() { s_Down.Clear(); s_MouseDelta = Vector2.zero; }
         internal static void Reset() { s_Held.Clear(); EndFrame(); s_ScreenPoint = Vector2.zero; }
     }
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
 
     public class Object
     {
@@ -18,7 +17,6 @@ namespace UnityEngine
         internal readonly int m_Id = s_nextId++;
 
         public string name { get { return m_Name; } set { m_Name = value ?? ""; } }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() { return m_Id; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
@@ -65,7 +63,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object
         { return (T)Engine.FindAll(typeof(T), false).FirstOrDefault(); }
         public static T FindAnyObjectByType<T>() where T : Object { return FindFirstObjectByType<T>(); }
-        public static T FindObjectOfType<T>() where T : Object { return FindFirstObjectByType<T>(); }
 
         // ---- Instantiate ----
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
@@ -76,18 +73,5 @@ namespace UnityEngine
         { return Cloner.Clone(original, parent, false, Vector3.zero, Quaternion.identity); }
         public static GameObject Instantiate(GameObject original)
         { return Cloner.Clone(original, null, false, Vector3.zero, Quaternion.identity); }
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject g) return (T)(Object)Instantiate(g);
-            if (original is Component c)
-            {
-                var map = new Dictionary<object, object>();
-                Cloner.Clone(c.gameObject, null, false, Vector3.zero, Quaternion.identity, map);
-                return (T)map[c];
-            }
-            var copy = (T)original.MemberwiseClone();
-            copy.name = original.name + "(Clone)";
-            return copy;
-        }
     }
 }
