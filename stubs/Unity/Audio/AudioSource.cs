@@ -5,25 +5,22 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
-        private int m_Samples, m_Channels, m_Frequency;
+        private int m_Samples, m_Frequency;
 
         private AudioClip() { }
 
         public float length { get { return m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f; } }
-        public int samples { get { return m_Samples; } }
-        public int channels { get { return m_Channels; } }
-        public int frequency { get { return m_Frequency; } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
             if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
-            return new AudioClip { name = name, m_Samples = lengthSamples, m_Channels = channels, m_Frequency = frequency };
+            return new AudioClip { name = name, m_Samples = lengthSamples, m_Frequency = frequency };
         }
     }
 
@@ -82,7 +79,6 @@ namespace UnityEngine
 
         public void Stop() { m_Playing = false; m_Time = 0f; }
 
-        public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (!Object.IsAlive(clip)) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }

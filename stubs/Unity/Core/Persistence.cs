@@ -36,22 +36,11 @@ namespace UnityEngine
             }
         }
 
-        public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { return Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue; }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
-        public static float GetFloat(string key, float defaultValue) { return Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue; }
-        public static string GetString(string key) { return GetString(key, ""); }
-        public static string GetString(string key, string defaultValue) { return Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue; }
 
         public static void SetInt(string key, int value) { Values[key] = value; Save(); }
-        public static void SetFloat(string key, float value) { Values[key] = value; Save(); }
-        public static void SetString(string key, string value) { Values[key] = value ?? ""; Save(); }
 
-        public static bool HasKey(string key) { return Values.ContainsKey(key); }
-        public static void DeleteKey(string key) { if (Values.Remove(key)) Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
-
-        /// Writes every key to the file (Set and Delete also save at once).
+        /// Writes every key to the file (SetInt also saves at once).
         public static void Save()
         {
             var values = Values;
@@ -115,8 +104,6 @@ namespace UnityEngine
     {
         private const int MaxDepth = 10; // Unity's limit for nested serializable classes
 
-        public static string ToJson(object obj) { return ToJson(obj, false); }
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";
@@ -141,13 +128,6 @@ namespace UnityEngine
             object target = NewInstance(t);
             Populate(json, target);
             return (T)target;
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrEmpty(json)) return;
-            Populate(json, objectToOverwrite);
         }
 
         private static void Populate(string json, object target)

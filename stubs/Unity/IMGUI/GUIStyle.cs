@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft = 3, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextClipping { Overflow, Clip }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class GUIContent
@@ -89,7 +89,6 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle box, button, label, textField;
-        internal GUIStyle horizontalSlider;
 
         internal GUISkin()
         {
@@ -98,7 +97,6 @@ namespace UnityEngine
             label = Make(TextAnchor.UpperLeft, new RectOffset(2, 2, 1, 2), Color.white);
             textField = Make(TextAnchor.UpperLeft, new RectOffset(3, 3, 1, 2), Color.white);
             textField.clipping = TextClipping.Clip;
-            horizontalSlider = Make(TextAnchor.MiddleLeft, new RectOffset(0, 0, 0, 0), Color.white);
         }
 
         private static GUIStyle Make(TextAnchor anchor, RectOffset padding, Color text)

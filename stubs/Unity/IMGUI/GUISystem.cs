@@ -27,11 +27,6 @@ namespace UnityEngine
         /// The pointer in the current GUI coordinates: inverse(GUI.matrix) * screen point, minus the offsets of
         /// the open areas and scroll views.
         public Vector2 mousePosition { get { return GUISystem.ToLocal(screenPosition); } }
-        public bool isMouse
-        {
-            get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; }
-        }
-        public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
 
         public void Use()
         {
@@ -43,8 +38,6 @@ namespace UnityEngine
     {
         /// Elements drawn by the last frame's Repaint pass, back to front.
         public static readonly List<DrawnElement> Screen = new List<DrawnElement>();
-        /// True while a text field has keyboard focus (typed characters go to it).
-        public static bool HasFocus { get { return s_Focus.owner != null && s_Focus.owner; } }
 
         public static void Enqueue(GuiInput e) { s_Queue.Add(e); }
 

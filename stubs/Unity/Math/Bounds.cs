@@ -12,18 +12,9 @@ namespace UnityEngine
             _extents = size * 0.5f;
         }
 
-        public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 extents { get => _extents; set => _extents = value; }
         public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
         public Vector3 min => _center - _extents;
         public Vector3 max => _center + _extents;
-
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y
-                && point.z >= lo.z && point.z <= hi.z;
-        }
 
         public void Encapsulate(Vector3 point)
         {
@@ -56,9 +47,7 @@ namespace UnityEngine
             _direction = direction.normalized;
         }
 
-        public Vector3 origin { get => _origin; set => _origin = value; }
-        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-
-        public Vector3 GetPoint(float distance) => _origin + _direction * distance;
+        public Vector3 origin => _origin;
+        public Vector3 direction => _direction;
     }
 }

@@ -41,49 +41,10 @@ namespace UnityEngine
             return m;
         }
 
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-        {
-            Vector3 r = q * new Vector3(s.x, 0f, 0f);
-            Vector3 u = q * new Vector3(0f, s.y, 0f);
-            Vector3 f = q * new Vector3(0f, 0f, s.z);
-            return new Matrix4x4
-            {
-                m00 = r.x, m01 = u.x, m02 = f.x, m03 = pos.x,
-                m10 = r.y, m11 = u.y, m12 = f.y, m13 = pos.y,
-                m20 = r.z, m21 = u.z, m22 = f.z, m23 = pos.z,
-                m33 = 1f,
-            };
-        }
-
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            float[] x = a.ToArray(), y = b.ToArray(), r = new float[16];
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                {
-                    float s = 0f;
-                    for (int k = 0; k < 4; k++) s += x[i * 4 + k] * y[k * 4 + j];
-                    r[i * 4 + j] = s;
-                }
-            return FromArray(r);
-        }
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 v = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w != 0f ? v / w : v;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         // General inverse by Gauss-Jordan elimination; a singular matrix gives the zero matrix.
         public Matrix4x4 inverse

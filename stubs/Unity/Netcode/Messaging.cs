@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced = 3 }
 
     /// A writer with the fixed capacity given to its constructor; writing past it throws, as in Netcode.
     public struct FastBufferWriter
@@ -26,7 +26,6 @@ namespace Unity.Netcode
         }
 
         public int Capacity { get { return m_Buffer == null ? 0 : m_Buffer.Length; } }
-        public int Length { get { return m_Position; } }
 
         private Span<byte> Reserve(int bytes)
         {
@@ -40,7 +39,6 @@ namespace Unity.Netcode
         public void WriteValueSafe(int value) { BinaryPrimitives.WriteInt32LittleEndian(Reserve(4), value); }
         public void WriteValueSafe(ulong value) { BinaryPrimitives.WriteUInt64LittleEndian(Reserve(8), value); }
         public void WriteValueSafe(bool value) { Reserve(1)[0] = value ? (byte)1 : (byte)0; }
-        public void WriteValueSafe(float value) { BinaryPrimitives.WriteSingleLittleEndian(Reserve(4), value); }
 
         public byte[] ToArray()
         {
@@ -58,7 +56,6 @@ namespace Unity.Netcode
         internal FastBufferReader(byte[] bytes) { m_Buffer = bytes ?? new byte[0]; m_Position = 0; }
 
         public int Length { get { return m_Buffer == null ? 0 : m_Buffer.Length; } }
-        public int Position { get { return m_Position; } }
 
         private ReadOnlySpan<byte> Take(int bytes)
         {
@@ -71,7 +68,6 @@ namespace Unity.Netcode
         public void ReadValueSafe(out int value) { value = BinaryPrimitives.ReadInt32LittleEndian(Take(4)); }
         public void ReadValueSafe(out ulong value) { value = BinaryPrimitives.ReadUInt64LittleEndian(Take(8)); }
         public void ReadValueSafe(out bool value) { value = Take(1)[0] != 0; }
-        public void ReadValueSafe(out float value) { value = BinaryPrimitives.ReadSingleLittleEndian(Take(4)); }
     }
 
     public class CustomMessagingManager
@@ -84,7 +80,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager manager) { m_Manager = manager; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) { m_Handlers[name] = callback; }
-        public void UnregisterNamedMessageHandler(string name) { m_Handlers.Remove(name); }
 
         /// Sends to one client; only the local client (this process) can receive anything here.
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,

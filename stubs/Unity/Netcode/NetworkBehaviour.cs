@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkVariableReadPermission { Everyone, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
     public enum NetworkVariableWritePermission { Server, Owner }
 
     public class NetworkVariable<T>
@@ -59,17 +59,10 @@ namespace Unity.Netcode
             }
         }
 
-        public NetworkManager NetworkManager { get { return NetworkManager.Singleton; } }
-
         public bool IsServer { get { var nm = NetworkManager.Singleton; return nm != null && nm.IsServer; } }
-        public bool IsClient { get { var nm = NetworkManager.Singleton; return nm != null && nm.IsClient; } }
-        public bool IsHost { get { var nm = NetworkManager.Singleton; return nm != null && nm.IsHost; } }
 
         public bool IsSpawned { get { var no = NetworkObject; return no != null && no.IsSpawned; } }
         public bool IsOwner { get { var no = NetworkObject; return no != null && no.IsOwner; } }
-        public bool IsLocalPlayer { get { var no = NetworkObject; return no != null && no.IsLocalPlayer; } }
-        public bool IsOwnedByServer { get { var no = NetworkObject; return no != null && no.IsOwnedByServer; } }
-        public ulong OwnerClientId { get { var no = NetworkObject; return no != null ? no.OwnerClientId : 0UL; } }
         public ulong NetworkObjectId { get { var no = NetworkObject; return no != null ? no.NetworkObjectId : 0UL; } }
 
         public virtual void OnNetworkSpawn() { }

@@ -35,14 +35,12 @@ namespace Unity.Netcode
 
         public Dictionary<ulong, NetworkObject> SpawnedObjects { get { return m_Spawned; } }
 
-        public NetworkObject GetPlayerNetworkObject(ulong clientId)
+        public NetworkObject GetLocalPlayerObject()
         {
-            if (!m_Manager.m_Clients.TryGetValue(clientId, out var client)) return null;
+            if (!m_Manager.m_Clients.TryGetValue(m_Manager.LocalClientId, out var client)) return null;
             var player = client.PlayerObject;
             return Object.IsAlive(player) && player.IsSpawned ? player : null;
         }
-
-        public NetworkObject GetLocalPlayerObject() { return GetPlayerNetworkObject(m_Manager.LocalClientId); }
     }
 
     public class NetworkManager : MonoBehaviour

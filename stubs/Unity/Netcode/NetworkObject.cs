@@ -23,10 +23,7 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get { return m_Id; } }
         public ulong OwnerClientId { get { return m_Owner; } }
         public bool IsSpawned { get { return m_Spawned; } }
-        public bool IsPlayerObject { get { return m_IsPlayer; } }
         public bool IsOwner { get { return m_Spawned && Object.IsAlive(m_Manager) && m_Owner == m_Manager.LocalClientId; } }
-        public bool IsLocalPlayer { get { return m_IsPlayer && IsOwner; } }
-        public bool IsOwnedByServer { get { return m_Owner == NetworkManager.ServerClientId; } }
 
         public void Spawn(bool destroyWithScene = false) { SpawnInternal(NetworkManager.Singleton, NetworkManager.ServerClientId, false, false); }
         public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) { SpawnInternal(NetworkManager.Singleton, clientId, false, false); }

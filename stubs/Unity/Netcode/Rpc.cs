@@ -8,15 +8,14 @@ using Unity.Collections;
 
 namespace Unity.Netcode
 {
-    public enum SendTo { Owner, NotOwner, Server, NotServer, Me, NotMe, Everyone, ClientsAndHost }
-    public enum RpcInvokePermission { Server, Owner, Everyone }
+    public enum SendTo { Owner = 0, Server = 2, Everyone = 6 }
+    public enum RpcInvokePermission { Server = 0, Everyone = 2 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
     {
-        public SendTo Target { get; }
         public RpcInvokePermission InvokePermission { get; set; } = RpcInvokePermission.Server;
-        public RpcAttribute(SendTo target) { Target = target; }
+        public RpcAttribute(SendTo target) { }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -31,8 +30,6 @@ namespace Unity.Netcode
     /// Only a generic constraint in the game; it names what a reader or writer serializes.
     public interface IReaderWriter
     {
-        bool IsReader { get; }
-        bool IsWriter { get; }
         void SerializeValue(ref ulong value);
         void SerializeValue(ref int value);
         void SerializeValue(ref float value);
@@ -45,8 +42,6 @@ namespace Unity.Netcode
         private TReaderWriter m_Impl;
         internal BufferSerializer(TReaderWriter impl) { m_Impl = impl; }
 
-        public bool IsReader { get { return m_Impl.IsReader; } }
-        public bool IsWriter { get { return m_Impl.IsWriter; } }
         public void SerializeValue(ref ulong value) { m_Impl.SerializeValue(ref value); }
         public void SerializeValue(ref int value) { m_Impl.SerializeValue(ref value); }
         public void SerializeValue(ref float value) { m_Impl.SerializeValue(ref value); }

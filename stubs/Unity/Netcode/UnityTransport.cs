@@ -8,12 +8,11 @@ namespace Unity.Netcode.Transports.UTP
     public struct ConnectionAddressData
     {
         public string Address;
-        public ushort Port;
         public string ServerListenAddress;
     }
 
     public class UnityTransport : NetworkTransport
     {
-        public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", Port = 7777, ServerListenAddress = "" };
+        public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", ServerListenAddress = "" };
     }
 }

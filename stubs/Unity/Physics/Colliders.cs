@@ -12,7 +12,6 @@ namespace UnityEngine
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-        public Bounds bounds { get { return WorldShape().Aabb(); } }
 
         /// Counts in queries and collisions: enabled, alive, on an active object.
         internal bool Live { get { return m_Enabled && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy; } }
@@ -51,7 +50,7 @@ namespace UnityEngine
 
     public sealed class SphereCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
+        public Vector3 center { get; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
 
         internal override Shape WorldShape()
@@ -69,7 +68,7 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         /// The axis of the capsule: 0 X, 1 Y, 2 Z.
-        public int direction { get; set; } = 1;
+        public int direction { get; } = 1;
 
         internal override Shape WorldShape() { return CapsuleShape(center, radius, height, direction); }
     }
@@ -82,16 +81,13 @@ namespace UnityEngine
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float slopeLimit = 45f;
         public float stepOffset = 0.3f;
         public float skinWidth = 0.08f;
 
         [NonSerialized] private bool m_Grounded;
         [NonSerialized] private Vector3 m_Velocity;
-        [NonSerialized] private CollisionFlags m_Flags;
         public bool isGrounded { get { return m_Grounded; } }
         public Vector3 velocity { get { return m_Velocity; } }
-        public CollisionFlags collisionFlags { get { return m_Flags; } }
 
         const float Eps = 1e-4f;
 
@@ -148,7 +144,6 @@ namespace UnityEngine
 
             m_Grounded = (flags & CollisionFlags.Below) != 0
                 || (motion.y <= 0f && Blocked(pos + Vector3.down * Math.Max(skinWidth, 0.01f), start, Vector3.down, obstacles));
-            m_Flags = flags;
             t.position = pos;
             m_Velocity = Time.deltaTime > 0f ? (pos - start) / Time.deltaTime : Vector3.zero;
             return flags;

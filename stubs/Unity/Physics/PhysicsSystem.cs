@@ -19,12 +19,11 @@ namespace UnityEngine
         internal static void Step(float dt)
         {
             var touching = new HashSet<(int, int)>();
-            var entered = new List<(Rigidbody body, Collider own, Collider other, Vector3 relative)>();
+            var entered = new List<(Rigidbody body, Collider other, Vector3 relative)>();
             foreach (var rb in Bodies.ToArray())
             {
                 if (!Object.IsAlive(rb) || rb.isKinematic || !rb.gameObject.activeInHierarchy) continue;
                 if (rb.useGravity) rb.m_Velocity += Physics.gravity * dt;
-                if (rb.drag > 0f) rb.m_Velocity *= Mathf.Clamp01(1f - rb.drag * dt);
                 var c = rb.constraints;
                 if ((c & RigidbodyConstraints.FreezePositionX) != 0) rb.m_Velocity.x = 0f;
                 if ((c & RigidbodyConstraints.FreezePositionY) != 0) rb.m_Velocity.y = 0f;
@@ -61,7 +60,7 @@ namespace UnityEngine
                             {
                                 var otherRb = other.attachedRigidbody;
                                 Vector3 otherVelocity = otherRb != null && !otherRb.isKinematic ? otherRb.m_Velocity : Vector3.zero;
-                                entered.Add((rb, mine, other, rb.m_Velocity - otherVelocity));
+                                entered.Add((rb, other, rb.m_Velocity - otherVelocity));
                             }
                             if (depth <= 0f) continue;
                             t.position += n * depth;
@@ -74,9 +73,9 @@ namespace UnityEngine
 
             foreach (var e in entered)
             {
-                SendEnter(e.body.gameObject, new Collision(e.other, e.relative));
+                SendEnter(e.body.gameObject, new Collision(e.relative));
                 var otherRb = e.other.attachedRigidbody;
-                SendEnter(otherRb != null ? otherRb.gameObject : e.other.gameObject, new Collision(e.own, -e.relative));
+                SendEnter(otherRb != null ? otherRb.gameObject : e.other.gameObject, new Collision(-e.relative));
             }
         }
 

@@ -78,19 +78,6 @@ namespace UnityEngine
             return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / len2);
         }
 
-        public static Vector3 ClosestOnBox(Vector3 p, Shape box)
-        {
-            Vector3 local = Quaternion.Inverse(box.Rotation) * (p - box.Center);
-            return box.Center + box.Rotation * Clamp(local, box.Extents);
-        }
-
-        /// Distance from a point to the shape's surface (0 inside).
-        public static float Distance(Vector3 p, Shape s)
-        {
-            if (s.IsBox) return (p - ClosestOnBox(p, s)).magnitude;
-            return Math.Max(0f, (p - ClosestOnSegment(p, s.A, s.B)).magnitude - s.Radius);
-        }
-
         // ---------------- contacts ----------------
 
         /// How deep shape a sits in shape b (negative: the gap between them), and the normal

@@ -5,10 +5,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
-        public float depth;
-        public int cullingMask = -1;
         public RenderTexture targetTexture;
 
         /// The first active, enabled camera tagged "MainCamera", else null (as Unity).
@@ -23,8 +19,8 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
 
     public sealed class Light : Behaviour
     {

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine, written for this project: Shader (found by name) and Material,
-// plain holders of what the code sets.
+// made from a shader.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -22,14 +22,6 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        public Shader shader;
-        public Color color = Color.white;
-        public Texture mainTexture;
-
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source)
-        {
-            shader = source.shader; color = source.color; mainTexture = source.mainTexture; name = source.name;
-        }
+        public Material(Shader shader) { }
     }
 }

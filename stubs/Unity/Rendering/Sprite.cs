@@ -12,12 +12,8 @@ namespace UnityEngine
         private Sprite() { }
 
         public Texture2D texture { get { return m_Texture; } }
-        public Rect rect { get { return m_Rect; } }
         /// The whole rect is packed as is (a Full Rect sprite).
         public Rect textureRect { get { return m_Rect; } }
-        public float pixelsPerUnit { get { return m_PixelsPerUnit; } }
-        /// In pixels from the rect's bottom left corner, as in Unity.
-        public Vector2 pivot { get { return new Vector2(m_Pivot.x * m_Rect.width, m_Pivot.y * m_Rect.height); } }
 
         /// Local bounds in world units: size = rect size / pixelsPerUnit, centred against the pivot.
         public Bounds bounds

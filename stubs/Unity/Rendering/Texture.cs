@@ -4,10 +4,10 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
@@ -22,13 +22,12 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         private readonly Color[] m_Pixels;
-        public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive: " + width + "x" + height);
-            m_Width = width; m_Height = height; format = textureFormat;
+            m_Width = width; m_Height = height;
             m_Pixels = new Color[width * height];
         }
 
@@ -56,7 +55,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { m_Pixels[Index(x, y)] = color; }
-        public Color GetPixel(int x, int y) { return m_Pixels[Index(x, y)]; }
 
         /// Row by row from the bottom left, width * height colours.
         public void SetPixels(Color[] colors)
@@ -66,27 +64,21 @@ namespace UnityEngine
                 throw new ArgumentException("SetPixels: array has " + colors.Length + " colors, the texture needs " + m_Pixels.Length);
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
         }
-        public Color[] GetPixels() { return (Color[])m_Pixels.Clone(); }
 
         /// The pixels held here are already what the texture shows; there is no GPU copy to upload.
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
     }
 
     public sealed class RenderTexture : Texture
     {
-        public int depth;
-        public RenderTextureFormat format;
         public bool useMipMap;
-        [NonSerialized] private bool m_Created;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            m_Width = width; m_Height = height; this.depth = depth; this.format = format;
+            m_Width = width; m_Height = height;
         }
 
-        public bool Create() { m_Created = true; return true; }
-        public void Release() { m_Created = false; }
-        public bool IsCreated() { return m_Created; }
+        public bool Create() { return true; }
+        public void Release() { }
     }
 }

@@ -16,7 +16,7 @@ namespace UnityEngine.Rendering.Universal
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
     }
 
-    public enum FilmGrainLookup { Thin1, Thin2, Medium1, Medium2, Medium3, Medium4, Medium5, Medium6, Large01, Large02, Custom }
+    public enum FilmGrainLookup { Thin1 = 0, Medium3 = 4 }
 
     public sealed class FilmGrainLookupParameter : VolumeParameter<FilmGrainLookup>
     {
@@ -52,7 +52,7 @@ namespace UnityEngine.Rendering.Universal
         public bool renderPostProcessing;
     }
 
-    public enum UpscalingFilterSelection { Auto, Linear, Point, FSR }
+    public enum UpscalingFilterSelection { Auto, Linear, FSR = 3 }
 
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
     {

@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }
 
@@ -94,18 +94,12 @@ namespace UnityEngine.Rendering
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
-            if (Has<T>()) throw new InvalidOperationException("Component already exists in the volume");
+            if (TryGet<T>(out _)) throw new InvalidOperationException("Component already exists in the volume");
             var c = CreateInstance<T>();
             c.name = typeof(T).Name;
             c.SetAllOverridesTo(overrides);
             components.Add(c);
             return c;
-        }
-
-        public bool Has<T>() where T : VolumeComponent
-        {
-            foreach (var c in components) if (c is T) return true;
-            return false;
         }
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
