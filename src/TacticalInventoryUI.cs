@@ -1068,7 +1068,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         _stylesInit = true;
     }
 
-    private Texture2D MakeTex(int w, int h, Color c)
+    internal Texture2D MakeTex(int w, int h, Color c)
     {
         if (_texCache.TryGetValue(c, out Texture2D cached) && cached != null) return cached;
         Color[] p = new Color[w * h]; for (int i = 0; i < p.Length; i++) { p[i] = c; }
@@ -1076,7 +1076,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         _texCache[c] = t; return t;
     }
 
-    private Texture2D MakeBorderTex(int w, int h, Color border, Color fill)
+    internal Texture2D MakeBorderTex(int w, int h, Color border, Color fill)
     {
         w = Mathf.Max(4, w); h = Mathf.Max(4, h);
         Color[] p = new Color[w * h];
@@ -1095,7 +1095,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         return t;
     }
 
-    private void DrawBorderedBox(Rect rect, Color borderCol, Color fillCol, float borderWidth = 1f)
+    internal void DrawBorderedBox(Rect rect, Color borderCol, Color fillCol, float borderWidth = 1f)
     {
         Color originalCol = GUI.color;
         // Draw solid fill

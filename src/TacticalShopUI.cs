@@ -50,7 +50,6 @@ public class TacticalShopUI : NetworkBehaviour
     private GUIStyle _tabStyle;
     private GUIStyle _tabActiveStyle;
     private bool _stylesInit;
-    private Dictionary<Color, Texture2D> _texCache = new Dictionary<Color, Texture2D>();
 
     private const float REFERENCE_HEIGHT = 1080f;
 
@@ -225,9 +224,9 @@ public class TacticalShopUI : NetworkBehaviour
 
         _btnStyle = new GUIStyle(GUI.skin.button)
         {
-            normal = { background = MakeBorderTex(8, 8, borderGrey, new Color(0.12f, 0.18f, 0.12f, 0.95f)), textColor = khaki },
-            hover = { background = MakeBorderTex(8, 8, gold, new Color(0.22f, 0.32f, 0.22f, 1f)), textColor = Color.white },
-            active = { background = MakeTex(2, 2, gold), textColor = Color.black },
+            normal = { background = _inv.MakeBorderTex(8, 8, borderGrey, new Color(0.12f, 0.18f, 0.12f, 0.95f)), textColor = khaki },
+            hover = { background = _inv.MakeBorderTex(8, 8, gold, new Color(0.22f, 0.32f, 0.22f, 1f)), textColor = Color.white },
+            active = { background = _inv.MakeTex(2, 2, gold), textColor = Color.black },
             border = new RectOffset(2, 2, 2, 2),
             fontSize = 14,
             fontStyle = FontStyle.Bold,
@@ -236,9 +235,9 @@ public class TacticalShopUI : NetworkBehaviour
 
         _buyBtnStyle = new GUIStyle(GUI.skin.button)
         {
-            normal = { background = MakeTex(2, 2, gold), textColor = Color.black },
-            hover = { background = MakeTex(2, 2, Color.white), textColor = Color.black },
-            active = { background = MakeTex(2, 2, new Color(0.7f, 0.5f, 0.12f, 1f)), textColor = Color.black },
+            normal = { background = _inv.MakeTex(2, 2, gold), textColor = Color.black },
+            hover = { background = _inv.MakeTex(2, 2, Color.white), textColor = Color.black },
+            active = { background = _inv.MakeTex(2, 2, new Color(0.7f, 0.5f, 0.12f, 1f)), textColor = Color.black },
             fontSize = 18,
             fontStyle = FontStyle.Bold,
             alignment = TextAnchor.MiddleCenter
@@ -246,9 +245,9 @@ public class TacticalShopUI : NetworkBehaviour
 
         _tabStyle = new GUIStyle(GUI.skin.button)
         {
-            normal = { background = MakeBorderTex(8, 8, new Color(0.24f, 0.38f, 0.24f, 0.75f), new Color(0.04f, 0.07f, 0.04f, 0.9f)), textColor = new Color(0.7f, 0.8f, 0.7f, 0.95f) },
-            hover = { background = MakeBorderTex(8, 8, gold, new Color(0.14f, 0.22f, 0.14f, 0.95f)), textColor = khaki },
-            active = { background = MakeTex(2, 2, gold), textColor = Color.black },
+            normal = { background = _inv.MakeBorderTex(8, 8, new Color(0.24f, 0.38f, 0.24f, 0.75f), new Color(0.04f, 0.07f, 0.04f, 0.9f)), textColor = new Color(0.7f, 0.8f, 0.7f, 0.95f) },
+            hover = { background = _inv.MakeBorderTex(8, 8, gold, new Color(0.14f, 0.22f, 0.14f, 0.95f)), textColor = khaki },
+            active = { background = _inv.MakeTex(2, 2, gold), textColor = Color.black },
             border = new RectOffset(2, 2, 2, 2),
             fontSize = 13,
             fontStyle = FontStyle.Bold,
@@ -257,8 +256,8 @@ public class TacticalShopUI : NetworkBehaviour
 
         _tabActiveStyle = new GUIStyle(_tabStyle)
         {
-            normal = { background = MakeBorderTex(8, 8, new Color(0.2f, 0.88f, 0.35f, 0.85f), new Color(0.06f, 0.18f, 0.08f, 0.95f)), textColor = new Color(0.35f, 0.92f, 0.45f, 1f) },
-            hover = { background = MakeBorderTex(8, 8, Color.white, new Color(0.1f, 0.25f, 0.12f, 1f)), textColor = Color.white }
+            normal = { background = _inv.MakeBorderTex(8, 8, new Color(0.2f, 0.88f, 0.35f, 0.85f), new Color(0.06f, 0.18f, 0.08f, 0.95f)), textColor = new Color(0.35f, 0.92f, 0.45f, 1f) },
+            hover = { background = _inv.MakeBorderTex(8, 8, Color.white, new Color(0.1f, 0.25f, 0.12f, 1f)), textColor = Color.white }
         };
 
         _stylesInit = true;
@@ -288,49 +287,6 @@ public class TacticalShopUI : NetworkBehaviour
         return clicked;
     }
 
-    private Texture2D MakeTex(int w, int h, Color c)
-    {
-        if (_texCache.TryGetValue(c, out Texture2D cached) && cached != null) return cached;
-        Color[] p = new Color[w * h]; for (int i = 0; i < p.Length; i++) { p[i] = c; }
-        Texture2D t = new Texture2D(w, h); t.filterMode = FilterMode.Point; t.SetPixels(p); t.Apply();
-        _texCache[c] = t; return t;
-    }
-
-    private Texture2D MakeBorderTex(int w, int h, Color border, Color fill)
-    {
-        w = Mathf.Max(4, w); h = Mathf.Max(4, h);
-        Color[] p = new Color[w * h];
-        for (int y = 0; y < h; y++)
-        {
-            for (int x = 0; x < w; x++)
-            {
-                bool edge = x == 0 || x == w - 1 || y == 0 || y == h - 1;
-                p[y * w + x] = edge ? border : fill;
-            }
-        }
-        Texture2D t = new Texture2D(w, h);
-        t.filterMode = FilterMode.Point;
-        t.SetPixels(p);
-        t.Apply();
-        return t;
-    }
-
-    private void DrawBorderedBox(Rect rect, Color borderCol, Color fillCol, float borderWidth = 1f)
-    {
-        Color originalCol = GUI.color;
-        GUI.color = fillCol;
-        GUI.DrawTexture(rect, Texture2D.whiteTexture);
-        if (borderCol != Color.clear && borderWidth > 0f)
-        {
-            GUI.color = borderCol;
-            GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width, borderWidth), Texture2D.whiteTexture);
-            GUI.DrawTexture(new Rect(rect.x, rect.y + rect.height - borderWidth, rect.width, borderWidth), Texture2D.whiteTexture);
-            GUI.DrawTexture(new Rect(rect.x, rect.y, borderWidth, rect.height), Texture2D.whiteTexture);
-            GUI.DrawTexture(new Rect(rect.x + rect.width - borderWidth, rect.y, borderWidth, rect.height), Texture2D.whiteTexture);
-        }
-        GUI.color = originalCol;
-    }
-
     #endregion
 
     private void OnGUI()
@@ -349,12 +305,12 @@ public class TacticalShopUI : NetworkBehaviour
         float vH = REFERENCE_HEIGHT;
 
         // Dimmed backdrop and the centred depot window.
-        DrawBorderedBox(new Rect(0, 0, vW, vH), Color.clear, new Color(0.02f, 0.03f, 0.02f, 0.88f));
+        _inv.DrawBorderedBox(new Rect(0, 0, vW, vH), Color.clear, new Color(0.02f, 0.03f, 0.02f, 0.88f));
         float panelW = Mathf.Min(1500f, vW - 70f);
         float panelH = 880f;
         float pX = (vW - panelW) * 0.5f;
         float pY = (vH - panelH) * 0.5f;
-        DrawBorderedBox(new Rect(pX, pY, panelW, panelH), new Color(0.24f, 0.38f, 0.24f, 0.95f), new Color(0.04f, 0.06f, 0.04f, 0.94f), 2f);
+        _inv.DrawBorderedBox(new Rect(pX, pY, panelW, panelH), new Color(0.24f, 0.38f, 0.24f, 0.95f), new Color(0.04f, 0.06f, 0.04f, 0.94f), 2f);
 
         // Header row: title, funds, BACK.
         int funds = EconomyManager.Profile != null ? EconomyManager.Profile.totalMoney : 0;
@@ -369,7 +325,7 @@ public class TacticalShopUI : NetworkBehaviour
         GUILayout.EndHorizontal();
         GUILayout.EndArea();
 
-        DrawBorderedBox(new Rect(pX + 24f, pY + 58f, panelW - 48f, 2f), new Color(0.24f, 0.38f, 0.24f, 0.6f), Color.clear, 1f);
+        _inv.DrawBorderedBox(new Rect(pX + 24f, pY + 58f, panelW - 48f, 2f), new Color(0.24f, 0.38f, 0.24f, 0.6f), Color.clear, 1f);
 
         float cartW = 520f;
         float offersW = panelW - 48f - cartW - 24f;
@@ -415,7 +371,7 @@ public class TacticalShopUI : NetworkBehaviour
         float listY = y + 66f;
         float listH = h - 66f;
         Rect listRect = new Rect(x, listY, w, listH);
-        DrawBorderedBox(listRect, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.03f, 0.05f, 0.03f, 0.75f), 1f);
+        _inv.DrawBorderedBox(listRect, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.03f, 0.05f, 0.03f, 0.75f), 1f);
 
         float rowH = 84f;
         float rowGap = 8f;
@@ -429,10 +385,10 @@ public class TacticalShopUI : NetworkBehaviour
             ShopEntry e = entries[i];
             if (e == null || e.itemData == null) continue;
             Rect row = new Rect(8f, rowY, innerW - 16f, rowH);
-            DrawBorderedBox(row, new Color(0.18f, 0.28f, 0.18f, 0.8f), new Color(0.06f, 0.09f, 0.06f, 0.9f), 1f);
+            _inv.DrawBorderedBox(row, new Color(0.18f, 0.28f, 0.18f, 0.8f), new Color(0.06f, 0.09f, 0.06f, 0.9f), 1f);
 
             Rect iconRect = new Rect(row.x + 8f, row.y + 8f, rowH - 16f, rowH - 16f);
-            DrawBorderedBox(iconRect, new Color(1f, 0.78f, 0.2f, 0.6f), new Color(0.1f, 0.15f, 0.1f, 0.92f), 1f);
+            _inv.DrawBorderedBox(iconRect, new Color(1f, 0.78f, 0.2f, 0.6f), new Color(0.1f, 0.15f, 0.1f, 0.92f), 1f);
             if (e.itemData.icon != null) GUI.DrawTexture(new Rect(iconRect.x + 4f, iconRect.y + 4f, iconRect.width - 8f, iconRect.height - 8f), e.itemData.icon, ScaleMode.ScaleToFit);
 
             float textX = iconRect.x + iconRect.width + 14f;
@@ -453,7 +409,7 @@ public class TacticalShopUI : NetworkBehaviour
 
     private void DrawCartColumn(float x, float y, float w, float h, int funds)
     {
-        DrawBorderedBox(new Rect(x, y, w, h), new Color(0.24f, 0.38f, 0.24f, 0.95f), new Color(0.04f, 0.06f, 0.04f, 0.92f), 2f);
+        _inv.DrawBorderedBox(new Rect(x, y, w, h), new Color(0.24f, 0.38f, 0.24f, 0.95f), new Color(0.04f, 0.06f, 0.04f, 0.92f), 2f);
         GUI.Label(new Rect(x + 16f, y + 10f, w - 32f, 18f), "// REQUISITION CART", _slotHeaderStyle);
 
         // Footer: totals, notice line and CHECKOUT, bottom up.
@@ -461,7 +417,7 @@ public class TacticalShopUI : NetworkBehaviour
         float listY = y + 34f;
         float listH = h - 34f - footerH;
         Rect listRect = new Rect(x + 12f, listY, w - 24f, listH);
-        DrawBorderedBox(listRect, new Color(0.18f, 0.28f, 0.18f, 0.55f), new Color(0.03f, 0.05f, 0.03f, 0.75f), 1f);
+        _inv.DrawBorderedBox(listRect, new Color(0.18f, 0.28f, 0.18f, 0.55f), new Color(0.03f, 0.05f, 0.03f, 0.75f), 1f);
 
         if (_cart.Count == 0)
         {
@@ -480,7 +436,7 @@ public class TacticalShopUI : NetworkBehaviour
             {
                 CartItem line = _cart[i];
                 Rect row = new Rect(6f, rowY, innerW - 12f, rowH);
-                DrawBorderedBox(row, new Color(0.18f, 0.28f, 0.18f, 0.8f), new Color(0.06f, 0.09f, 0.06f, 0.9f), 1f);
+                _inv.DrawBorderedBox(row, new Color(0.18f, 0.28f, 0.18f, 0.8f), new Color(0.06f, 0.09f, 0.06f, 0.9f), 1f);
                 string itemName = line.entry != null && line.entry.itemData != null ? line.entry.itemData.itemName.ToUpper() : "UNKNOWN";
                 GUI.Label(new Rect(row.x + 10f, row.y + 6f, row.width - 130f, 22f), $"{itemName}  <color=#FFD700>x{line.quantity}</color>", _textLightStyle);
                 GUI.Label(new Rect(row.x + 10f, row.y + 30f, row.width - 130f, 20f), $"{GetLineItemCount(line)} PCS  •  ${GetLineCost(line):N0}", _textDimStyle);
@@ -504,7 +460,7 @@ public class TacticalShopUI : NetworkBehaviour
         GUI.Label(new Rect(x + 16f, fy + 54f, w - 32f, 22f), $"FUNDS AFTER: <color={afterHex}>${after:N0}</color>", _textDimStyle);
 
         Rect noticeBox = new Rect(x + 12f, fy + 84f, w - 24f, 32f);
-        DrawBorderedBox(noticeBox, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.05f, 0.07f, 0.05f, 0.85f), 1f);
+        _inv.DrawBorderedBox(noticeBox, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.05f, 0.07f, 0.05f, 0.85f), 1f);
         if (Time.time < _noticeTimer)
         {
             string hex = _noticeIsError ? "#FF4444" : "#5CD65C";
