@@ -2498,7 +2498,7 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.EndArea();
     }
 
-    private void DrawBorderedBox(Rect rect, Color borderCol, Color fillCol, float borderWidth = 1f)
+    internal void DrawBorderedBox(Rect rect, Color borderCol, Color fillCol, float borderWidth = 1f)
     {
         Color lastColor = GUI.color;
         GUI.color = fillCol; GUI.DrawTexture(rect, Texture2D.whiteTexture);
@@ -2514,7 +2514,7 @@ public class NetworkMenu : NetworkBehaviour
         GUI.color = lastColor;
     }
 
-    private Texture2D MakeTex(int width, int height, Color col)
+    internal Texture2D MakeTex(int width, int height, Color col)
     {
         Texture2D cached;
         // The cache key is only the colour, so the first size requested for a colour is reused.

@@ -20,7 +20,7 @@ public class PlayerStatsManager : MonoBehaviour
     private GUIStyle _modalOverlayStyle, _sectionBoxStyle;
     private GUIStyle _titleStyle, _subTitleStyle, _sectionLabelStyle, _labelStyle, _dimLabelStyle, _valueStyle;
     private GUIStyle _btnPrimary;
-    private Dictionary<Color, Texture2D> _texCache = new Dictionary<Color, Texture2D>();
+    private NetworkMenu _menu;
 
     private void Awake()
     {
@@ -161,6 +161,8 @@ public class PlayerStatsManager : MonoBehaviour
 
     private void InitStyles()
     {
+        // The panel is drawn by the NetworkMenu beside it, with its texture and box helpers.
+        if (_menu == null) _menu = GetComponent<NetworkMenu>();
         if (_stylesInit) return;
 
         // Same palette as NetworkMenu, so the panel reads as one of its modals.
@@ -170,8 +172,8 @@ public class PlayerStatsManager : MonoBehaviour
         Color brightText = new Color(0.96f, 0.98f, 0.96f, 1f);
         Color dimText = new Color(0.78f, 0.86f, 0.78f, 1f);
 
-        _modalOverlayStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, modalBg) } };
-        _sectionBoxStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.15f, 0.20f, 0.15f, 0.95f)) }, padding = new RectOffset(18, 18, 14, 14) };
+        _modalOverlayStyle = new GUIStyle(GUI.skin.box) { normal = { background = _menu.MakeTex(2, 2, modalBg) } };
+        _sectionBoxStyle = new GUIStyle(GUI.skin.box) { normal = { background = _menu.MakeTex(2, 2, new Color(0.15f, 0.20f, 0.15f, 0.95f)) }, padding = new RectOffset(18, 18, 14, 14) };
 
         _titleStyle = new GUIStyle(GUI.skin.label) { fontSize = 34, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = brightGold } };
         _subTitleStyle = new GUIStyle(GUI.skin.label) { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = accentGreen } };
@@ -182,9 +184,9 @@ public class PlayerStatsManager : MonoBehaviour
 
         _btnPrimary = new GUIStyle(GUI.skin.button)
         {
-            normal = { background = MakeTex(2, 2, new Color(0.85f, 0.65f, 0.18f, 1f)), textColor = Color.black },
-            hover = { background = MakeTex(2, 2, new Color(1.0f, 0.8f, 0.25f, 1f)), textColor = Color.black },
-            active = { background = MakeTex(2, 2, new Color(0.7f, 0.5f, 0.12f, 1f)), textColor = Color.black },
+            normal = { background = _menu.MakeTex(2, 2, new Color(0.85f, 0.65f, 0.18f, 1f)), textColor = Color.black },
+            hover = { background = _menu.MakeTex(2, 2, new Color(1.0f, 0.8f, 0.25f, 1f)), textColor = Color.black },
+            active = { background = _menu.MakeTex(2, 2, new Color(0.7f, 0.5f, 0.12f, 1f)), textColor = Color.black },
             fontSize = 22, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter
         };
 
@@ -203,7 +205,7 @@ public class PlayerStatsManager : MonoBehaviour
         GUI.Box(new Rect(0, 0, vw, vh), "", _modalOverlayStyle);
         float mw = Mathf.Min(1200f, vw - 80f); float mh = 780f;
         Rect mRect = new Rect((vw - mw) * 0.5f, (vh - mh) * 0.5f, mw, mh);
-        DrawBorderedBox(mRect, new Color(0.25f, 0.35f, 0.25f, 0.9f), new Color(0.08f, 0.11f, 0.08f, 0.98f), 2f);
+        _menu.DrawBorderedBox(mRect, new Color(0.25f, 0.35f, 0.25f, 0.9f), new Color(0.08f, 0.11f, 0.08f, 0.98f), 2f);
 
         GUILayout.BeginArea(new Rect(mRect.x + 25f, mRect.y + 20f, mRect.width - 50f, mRect.height - 40f));
         GUILayout.Label("OPERATIVE SERVICE RECORD", _titleStyle);
@@ -270,30 +272,6 @@ public class PlayerStatsManager : MonoBehaviour
         string top = PlayerStatsData.GetTopKey(list);
         if (top == "NONE") return top;
         return top.Replace('_', ' ').ToUpper() + " (" + PlayerStatsData.GetValue(list, top).ToString("N0") + ")";
-    }
-
-    private void DrawBorderedBox(Rect rect, Color borderCol, Color fillCol, float borderWidth = 1f)
-    {
-        Color lastColor = GUI.color;
-        GUI.color = fillCol; GUI.DrawTexture(rect, Texture2D.whiteTexture);
-        if (borderCol != Color.clear && borderWidth > 0f)
-        {
-            GUI.color = borderCol;
-            GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width, borderWidth), Texture2D.whiteTexture);
-            GUI.DrawTexture(new Rect(rect.x, rect.y + rect.height - borderWidth, rect.width, borderWidth), Texture2D.whiteTexture);
-            GUI.DrawTexture(new Rect(rect.x, rect.y, borderWidth, rect.height), Texture2D.whiteTexture);
-            GUI.DrawTexture(new Rect(rect.x + rect.width - borderWidth, rect.y, borderWidth, rect.height), Texture2D.whiteTexture);
-        }
-        GUI.color = lastColor;
-    }
-
-    private Texture2D MakeTex(int width, int height, Color col)
-    {
-        Texture2D cached;
-        if (_texCache.TryGetValue(col, out cached) && cached != null) return cached;
-        Color[] pixels = new Color[width * height]; for (int i = 0; i < pixels.Length; i++) pixels[i] = col;
-        Texture2D result = new Texture2D(width, height); result.SetPixels(pixels); result.Apply();
-        _texCache[col] = result; return result;
     }
 
     #endregion
