@@ -240,6 +240,7 @@ namespace Highway.Play
             Sight.attachmentArchetype = AttachmentArchetype.Sight;
             Sight.adsZoomMultiplier = 2f;
             Sight.adsSpeedModifier = 0.95f;
+            Sight.showCrosshairInADS = true;
             Sight.attachmentViewPrefab = ViewPrefab("View_Red_Dot_Sight", Sight.icon);
             Flashlight = Item<ItemData>("Tactical Flashlight", ItemType.Attachment, 1, 1, 250);
             Flashlight.attachmentArchetype = AttachmentArchetype.Laser;

@@ -103,6 +103,7 @@ namespace Highway.Play
 
             GameObject pickup = UnityEngine.Object.Instantiate(Content.Medkit.dropPrefab, new Vector3(-2f, 0.3f, 6f), Quaternion.identity);
             pickup.name = "Pickup_Medkit";
+            pickup.GetComponent<PickupItem>().ammo.Value = Content.Medkit.maxCapacity;
 
             GameObject vehicle = Inactive("Vehicle");
             vehicle.transform.position = new Vector3(5f, 0f, 25f);

@@ -109,7 +109,12 @@ public class EnemyAI : NetworkBehaviour
     {
         if (NetworkManager.Singleton == null || attackerClientId != NetworkManager.Singleton.LocalClientId) return;
         MatchDebriefManager.RegisterKill();
-        PlayerStatsManager.RecordKill(tierName);
+
+        // The kill also counts for the weapon in hand and the biome the player is in.
+        NetworkObject player = NetworkManager.Singleton.SpawnManager != null ? NetworkManager.Singleton.SpawnManager.GetLocalPlayerObject() : null;
+        InventoryItem weapon = player != null ? player.GetComponent<PlayerCombat>().GetActiveWeapon() : null;
+        string biome = HighwayAtmosphere.Instance != null ? HighwayAtmosphere.Instance.CurrentBiome.ToString() : null;
+        PlayerStatsManager.RecordKill(tierName, weapon != null ? weapon.data.itemName : null, biome);
     }
 
     private IEnumerator DespawnAfterDelay()

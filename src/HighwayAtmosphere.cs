@@ -40,6 +40,7 @@ public class HighwayAtmosphere : MonoBehaviour
     /// Outskirts at noon.
     /// </summary>
     private BiomeType _currentBiome;
+    public BiomeType CurrentBiome => _currentBiome;
 
     private void Awake()
     {

@@ -341,6 +341,12 @@ public class PlayerCombat : NetworkBehaviour
 
         if (IsMatchLost.Value)
         {
+            // The server records the death; the owner only hears it, once.
+            if (currentHP.Value <= 0 && !_isDead)
+            {
+                _isDead = true;
+                if (_soundManager != null) _soundManager.ExecuteAction(PlayerSoundManager.ActionSound.Death);
+            }
             isADS = false;
             _wasADS = false;
             aimSettleTimer = 0f;

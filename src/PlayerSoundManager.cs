@@ -85,6 +85,7 @@ public class PlayerSoundManager : NetworkBehaviour
     {
         PlayerProfileData p = EconomyManager.Profile;
         float mix = p != null ? (IsOwner ? p.myHitVol : p.teamHitVol) : 1f;
+        if (p != null && sound == ActionSound.Vault) mix = IsOwner ? p.myMoveVol : p.teamMoveVol; // vault and slide are movement
         Play(OwnSource(IsOwner), ClipAt(actionClips, (int)sound), mix);
     }
 

@@ -132,11 +132,13 @@ public class PlayerStatsManager : MonoBehaviour
         SaveStats();
     }
 
-    public static void RecordKill(string tierName)
+    public static void RecordKill(string tierName, string weaponName, string biomeName)
     {
         PlayerStatsData d = Data;
         d.totalEnemiesKilled++;
         Tally(d.tierKills, tierName);
+        Tally(d.weaponKills, weaponName);
+        Tally(d.biomeKills, biomeName);
         SaveStats();
     }
 

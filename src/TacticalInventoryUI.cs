@@ -1889,9 +1889,9 @@ public class TacticalInventoryUI : NetworkBehaviour
                 if (_draggedItem.data.caliber == msw.data.caliber) 
                 { 
                     if (msw.currentAmmo < msw.data.maxCapacity) { ReturnItem(); StartAction(ActionType.LoadMag, msw, _draggedItem); smolDone = true; }
-                    else Notify("MAGAZINE IS ALREADY FULL!");
+                    else { Notify("MAGAZINE IS ALREADY FULL!"); ReturnItem(); smolDone = true; }
                 }
-                else Notify("CALIBER MISMATCH!");
+                else { Notify("CALIBER MISMATCH!"); ReturnItem(); smolDone = true; }
             }
             else if (hoveredItem.data.type == ItemType.Weapon)
             {
@@ -1901,11 +1901,11 @@ public class TacticalInventoryUI : NetworkBehaviour
                     if (_draggedItem.data.caliber == hoveredItem.data.caliber) 
                     { 
                         if (hoveredItem.currentAmmo < hoveredItem.data.maxCapacity) { ReturnItem(); StartAction(ActionType.LoadMag, hoveredItem, _draggedItem); smolDone = true; }
-                        else Notify("WEAPON IS ALREADY FULL!");
+                        else { Notify("WEAPON IS ALREADY FULL!"); ReturnItem(); smolDone = true; }
                     }
-                    else Notify("CALIBER MISMATCH!");
+                    else { Notify("CALIBER MISMATCH!"); ReturnItem(); smolDone = true; }
                 }
-                else Notify("DETACH MAGAZINE TO LOAD AMMO!");
+                else { Notify("DETACH MAGAZINE TO LOAD AMMO!"); ReturnItem(); smolDone = true; }
             }
         }
         else if (hoveredItem != null && hoveredItem.data != null && _draggedItem.data.type == ItemType.Magazine && hoveredItem.data.type == ItemType.Weapon)
@@ -1913,13 +1913,13 @@ public class TacticalInventoryUI : NetworkBehaviour
             WeaponData wd = hoveredItem.data as WeaponData;
             if (wd != null && wd.noMagazineRequired)
             {
-                Notify("THIS WEAPON DOES NOT ACCEPT MAGAZINES!");
+                Notify("THIS WEAPON DOES NOT ACCEPT MAGAZINES!"); ReturnItem(); smolDone = true;
             }
             else if (_draggedItem.data.caliber == hoveredItem.data.caliber)
             {
                 ReturnItem(); StartAction(ActionType.InsertMag, hoveredItem, _draggedItem); smolDone = true;
             }
-            else Notify("CALIBER MISMATCH!");
+            else { Notify("CALIBER MISMATCH!"); ReturnItem(); smolDone = true; }
         }
 
         if (!smolDone)

@@ -45,6 +45,7 @@ public class VehicleAudio : MonoBehaviour
 
     static AudioListener _cachedListener;
     float _distanceCheckTimer;
+    bool _isOutOfRange;
 
     private void Awake()
     {
@@ -93,12 +94,11 @@ public class VehicleAudio : MonoBehaviour
                 float sqrDist = (_cachedListener.transform.position - transform.position).sqrMagnitude;
                 float sqrMax = maxDistance * maxDistance;
 
-                if (sqrDist > sqrMax)
+                _isOutOfRange = sqrDist > sqrMax;
+                if (_isOutOfRange)
                 {
                     // Далеко — глушим чтобы не считать звуковой DSP
                     if (_audioSource.isPlaying) _audioSource.Stop();
-                    // Returning here also skips the radio logic, so radio pauses do not advance
-                    // while out of range.
                     return;
                 }
                 else
@@ -114,7 +114,8 @@ public class VehicleAudio : MonoBehaviour
 
             UpdateVolume();
         }
-        if (_activeType == VehicleSoundType.Radio)
+        // Out of range the radio logic is skipped every frame, so radio pauses do not advance.
+        if (_activeType == VehicleSoundType.Radio && !_isOutOfRange)
         {
             HandleRadioLogic();
         }

@@ -259,6 +259,7 @@ public class CombatTests : SceneTest
     [Fact]
     public void EnemiesBleedAndDieByTierAndArmourCreditTheKillAndDespawn()
     {
+        NetworkMenu.EnabledBiomeMask = 1 << (int)BiomeType.AridDesert;
         Deploy();
         EnemyAI rebel = SpawnEnemy(0f, 10f, EnemyAI.EnemyTier.Tier1_Rebel);
         Engine.Wait(1.1f);
@@ -274,6 +275,8 @@ public class CombatTests : SceneTest
         Assert.Equal(EnemyAI.ActionState.Dead, rebel.currentAction.Value);
         Assert.Equal(1, MatchDebriefManager.MatchKills);
         Assert.Equal(1, PlayerStatsData.GetValue(Stats().tierKills, "Tier1_Rebel"));
+        Assert.Equal(1, PlayerStatsData.GetValue(Stats().weaponKills, "M4 Carbine"));
+        Assert.Equal(1, PlayerStatsData.GetValue(Stats().biomeKills, "AridDesert"));
         Engine.Wait(3.5f);
         Assert.True(rebel != null);
         Engine.Wait(0.6f);
@@ -363,10 +366,11 @@ public class CombatTests : SceneTest
         Engine.Wait(2f);
         Assert.Equal(91f, combat.currentHP.Value, 1);
 
-        // Alone, reaching 0 loses the match (no one could revive) and records a death.
-        Engine.Wait(31f);
+        // Alone, reaching 0 loses the match (no one could revive), records a death and plays it once.
+        var heard = Run(31 * 60);
         Assert.True(PlayerCombat.IsMatchLost.Value && !combat.isDowned.Value);
         Assert.Equal(1, Stats().totalDeaths);
+        Assert.Single(heard, s => s.clip.name == "action_Death");
         Assert.Empty(Engine.Exceptions);
     }
 

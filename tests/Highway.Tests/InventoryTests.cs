@@ -250,6 +250,15 @@ public class InventoryTests : SceneTest
         Key(KeyCode.Alpha1);
         Assert.Equal(">> RUCK ORGANIZED & COMPACTED [1]", Notice());
         Assert.Equal((0, 0), (shotgun.gridX, shotgun.gridY));
+
+        // A refused load keeps its own notice and puts the item back.
+        Drag(CellOf(b2), CellOf(mag));
+        Assert.Equal(">> MAGAZINE IS ALREADY FULL!", Notice());
+        Assert.Contains(b2, _inv.backpackItems);
+        InventoryItem pistolMag = _inv.backpackItems.First(i => i.data == Content.PistolMag);
+        Drag(CellOf(pistolMag), Primary);
+        Assert.Equal(">> CALIBER MISMATCH!", Notice());
+        Assert.Contains(pistolMag, _inv.backpackItems);
         Assert.Empty(Engine.Exceptions);
     }
 

@@ -552,7 +552,6 @@ public class PlayerTests : SceneTest
         Engine.Step(2);
         Assert.False(OnScreen("[ + ]"));
 
-        Highway.Play.Content.Sight.showCrosshairInADS = true;
         rifle.attachments[0] = new InventoryItem(Highway.Play.Content.Sight, 0, 0);
         Engine.Step(1);
         Assert.True(OnScreen("[ + ]"));
@@ -606,7 +605,7 @@ public class PlayerTests : SceneTest
         Hold(KeyCode.LeftShift);
         Engine.Wait(1f);
         CommandShell.PressKey(KeyCode.LeftControl);
-        Assert.Equal(0.4f, Shot(AudioSystem.OneShots, "action_Vault").volume, 3);
+        Assert.Equal(0.5f, Shot(AudioSystem.OneShots, "action_Vault").volume, 3);
         Release(KeyCode.W, KeyCode.LeftShift);
     }
 

@@ -232,6 +232,13 @@ public class WorldTests : SceneTest
         Assert.InRange(pause / 60f, 3.9f, 15.1f);
         Assert.StartsWith("vehicle_Radio", source.clip.name);
 
+        // Out of range the radio stays off on every frame: its pauses do not run on.
+        listener.position = new Vector3(0f, 1.7f, 70f);
+        Engine.Wait(0.3f);
+        int heard = 0;
+        for (int i = 0; i < 960; i++) { Engine.Step(1); if (source.isPlaying) heard++; }
+        Assert.Equal(0, heard);
+
         vehicle.radioChance = 0f;
         vehicle.transform.position = new Vector3(5f, 0f, 15f);
         Engine.Step(1);
