@@ -368,7 +368,7 @@ public class GachaUI : MonoBehaviour
 
         // Sorts a copy so the asset's own order stays untouched. List.Sort is not stable, so cards
         // of equal rarity can appear in any order.
-        List<GachaItemEntry> lootPool = new List<GachaItemEntry>(currentBanner.lootPool ?? new List<GachaItemEntry>());
+        List<GachaItemEntry> lootPool = new List<GachaItemEntry>(currentBanner.lootPool);
         // Sort items by rarity level so the rarest items come first in the grid
         lootPool.Sort((a, b) => ((int)b.rarity).CompareTo((int)a.rarity));
 

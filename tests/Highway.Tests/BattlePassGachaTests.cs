@@ -136,11 +136,10 @@ public class BattlePassGachaTests : SceneTest
         Engine.Step(1);
         Assert.True(OnScreen("COST: $1,000"));
 
-        // A second banner, without a loot pool.
+        // A second banner, with an empty loot pool.
         GachaUI gacha = UnityEngine.Object.FindFirstObjectByType<GachaUI>();
         GachaBannerData market = ScriptableObject.CreateInstance<GachaBannerData>();
         market.bannerTitle = "Black Market";
-        market.lootPool = null;
         gacha.allBanners = new[] { gacha.allBanners[0], market };
         Engine.Wait(5.9f);
         Assert.True(OnScreen("SUPPLY REQUISITION // REQUISITION"));
