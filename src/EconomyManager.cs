@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
@@ -31,11 +30,6 @@ public class EconomyManager : MonoBehaviour
         if (Profile == null) LoadProfile();
     }
 
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
-    }
-
     // Always leaves a non-null Profile with no null list.
     public static void LoadProfile()
     {
@@ -43,17 +37,8 @@ public class EconomyManager : MonoBehaviour
         string path = ProfilePath;
         if (File.Exists(path))
         {
-            try
-            {
-                string json = File.ReadAllText(path);
-                if (!string.IsNullOrWhiteSpace(json)) loaded = JsonUtility.FromJson<PlayerProfileData>(json);
-            }
-            catch (Exception e)
-            {
-                // A damaged file gives a fresh profile rather than no profile.
-                Debug.LogWarning("[Economy] Could not read profile.json: " + e.Message);
-                loaded = null;
-            }
+            string json = File.ReadAllText(path);
+            if (!string.IsNullOrWhiteSpace(json)) loaded = JsonUtility.FromJson<PlayerProfileData>(json);
         }
 
         Profile = loaded ?? new PlayerProfileData();
@@ -64,20 +49,12 @@ public class EconomyManager : MonoBehaviour
     {
         if (Profile == null) return;
         EnsureLists(Profile);
-        try
-        {
-            Directory.CreateDirectory(Application.persistentDataPath);
-            File.WriteAllText(ProfilePath, JsonUtility.ToJson(Profile, true));
-        }
-        catch (Exception e)
-        {
-            Debug.LogWarning("[Economy] Could not save profile.json: " + e.Message);
-        }
+        Directory.CreateDirectory(Application.persistentDataPath);
+        File.WriteAllText(ProfilePath, JsonUtility.ToJson(Profile, true));
     }
 
     public void AddMoneyLocal(int amount)
     {
-        if (Profile == null) LoadProfile();
         Profile.totalMoney += amount;
         SaveProfile();
     }
@@ -85,9 +62,6 @@ public class EconomyManager : MonoBehaviour
     // Every full 1500 XP becomes a level, up to MAX RANK (999).
     public void AddXPLocal(int amount)
     {
-        if (Profile == null) LoadProfile();
-        if (Profile.currentLevel < 1) Profile.currentLevel = 1;
-
         Profile.currentXP = Mathf.Max(0, Profile.currentXP + amount);
         while (Profile.currentXP >= XP_PER_LEVEL && Profile.currentLevel < MAX_LEVEL)
         {

@@ -80,9 +80,7 @@ public static class GachaRoller
 
         SpinResult result = new SpinResult { entry = picked };
 
-        if (EconomyManager.Profile == null) EconomyManager.LoadProfile();
         PlayerProfileData p = EconomyManager.Profile;
-        if (p.unlockedSkins == null) p.unlockedSkins = new List<string>();
 
         string key = GetUnlockKey(picked);
         if (!string.IsNullOrEmpty(key) && p.unlockedSkins.Contains(key))

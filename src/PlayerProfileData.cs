@@ -75,7 +75,6 @@ public class PlayerProfileData
 
     public void SetEquippedSkinId(string operatorName, string skinId)
     {
-        if (equippedSkins == null) equippedSkins = new List<EquippedSkinEntry>();
         SetEntry(equippedSkins, operatorName, skinId);
     }
 
@@ -86,13 +85,12 @@ public class PlayerProfileData
 
     public void SetEquippedWeaponSkinId(string weaponItemName, string skinId)
     {
-        if (equippedWeaponSkins == null) equippedWeaponSkins = new List<EquippedSkinEntry>();
         SetEntry(equippedWeaponSkins, weaponItemName, skinId);
     }
 
     private static string GetEntry(List<EquippedSkinEntry> list, string key, string fallback)
     {
-        if (list == null || key == null) return fallback;
+        if (key == null) return fallback;
         foreach (var entry in list)
         {
             if (entry != null && entry.key == key)

@@ -49,51 +49,26 @@ public class PlayerStatsManager : MonoBehaviour
     public static void LoadStats()
     {
         _stats = null;
-        try
-        {
-            string path = StatsPath;
-            if (System.IO.File.Exists(path)) _stats = JsonUtility.FromJson<PlayerStatsData>(System.IO.File.ReadAllText(path));
-        }
-        catch (System.Exception)
-        {
-            // An unreadable file starts a fresh record rather than blocking the menu.
-            _stats = null;
-        }
+        string path = StatsPath;
+        if (System.IO.File.Exists(path)) _stats = JsonUtility.FromJson<PlayerStatsData>(System.IO.File.ReadAllText(path));
 
         if (_stats == null) _stats = new PlayerStatsData();
-
-        // A file written by an older build may lack tallies; no list is left null.
-        if (_stats.weaponShots == null) _stats.weaponShots = new List<StatEntry>();
-        if (_stats.weaponKills == null) _stats.weaponKills = new List<StatEntry>();
-        if (_stats.tierKills == null) _stats.tierKills = new List<StatEntry>();
-        if (_stats.biomeKills == null) _stats.biomeKills = new List<StatEntry>();
-        if (_stats.itemsBought == null) _stats.itemsBought = new List<StatEntry>();
-        if (_stats.operatorDeployments == null) _stats.operatorDeployments = new List<StatEntry>();
     }
 
     private static void SaveStats()
     {
         if (_stats == null) return;
-        try
-        {
-            string dir = Application.persistentDataPath;
-            if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
-            System.IO.File.WriteAllText(StatsPath, JsonUtility.ToJson(_stats, true));
-        }
-        catch (System.Exception)
-        {
-            // A failed write keeps the record in memory; the next record tries again.
-        }
+        string dir = Application.persistentDataPath;
+        if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
+        System.IO.File.WriteAllText(StatsPath, JsonUtility.ToJson(_stats, true));
     }
 
     #endregion
 
     #region Records
 
-    // Empty names still count toward the totals but are kept out of the tallies.
     private static void Tally(List<StatEntry> list, string key, int amount = 1)
     {
-        if (string.IsNullOrEmpty(key)) return;
         PlayerStatsData.Increment(list, key, amount);
     }
 
@@ -115,7 +90,6 @@ public class PlayerStatsManager : MonoBehaviour
 
     public static void RecordDistance(float meters)
     {
-        if (meters <= 0f) return;
         Data.totalDistanceMeters += meters;
         SaveStats();
     }
