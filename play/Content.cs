@@ -316,7 +316,7 @@ namespace Highway.Play
                 {
                     new BattlePassReward { rewardId = "BP1_M4_TIGER", rewardName = "TIGER STRIPE M4", price = 500, skinId = "m4_tiger", weaponData = Rifle, indexNumber = 1 },
                     new BattlePassReward { rewardId = "BP1_VIPER_DESERT", rewardName = "DESERT HAWK", price = 800, skinId = "viper_desert", operatorData = viper, indexNumber = 2 },
-                    new BattlePassReward { rewardId = "BP1_P226_GOLD", rewardName = "GOLD P226", price = 1200, skinId = "p226_gold", weaponData = Pistol, indexNumber = 3, isFeatured = true }
+                    new BattlePassReward { rewardId = "BP1_P226_GOLD", rewardName = "GOLD P226", price = 1200, skinId = "p226_gold", weaponData = Pistol, indexNumber = 3 }
                 }
             };
 

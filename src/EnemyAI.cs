@@ -21,10 +21,6 @@ public class EnemyAI : NetworkBehaviour
     public float spawnDuration = 1f;
     public float despawnDelay = 4f;
 
-    [Header("--- ЗВУК ---")]
-    public float soundMinDistance = 2f;
-    public float soundMaxDistance = 50f;
-
     public NetworkVariable<EnemyArchetype> archetype = new NetworkVariable<EnemyArchetype>(EnemyArchetype.Soldier);
     public NetworkVariable<ActionState> currentAction = new NetworkVariable<ActionState>(ActionState.Spawning);
     public NetworkVariable<EnemyTier> currentTier = new NetworkVariable<EnemyTier>(EnemyTier.Tier1_Rebel);
@@ -153,9 +149,6 @@ public class EnemyAI : NetworkBehaviour
             _audio = gameObject.AddComponent<AudioSource>();
             _audio.playOnAwake = false;
             _audio.spatialBlend = 1f;
-            _audio.rolloffMode = AudioRolloffMode.Linear;
-            _audio.minDistance = soundMinDistance;
-            _audio.maxDistance = soundMaxDistance;
         }
 
         float volume = 1f;

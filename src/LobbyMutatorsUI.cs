@@ -46,22 +46,22 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Label(">> COMBAT CHALLENGES", settingsLabelStyle);
         GUILayout.Space(6f);
         GUI.enabled = lastEnabled && canEdit;
-        if (DrawToggle(NetworkMenu.ChallengeNoCivilianCasualties, "NO CIVILIAN CASUALTIES", "A civilian death fails the operation.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.ChallengeNoCivilianCasualties, "NO CIVILIAN CASUALTIES", labelStyle))
         {
             NetworkMenu.ChallengeNoCivilianCasualties = !NetworkMenu.ChallengeNoCivilianCasualties;
             Broadcast();
         }
-        if (DrawToggle(NetworkMenu.ChallengeTier1Only, "TIER 1 ONLY (REBELS)", "Only rebel squads hold the highway.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.ChallengeTier1Only, "TIER 1 ONLY (REBELS)", labelStyle))
         {
             NetworkMenu.ChallengeTier1Only = !NetworkMenu.ChallengeTier1Only;
             Broadcast();
         }
-        if (DrawToggle(NetworkMenu.ChallengeTier2Only, "TIER 2 ONLY (MERCENARIES)", "Only mercenary contractors spawn.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.ChallengeTier2Only, "TIER 2 ONLY (MERCENARIES)", labelStyle))
         {
             NetworkMenu.ChallengeTier2Only = !NetworkMenu.ChallengeTier2Only;
             Broadcast();
         }
-        if (DrawToggle(NetworkMenu.ChallengeTier3Only, "TIER 3 ONLY (ELITES)", "Only elite operators spawn.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.ChallengeTier3Only, "TIER 3 ONLY (ELITES)", labelStyle))
         {
             NetworkMenu.ChallengeTier3Only = !NetworkMenu.ChallengeTier3Only;
             Broadcast();
@@ -76,27 +76,27 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Label(">> SESSION MUTATORS", settingsLabelStyle);
         GUILayout.Space(6f);
         GUI.enabled = lastEnabled && canEdit;
-        if (DrawToggle(NetworkMenu.MutatorIncreasedSpeed, "INCREASED SPEED", "Operatives move 50% faster.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.MutatorIncreasedSpeed, "INCREASED SPEED", labelStyle))
         {
             NetworkMenu.MutatorIncreasedSpeed = !NetworkMenu.MutatorIncreasedSpeed;
             Broadcast();
         }
-        if (DrawToggle(NetworkMenu.MutatorAllEnemies, "ALL HOSTILES", "No civilians on the road.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.MutatorAllEnemies, "ALL HOSTILES", labelStyle))
         {
             NetworkMenu.MutatorAllEnemies = !NetworkMenu.MutatorAllEnemies;
             Broadcast();
         }
-        if (DrawToggle(NetworkMenu.MutatorPerpetualSun, "PERPETUAL SUN", "The clock holds at noon.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.MutatorPerpetualSun, "PERPETUAL SUN", labelStyle))
         {
             NetworkMenu.MutatorPerpetualSun = !NetworkMenu.MutatorPerpetualSun;
             Broadcast();
         }
-        if (DrawToggle(NetworkMenu.MutatorPerpetualNight, "PERPETUAL NIGHT", "The clock holds at midnight.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.MutatorPerpetualNight, "PERPETUAL NIGHT", labelStyle))
         {
             NetworkMenu.MutatorPerpetualNight = !NetworkMenu.MutatorPerpetualNight;
             Broadcast();
         }
-        if (DrawToggle(NetworkMenu.MutatorDisableSurvival, "DISABLE SURVIVAL", "No hunger or thirst decay.", labelStyle, dimLabelStyle) && canEdit)
+        if (DrawToggle(NetworkMenu.MutatorDisableSurvival, "DISABLE SURVIVAL", labelStyle))
         {
             NetworkMenu.MutatorDisableSurvival = !NetworkMenu.MutatorDisableSurvival;
             Broadcast();
@@ -119,7 +119,7 @@ public class LobbyMutatorsUI : MonoBehaviour
             bool isOn = (NetworkMenu.EnabledBiomeMask & bit) != 0;
             biomeCount++;
             if (isOn) enabledCount++;
-            if (GUILayout.Button((isOn ? "[X] " : "[ ] ") + SplitName(biome.ToString()), labelStyle) && canEdit)
+            if (GUILayout.Button((isOn ? "[X] " : "[ ] ") + SplitName(biome.ToString()), labelStyle))
             {
                 NetworkMenu.EnabledBiomeMask ^= bit;
                 Broadcast();
@@ -135,10 +135,9 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.EndHorizontal();
     }
 
-    private bool DrawToggle(bool value, string title, string description, GUIStyle labelStyle, GUIStyle dimStyle)
+    private bool DrawToggle(bool value, string title, GUIStyle labelStyle)
     {
         bool clicked = GUILayout.Button((value ? "[X] " : "[ ] ") + title, labelStyle);
-        GUILayout.Label("      " + description, dimStyle);
         GUILayout.Space(8f);
         return clicked;
     }

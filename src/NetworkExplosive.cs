@@ -104,9 +104,6 @@ public class NetworkExplosive : NetworkBehaviour
             soundObj.transform.position = center;
             AudioSource src = soundObj.AddComponent<AudioSource>();
             src.spatialBlend = 1f;
-            src.rolloffMode = AudioRolloffMode.Linear;
-            src.minDistance = 3f;
-            src.maxDistance = 80f;
             src.clip = _data.explosionSound;
             src.volume = EconomyManager.Profile != null ? EconomyManager.Profile.worldEnvVol : 1f;
             src.Play();

@@ -87,13 +87,6 @@ public class TacticalShopUI : NetworkBehaviour
         return total;
     }
 
-    private int GetCartItemCount()
-    {
-        int count = 0;
-        foreach (CartItem line in _cart) count += GetLineItemCount(line);
-        return count;
-    }
-
     private void AddToCart(int tabIndex, int itemIndex, ShopEntry entry)
     {
         CartItem existing = _cart.Find(c => c.entry == entry);
@@ -121,8 +114,6 @@ public class TacticalShopUI : NetworkBehaviour
         _notice = text;
         _noticeIsError = isError;
         _noticeTimer = Time.time + 3f;
-        // The inventory shows the same line once the player goes back to it.
-        if (_inv != null) _inv.Notify(text);
     }
 
     private void Checkout()
@@ -186,8 +177,7 @@ public class TacticalShopUI : NetworkBehaviour
             PlayerStatsManager.RecordPurchase(line.entry.itemData.itemName, GetLineItemCount(line), GetLineCost(line));
         }
 
-        PlayerSoundManager snd = GetComponent<PlayerSoundManager>();
-        if (snd != null) snd.PlayUISound(PlayerSoundManager.UISound.Buy);
+        if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Buy);
 
         int bought = placed.Count;
         _cart.Clear();
@@ -335,7 +325,7 @@ public class TacticalShopUI : NetworkBehaviour
         float bodyBottom = pY + panelH - 24f;
 
         DrawOffersColumn(offersX, bodyY, offersW, bodyBottom - bodyY);
-        DrawCartColumn(cartX, bodyY, cartW, bodyBottom - bodyY, funds);
+        DrawCartColumn(cartX, bodyY, cartW, bodyBottom - bodyY);
 
         if (goBack) GoBack();
     }
@@ -407,7 +397,7 @@ public class TacticalShopUI : NetworkBehaviour
         GUI.EndScrollView();
     }
 
-    private void DrawCartColumn(float x, float y, float w, float h, int funds)
+    private void DrawCartColumn(float x, float y, float w, float h)
     {
         _inv.DrawBorderedBox(new Rect(x, y, w, h), new Color(0.24f, 0.38f, 0.24f, 0.95f), new Color(0.04f, 0.06f, 0.04f, 0.92f), 2f);
         GUI.Label(new Rect(x + 16f, y + 10f, w - 32f, 18f), "// REQUISITION CART", _slotHeaderStyle);
@@ -452,12 +442,8 @@ public class TacticalShopUI : NetworkBehaviour
         }
 
         int total = GetCartTotal();
-        int after = funds - total;
         float fy = listY + listH + 12f;
-        GUI.Label(new Rect(x + 16f, fy, w - 32f, 22f), $"ITEMS: {GetCartItemCount()}", _textLightStyle);
         GUI.Label(new Rect(x + 16f, fy + 26f, w - 32f, 24f), $"TOTAL: <color=#FFD700>${total:N0}</color>", _headerKhakiStyle);
-        string afterHex = after >= 0 ? "#5CD65C" : "#FF4444";
-        GUI.Label(new Rect(x + 16f, fy + 54f, w - 32f, 22f), $"FUNDS AFTER: <color={afterHex}>${after:N0}</color>", _textDimStyle);
 
         Rect noticeBox = new Rect(x + 12f, fy + 84f, w - 24f, 32f);
         _inv.DrawBorderedBox(noticeBox, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.05f, 0.07f, 0.05f, 0.85f), 1f);
@@ -465,10 +451,6 @@ public class TacticalShopUI : NetworkBehaviour
         {
             string hex = _noticeIsError ? "#FF4444" : "#5CD65C";
             GUI.Label(new Rect(noticeBox.x + 12f, noticeBox.y + 6f, noticeBox.width - 24f, 22f), $"<color={hex}>>> {_notice}</color>", _textLightStyle);
-        }
-        else
-        {
-            GUI.Label(new Rect(noticeBox.x + 12f, noticeBox.y + 6f, noticeBox.width - 24f, 22f), "DEPOT READY // ADD OFFERS, THEN CHECKOUT", _textDimStyle);
         }
 
         if (DrawBtn(new Rect(x + 12f, fy + 128f, w - 24f, 50f), "CHECKOUT", _buyBtnStyle, "btn_shop_checkout"))
