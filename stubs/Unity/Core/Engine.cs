@@ -264,11 +264,8 @@ namespace UnityEngine
     {
         public static bool Quiet;
         public static void Log(object message) { if (!Quiet) Console.Error.WriteLine(message); }
-        public static void Log(object message, Object context) { Log(message); }
         public static void LogWarning(object message) { Log("Warning: " + message); }
-        public static void LogWarning(object message, Object context) { LogWarning(message); }
         public static void LogError(object message) { Log("Error: " + message); }
-        public static void LogError(object message, Object context) { LogError(message); }
         public static void LogException(Exception e)
         {
             Engine.Exceptions.Add(e);

@@ -19,14 +19,13 @@ namespace UnityEngine
 {
     public static class PlayerPrefs
     {
-        // key -> int, float or string; a key holds one type, as in Unity
-        private static Dictionary<string, object> s_Values;
+        private static Dictionary<string, int> s_Values;
         private static string s_LoadedFrom;
 
         private static string FilePath { get { return Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"); } }
 
         /// Read on first use, and again whenever persistentDataPath has changed.
-        private static Dictionary<string, object> Values
+        private static Dictionary<string, int> Values
         {
             get
             {
@@ -36,7 +35,7 @@ namespace UnityEngine
             }
         }
 
-        public static int GetInt(string key, int defaultValue) { return Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue; }
+        public static int GetInt(string key, int defaultValue) { return Values.TryGetValue(key, out int v) ? v : defaultValue; }
 
         public static void SetInt(string key, int value) { Values[key] = value; Save(); }
 
@@ -50,28 +49,16 @@ namespace UnityEngine
             using (var w = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
             {
                 w.WriteStartObject();
-                foreach (var group in new[] { "ints", "floats", "strings" })
-                {
-                    w.WriteStartObject(group);
-                    foreach (var pair in values)
-                    {
-                        if (group == "ints" && pair.Value is int i) w.WriteNumber(pair.Key, i);
-                        else if (group == "floats" && pair.Value is float f)
-                        {
-                            if (float.IsFinite(f)) w.WriteNumber(pair.Key, f);
-                            else w.WriteString(pair.Key, f.ToString(CultureInfo.InvariantCulture));
-                        }
-                        else if (group == "strings" && pair.Value is string s) w.WriteString(pair.Key, s);
-                    }
-                    w.WriteEndObject();
-                }
+                w.WriteStartObject("ints");
+                foreach (var pair in values) w.WriteNumber(pair.Key, pair.Value);
+                w.WriteEndObject();
                 w.WriteEndObject();
             }
         }
 
-        private static Dictionary<string, object> Load(string path)
+        private static Dictionary<string, int> Load(string path)
         {
-            var values = new Dictionary<string, object>();
+            var values = new Dictionary<string, int>();
             if (!File.Exists(path)) return values;
             try
             {
@@ -84,10 +71,6 @@ namespace UnityEngine
                         foreach (var p in group.Value.EnumerateObject())
                         {
                             if (group.Name == "ints" && p.Value.TryGetInt32(out int i)) values[p.Name] = i;
-                            else if (group.Name == "floats" && p.Value.ValueKind == JsonValueKind.Number) values[p.Name] = p.Value.GetSingle();
-                            else if (group.Name == "floats" && p.Value.ValueKind == JsonValueKind.String
-                                     && float.TryParse(p.Value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) values[p.Name] = f;
-                            else if (group.Name == "strings" && p.Value.ValueKind == JsonValueKind.String) values[p.Name] = p.Value.GetString();
                         }
                     }
                 }

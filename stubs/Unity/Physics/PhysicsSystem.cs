@@ -24,10 +24,6 @@ namespace UnityEngine
             {
                 if (!Object.IsAlive(rb) || rb.isKinematic || !rb.gameObject.activeInHierarchy) continue;
                 if (rb.useGravity) rb.m_Velocity += Physics.gravity * dt;
-                var c = rb.constraints;
-                if ((c & RigidbodyConstraints.FreezePositionX) != 0) rb.m_Velocity.x = 0f;
-                if ((c & RigidbodyConstraints.FreezePositionY) != 0) rb.m_Velocity.y = 0f;
-                if ((c & RigidbodyConstraints.FreezePositionZ) != 0) rb.m_Velocity.z = 0f;
 
                 var own = new List<Collider>();
                 foreach (var col in rb.GetComponentsInChildren<Collider>())
