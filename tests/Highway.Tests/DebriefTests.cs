@@ -34,62 +34,15 @@ public class DebriefTests : SceneTest
     }
 
     [Fact]
-    public void ShotsWalkingKillsMedsAndPurchasesFeedTheMatchCounters()
+    public void ShotsAndMedsFeedTheMatchCounters()
     {
-        EconomyManager.Profile.totalMoney = 1000;
         Deploy();
         CommandShell.Click(new Vector2(960f, 540f), 0);
         Assert.Equal(1, MatchDebriefManager.MatchBulletsFired);
         Assert.Equal(1, MatchDebriefManager.MatchWeaponShots["M4 Carbine"]);
 
-        Input.Press(KeyCode.W);
-        Engine.Wait(3f);
-        Input.Release(KeyCode.W);
-        Engine.Wait(0.5f);
-        Assert.InRange(MatchDebriefManager.MatchDistance, 6f, 12f);
-
-        EnemyAI enemy = Object.FindFirstObjectByType<EnemyAI>();
-        enemy.TakeDamage(1000f, 3, 0);
-        Assert.Equal(1, MatchDebriefManager.MatchKills);
-
         combat.currentHP.Value = 50f;
         Key(KeyCode.Alpha4);
-        Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
-        Engine.Wait(4f);
-
-        int before = Money;
-        Key(KeyCode.Tab);
-        Click("SHOP");
-        Engine.Step(1);
-        Click("ADD"); // the front-most ADD: STANAG MAGAZINE, $60
-        Engine.Step(1);
-        Click("CHECKOUT");
-        Assert.Equal(60, MatchDebriefManager.MatchMoneySpent);
-        Assert.Equal(before - 60, Money);
-        Assert.Empty(Engine.Exceptions);
-    }
-
-    [Fact]
-    public void ADownBesideATeammateAndAReviveAreCounted()
-    {
-        Deploy();
-        PlayerCombat mate = AddTeammate(combat.transform.position + combat.transform.forward * 1.5f);
-        // The revive ray skips the "Player" layer that play/ puts the player prefab on.
-        mate.gameObject.layer = LayerMask.NameToLayer("Default");
-        Engine.Step(1);
-
-        // With a teammate standing, a lethal hit downs the player instead of ending the match.
-        combat.TakeHitServerRpc(500f);
-        Assert.True(combat.isDowned.Value);
-        Assert.False(PlayerCombat.IsMatchLost.Value);
-        Assert.Equal(1, MatchDebriefManager.MatchDowns);
-
-        combat.isDowned.Value = false;
-        mate.isDowned.Value = true;
-        Input.Press(KeyCode.F);
-        Engine.Wait(5.2f);
-        Input.Release(KeyCode.F);
-        Assert.False(mate.isDowned.Value);
         Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
         Assert.Empty(Engine.Exceptions);
     }

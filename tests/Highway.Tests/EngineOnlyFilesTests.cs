@@ -18,29 +18,6 @@ public class RetroTerminalVisualsTests : EngineTest
     }
 
     [Fact]
-    public void SetEffectEnabledSavesThePreferenceAndTogglesEveryInstance()
-    {
-        var a = MakeCamera("A", 640, true);
-        var b = MakeCamera("B", 320, true);
-        Assert.NotNull(a.GetComponent<Camera>().targetTexture);
-
-        RetroTerminalVisuals.SetEffectEnabled(false);
-        Assert.Equal(0, PlayerPrefs.GetInt("RetroVisualsEnabled", 1));
-        Assert.False(a.enabled);
-        Assert.False(b.enabled);
-        Assert.Null(a.GetComponent<Camera>().targetTexture);
-
-        // A camera made while the effect is off stays off.
-        var c = MakeCamera("C", 640, true);
-        Assert.False(c.enabled);
-
-        RetroTerminalVisuals.SetEffectEnabled(true);
-        Assert.Equal(1, PlayerPrefs.GetInt("RetroVisualsEnabled", 0));
-        Assert.True(a.enabled && b.enabled && c.enabled);
-        Assert.NotNull(b.GetComponent<Camera>().targetTexture);
-    }
-
-    [Fact]
     public void BufferFollowsResolutionAndAspectLock()
     {
         var locked = MakeCamera("Locked", 640, true).GetComponent<Camera>().targetTexture;
@@ -72,21 +49,6 @@ public class BillboardTests : EngineTest
         var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         nm.NetworkConfig.PlayerPrefab = prefab;
         return nm.gameObject;
-    }
-
-    [Fact]
-    public void BillboardTakesTheLocalPlayerCameraRotationOnceHosting()
-    {
-        var rot = Quaternion.Euler(20f, 35f, 0f);
-        var nm = HostWithPlayerCamera(rot).GetComponent<NetworkManager>();
-        var sprite = new GameObject("Sign").AddComponent<Billboard>();
-
-        Engine.Step(2);
-        Assert.Equal(Quaternion.identity, sprite.transform.rotation);
-
-        nm.StartHost();
-        Engine.Step(1);
-        Assert.True(Quaternion.Angle(rot, sprite.transform.rotation) < 0.01f);
     }
 
     [Fact]

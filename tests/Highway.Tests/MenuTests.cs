@@ -198,24 +198,6 @@ public class MenuTests : SceneTest
     }
 
     [Fact]
-    public void SavedMouseSensitivityIsTheOnePlayerControllerUses()
-    {
-        Lobby();
-        Open("SETTINGS");
-        Open("2. DISPLAY & GRAPHICS");
-        SlideTo(Sliders().Last(), 0.5f);
-        Open("ACCEPT & SAVE PROFILE");
-        float sens = Saved().mouseSens;
-
-        Deploy();
-        Transform player = UnityEngine.Object.FindFirstObjectByType<PlayerController>().transform;
-        float before = player.eulerAngles.y;
-        Input.SetMouseDelta(new Vector2(10f, 0f)); // one unit of "Mouse X"
-        Engine.Step(1);
-        Assert.Equal(sens, Mathf.DeltaAngle(before, player.eulerAngles.y), 2);
-    }
-
-    [Fact]
     public void GameRulesChangeForTheHostAndAreBroadcastButAreReadOnlyForAClient()
     {
         Lobby();

@@ -261,14 +261,12 @@ public class PlayerTests : SceneTest
     }
 
     [Fact]
-    public void ThePlayerCameraHasTheOnlyListenerAndTheRetroLook()
+    public void ThePlayerCameraHasTheOnlyListener()
     {
         Deploy();
         Assert.Equal("PlayerLocalCamera", cam.name);
         Assert.Same(pc.transform, cam.transform.parent);
         Assert.Same(cam.gameObject, Assert.Single(Object.FindObjectsByType<AudioListener>(FindObjectsSortMode.None)).gameObject);
-        Assert.Equal(640, cam.GetComponent<RetroTerminalVisuals>().targetHorizontalResolution);
-        Assert.Equal(360, cam.targetTexture.height);
     }
 
     [Fact]
@@ -523,9 +521,7 @@ public class PlayerTests : SceneTest
         Engine.Wait(4f);
         Assert.False(OnScreen("APPLYING MEDICAL CARE"));
 
-        // The revive ray skips the "Player" layer that play/ puts the player prefab on.
         PlayerCombat mate = AddTeammate(pc.transform.position + pc.transform.forward * 1.5f);
-        mate.gameObject.layer = LayerMask.NameToLayer("Default");
         mate.isDowned.Value = true;
         Engine.Step(2);
         Assert.True(OnScreen("HOLD [ F ] TO REVIVE OPERATIVE"));

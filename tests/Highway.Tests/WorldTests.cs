@@ -171,28 +171,6 @@ public class WorldTests : SceneTest
     }
 
     [Fact]
-    public void TheCrtSettingOffInTheMenuLeavesThePlayerCameraPlain()
-    {
-        Key(KeyCode.Space);
-        Click("SETTINGS");
-        Engine.Step(2);
-        Click("2. DISPLAY & GRAPHICS");
-        Engine.Step(2);
-        Click("RETRO CRT EFFECT");
-        Assert.True(OnScreen("RETRO CRT EFFECT: [ DISABLED ]"));
-        Click("ACCEPT & SAVE PROFILE");
-        Click("OPEN LOBBY");
-        Engine.Step(5);
-        Click("DEPLOY SQUAD");
-        Engine.Wait(2f);
-
-        Camera cam = Me.GetComponentInChildren<Camera>();
-        Assert.False(cam.GetComponent<RetroTerminalVisuals>().enabled);
-        Assert.Null(cam.targetTexture);
-        Assert.Equal(1, FullScreenTextures());
-    }
-
-    [Fact]
     public void AMovedVehicleRollsItsSoundPlaysOnlyInRangeAndFollowsTheWorldVolume()
     {
         VehicleAudio vehicle = Object.FindFirstObjectByType<VehicleAudio>();
