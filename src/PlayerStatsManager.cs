@@ -67,8 +67,10 @@ public class PlayerStatsManager : MonoBehaviour
 
     #region Records
 
+    // A kill with no weapon in hand (a grenade from empty hands) has no name: it stays out of the tally.
     private static void Tally(List<StatEntry> list, string key, int amount = 1)
     {
+        if (string.IsNullOrEmpty(key)) return;
         PlayerStatsData.Increment(list, key, amount);
     }
 

@@ -570,6 +570,7 @@ public class CombatTests : SceneTest
         PlayerCombat mate = AddTeammate(new Vector3(-2f, 0f, 15f));
         InventoryItem second = new InventoryItem(Content.Grenade, 0, 0, 1);
         inv.TryAddExistingItem(second);
+        inv.equippedPrimary = inv.equippedPistol = null;
         Engine.Wait(1.1f);
 
         Assert.True(Heard(Tap(KeyCode.G), "ui_Grab"));
@@ -588,6 +589,7 @@ public class CombatTests : SceneTest
         // 150 falling off to nothing at 6 m.
         float Blast(Component c) { return 150f * (1f - Vector3.Distance(at, c.transform.position) / 6f); }
         Assert.Equal(EnemyAI.ActionState.Dead, rebel.currentAction.Value);
+        Assert.Empty(Stats().weaponKills);   // thrown from empty hands
         Assert.Equal(150f - Blast(elite), Health(elite), 1);
         Assert.Equal(60f, Health(far));
         Assert.Equal(100f - Blast(mate), mate.currentHP.Value, 1);
