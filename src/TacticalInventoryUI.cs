@@ -285,7 +285,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         }
     }
 
-    private bool DrawBtn(Rect r, string text, GUIStyle style, string id)
+    internal bool DrawBtn(Rect r, string text, GUIStyle style, string id)
     {
         bool hovering = r.Contains(Event.current.mousePosition);
         if (Event.current.type == EventType.Repaint)

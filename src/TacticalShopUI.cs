@@ -37,7 +37,6 @@ public class TacticalShopUI : NetworkBehaviour
 
     private TacticalInventoryUI _inv;
     private PlayerSoundManager _soundManager;
-    private string _hoveredBtnId = "";
 
     private GUIStyle _titleGoldStyle;
     private GUIStyle _headerKhakiStyle;
@@ -253,30 +252,6 @@ public class TacticalShopUI : NetworkBehaviour
         _stylesInit = true;
     }
 
-    private bool DrawBtn(Rect r, string text, GUIStyle style, string id)
-    {
-        bool hovering = r.Contains(Event.current.mousePosition);
-        if (Event.current.type == EventType.Repaint)
-        {
-            if (hovering && _hoveredBtnId != id)
-            {
-                _hoveredBtnId = id;
-                if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Hover);
-            }
-            else if (!hovering && _hoveredBtnId == id)
-            {
-                _hoveredBtnId = "";
-            }
-        }
-        bool clicked = GUI.Button(r, text, style);
-        if (clicked)
-        {
-            if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Click);
-            _hoveredBtnId = id;
-        }
-        return clicked;
-    }
-
     #endregion
 
     private void OnGUI()
@@ -311,7 +286,7 @@ public class TacticalShopUI : NetworkBehaviour
         GUILayout.FlexibleSpace();
         GUILayout.Label($"FUNDS: <color=#5CD65C>${funds:N0}</color>", _headerKhakiStyle, GUILayout.Width(220f), GUILayout.Height(34f));
         GUILayout.Space(8f);
-        if (DrawBtn(GUILayoutUtility.GetRect(100f, 34f), "BACK", _btnStyle, "btn_shop_back")) goBack = true;
+        if (_inv.DrawBtn(GUILayoutUtility.GetRect(100f, 34f), "BACK", _btnStyle, "btn_shop_back")) goBack = true;
         GUILayout.EndHorizontal();
         GUILayout.EndArea();
 
@@ -346,7 +321,7 @@ public class TacticalShopUI : NetworkBehaviour
         {
             string tabName = tabs[t] != null && !string.IsNullOrEmpty(tabs[t].name) ? tabs[t].name.ToUpper() : "TAB " + (t + 1);
             Rect tabRect = new Rect(x + t * (tabW + tabGap), y, tabW, 32f);
-            if (DrawBtn(tabRect, tabName, t == _activeTab ? _tabActiveStyle : _tabStyle, "btn_shop_tab_" + t))
+            if (_inv.DrawBtn(tabRect, tabName, t == _activeTab ? _tabActiveStyle : _tabStyle, "btn_shop_tab_" + t))
             {
                 if (_activeTab != t) _offersScroll = Vector2.zero;
                 _activeTab = t;
@@ -388,7 +363,7 @@ public class TacticalShopUI : NetworkBehaviour
             GUI.Label(new Rect(textX, row.y + 40f, textW, 20f), info, _textDimStyle);
 
             GUI.Label(new Rect(row.x + row.width - 250f, row.y + 26f, 130f, 30f), $"${GetEntryPrice(e):N0}", _priceStyle);
-            if (DrawBtn(new Rect(row.x + row.width - 108f, row.y + 24f, 96f, 36f), "ADD", _btnStyle, "btn_shop_add_" + _activeTab + "_" + i))
+            if (_inv.DrawBtn(new Rect(row.x + row.width - 108f, row.y + 24f, 96f, 36f), "ADD", _btnStyle, "btn_shop_add_" + _activeTab + "_" + i))
             {
                 AddToCart(_activeTab, i, e);
             }
@@ -430,7 +405,7 @@ public class TacticalShopUI : NetworkBehaviour
                 string itemName = line.entry != null && line.entry.itemData != null ? line.entry.itemData.itemName.ToUpper() : "UNKNOWN";
                 GUI.Label(new Rect(row.x + 10f, row.y + 6f, row.width - 130f, 22f), $"{itemName}  <color=#FFD700>x{line.quantity}</color>", _textLightStyle);
                 GUI.Label(new Rect(row.x + 10f, row.y + 30f, row.width - 130f, 20f), $"{GetLineItemCount(line)} PCS  •  ${GetLineCost(line):N0}", _textDimStyle);
-                if (DrawBtn(new Rect(row.x + row.width - 108f, row.y + 12f, 98f, 34f), "REMOVE", _btnStyle, "btn_shop_remove_" + i))
+                if (_inv.DrawBtn(new Rect(row.x + row.width - 108f, row.y + 12f, 98f, 34f), "REMOVE", _btnStyle, "btn_shop_remove_" + i))
                 {
                     toRemove = line;
                 }
@@ -453,7 +428,7 @@ public class TacticalShopUI : NetworkBehaviour
             GUI.Label(new Rect(noticeBox.x + 12f, noticeBox.y + 6f, noticeBox.width - 24f, 22f), $"<color={hex}>>> {_notice}</color>", _textLightStyle);
         }
 
-        if (DrawBtn(new Rect(x + 12f, fy + 128f, w - 24f, 50f), "CHECKOUT", _buyBtnStyle, "btn_shop_checkout"))
+        if (_inv.DrawBtn(new Rect(x + 12f, fy + 128f, w - 24f, 50f), "CHECKOUT", _buyBtnStyle, "btn_shop_checkout"))
         {
             Checkout();
         }
