@@ -107,10 +107,17 @@ public class EnemyAI : NetworkBehaviour
         MatchDebriefManager.RegisterKill();
 
         // The kill also counts for the weapon in hand and the biome the player is in.
-        NetworkObject player = NetworkManager.Singleton.SpawnManager != null ? NetworkManager.Singleton.SpawnManager.GetLocalPlayerObject() : null;
-        InventoryItem weapon = player != null ? player.GetComponent<PlayerCombat>().GetActiveWeapon() : null;
+        PlayerCombat combat = LocalCombat();
+        InventoryItem weapon = combat != null ? combat.GetActiveWeapon() : null;
         string biome = HighwayAtmosphere.Instance != null ? HighwayAtmosphere.Instance.CurrentBiome.ToString() : null;
         PlayerStatsManager.RecordKill(tierName, weapon != null ? weapon.data.itemName : null, biome);
+    }
+
+    // This machine's own player, for what a kill or a rescue credits to it.
+    private static PlayerCombat LocalCombat()
+    {
+        NetworkObject player = NetworkManager.Singleton.SpawnManager != null ? NetworkManager.Singleton.SpawnManager.GetLocalPlayerObject() : null;
+        return player != null ? player.GetComponent<PlayerCombat>() : null;
     }
 
     private IEnumerator DespawnAfterDelay()
@@ -136,12 +143,8 @@ public class EnemyAI : NetworkBehaviour
 
         PlayerStatsManager.RecordRescue();
 
-        NetworkObject player = NetworkManager.Singleton.SpawnManager != null ? NetworkManager.Singleton.SpawnManager.GetLocalPlayerObject() : null;
-        if (player != null)
-        {
-            PlayerCombat combat = player.GetComponent<PlayerCombat>();
-            if (combat != null) combat.PlayRescueCivilianVoice();
-        }
+        PlayerCombat combat = LocalCombat();
+        if (combat != null) combat.PlayRescueCivilianVoice();
     }
 
     // channel: "Weapon", "Move" or "Hit", each with the profile's enemy volume.
