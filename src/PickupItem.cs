@@ -39,6 +39,7 @@ public class PickupItem : NetworkBehaviour
     {
         base.OnNetworkDespawn();
         skinId.OnValueChanged -= OnSkinChanged;
+        if (_iconSprite != null) Destroy(_iconSprite);
     }
 
     private void OnSkinChanged(Unity.Collections.FixedString64Bytes oldSkin, Unity.Collections.FixedString64Bytes newSkin)
@@ -59,6 +60,7 @@ public class PickupItem : NetworkBehaviour
         grantsXP.Value = canGrantXP;
         UpdateVisuals();
     }
+    private Sprite _iconSprite;
     public void UpdateVisuals()
     {
         WeaponData weaponData = itemData as WeaponData;
@@ -77,7 +79,8 @@ public class PickupItem : NetworkBehaviour
                     }
                     else if (activeVariant.icon != null)
                     {
-                        renderer.sprite = Sprite.Create(activeVariant.icon, new Rect(0, 0, activeVariant.icon.width, activeVariant.icon.height), new Vector2(0.5f, 0.5f), 100f);
+                        if (_iconSprite != null) Destroy(_iconSprite);
+                        renderer.sprite = _iconSprite = Sprite.Create(activeVariant.icon, new Rect(0, 0, activeVariant.icon.width, activeVariant.icon.height), new Vector2(0.5f, 0.5f), 100f);
                     }
                 }
             }

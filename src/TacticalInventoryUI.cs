@@ -507,7 +507,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             }
 
             // Auto-refresh tactical slot [G]
-            if (equippedTactical == null || equippedTactical.data == null || equippedTactical.currentAmmo <= 0 || !backpackItems.Contains(equippedTactical))
+            if (equippedTactical == null || equippedTactical.data == null || equippedTactical.currentAmmo <= 0 || (equippedTactical != _draggedItem && !backpackItems.Contains(equippedTactical)))
             {
                 InventoryItem newTactical = backpackItems.Find(b => b != null && b.data != null && b.currentAmmo > 0 && (b.data.type == ItemType.Explosive || b.data is ExplosiveData));
                 equippedTactical = newTactical;
@@ -538,7 +538,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             TacticalModUI.IsLocalOpen = false;
             NetworkMenu.IsEscMenuOpen = false;
             _wasGameActive = true;
-            InitializeStarterGear(); // Re-equip starter kit on Play Again / new match!
+            InitializeStarterGear(true); // Re-equip starter kit on Play Again / new match!
         }
 
         if (Cursor.visible != anyUIOpen)
@@ -973,6 +973,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                 Notify("PICKED UP: " + itemName);
                 if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Grab);
             }
+            else { Notify("NO SPACE IN BACKPACK! DROPPED."); SpawnDropServerRpc(itemName, ammo, inspected, magAmmo, attData, skinId); }
         }
     }
 
@@ -1779,7 +1780,9 @@ public class TacticalInventoryUI : NetworkBehaviour
             else if (!TryAddExistingItem(oldEquipped))
             {
                 Notify("NO SPACE FOR OLD ITEM! DROPPED.");
-                SpawnDropServerRpc(oldEquipped.data.itemName, oldEquipped.currentAmmo, oldEquipped.isInspected, oldEquipped.attachedMagazine != null ? oldEquipped.attachedMagazine.currentAmmo : -2, "", oldEquipped.skinId);
+                string attData = "";
+                if (oldEquipped.attachments != null) foreach (var attacKvp in oldEquipped.attachments) attData += (attData != "" ? "," : "") + $"{attacKvp.Key}:{attacKvp.Value.data.itemName}";
+                SpawnDropServerRpc(oldEquipped.data.itemName, oldEquipped.currentAmmo, oldEquipped.isInspected, oldEquipped.attachedMagazine != null ? oldEquipped.attachedMagazine.currentAmmo : -2, attData, oldEquipped.skinId);
             }
         }
         if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Place);
@@ -2005,8 +2008,9 @@ public class TacticalInventoryUI : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server)]
-    private void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default")
+    private void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default", RpcParams rpcParams = default)
     {
+        if (rpcParams.Receive.SenderClientId != NetworkObject.OwnerClientId) return;
         ItemData targetData = null;
         foreach (ItemData d in allGameItems)
         {
@@ -2349,7 +2353,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                 { 
                    backpackItems[backpackItems.Count - 1].isInspected = oldMag.isInspected; 
                 } 
-                else Notify("NO SPACE FOR DETACHED MAG! DROPPED."); 
+                else { Notify("NO SPACE FOR DETACHED MAG! DROPPED."); SpawnDropServerRpc(oldMag.data.itemName, oldMag.currentAmmo, oldMag.isInspected, -1, "", oldMag.skinId); } 
             }
             Notify("MAGAZINE INSERTED."); 
             if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.LoadAmmo);

@@ -318,6 +318,8 @@ public class TacticalModUI : NetworkBehaviour
         // below read it.
         if (DrawBtn(GUILayoutUtility.GetRect(180, 34), "RETURN TO RUCK", _btnStyle, "btn_mod_exit")) {
             CloseModding();
+            GUILayout.EndHorizontal();
+            GUILayout.EndArea();
             return;
         }
         GUILayout.EndHorizontal();

@@ -69,6 +69,15 @@ public class InventoryTests : SceneTest
         Assert.All(_inv.quickHotbars.Skip(1), Assert.Null);
         Assert.Equal(0, _combat.activeSlot);
         Assert.True(OnScreen("M870 SHOTGUN"));
+
+        // A new match from the lobby re-equips the kit.
+        Key(KeyCode.Tab);
+        Context(Cell(0, 0), "SELL");
+        Click("MENU");
+        Click("RETURN TO LOBBY");
+        Click("DEPLOY SQUAD");
+        Engine.Wait(3);
+        Assert.Equal(new[] { "12ga Shell Box", "Pistol Magazine", "Medkit", "Tactical Flashlight", "Zip Ties" }, _inv.backpackItems.Select(i => i.data.itemName));
         Assert.Empty(Engine.Exceptions);
     }
 
@@ -153,6 +162,16 @@ public class InventoryTests : SceneTest
         Assert.Same(h2, _inv.equippedHelmet);
         Assert.Contains(h1, _inv.backpackItems);
         Assert.Equal((x2, y2), (h1.gridX, h1.gridY));
+
+        // A rifle swapped out with no room left is dropped with its sight.
+        InventoryItem rifle = _inv.equippedPrimary;
+        rifle.attachments[0] = new InventoryItem(Content.Sight, -1, -1, 0);
+        DClick(CellOf(Add(Content.Shotgun, 0)));
+        InventoryItem shotgun = Add(Content.Shotgun, 0);
+        FillBackpack();
+        DClick(CellOf(shotgun));
+        Assert.Same(shotgun, _inv.equippedPrimary);
+        Assert.Equal("0:Red Dot Sight", UnityEngine.Object.FindObjectsByType<PickupItem>(FindObjectsSortMode.None).Single(p => p.itemData == Content.Rifle).serializedAttachments.Value.ToString());
         Assert.Empty(Engine.Exceptions);
     }
 
@@ -259,6 +278,16 @@ public class InventoryTests : SceneTest
         Drag(CellOf(pistolMag), Primary);
         Assert.Equal(">> CALIBER MISMATCH!", Notice());
         Assert.Contains(pistolMag, _inv.backpackItems);
+
+        // A short magazine swapped in with no room for the long one drops the long one.
+        MagazineData shortMag = ScriptableObject.CreateInstance<MagazineData>();
+        shortMag.itemName = "Short Magazine"; shortMag.type = ItemType.Magazine; shortMag.caliber = Content.RifleMag.caliber; shortMag.maxCapacity = 20;
+        InventoryItem s20 = Add(shortMag, 20);
+        FillBackpack();
+        Drag(CellOf(s20), Primary);
+        Engine.Wait(4.5f);
+        Assert.Same(s20, rifle.attachedMagazine);
+        Assert.Single(UnityEngine.Object.FindObjectsByType<PickupItem>(FindObjectsSortMode.None), p => p.itemData == Content.RifleMag && p.ammo.Value == 30);
         Assert.Empty(Engine.Exceptions);
     }
 
@@ -302,7 +331,14 @@ public class InventoryTests : SceneTest
         Engine.Wait(1);
         Assert.True(OnScreen("[ NO SPACE ] PISTOL MAGAZINE"));
         Key(KeyCode.F);
-        Assert.Single(UnityEngine.Object.FindObjectsByType<PickupItem>(FindObjectsSortMode.None), p => p.itemData == Content.PistolMag);
+        PickupItem dropped = UnityEngine.Object.FindObjectsByType<PickupItem>(FindObjectsSortMode.None).Single(p => p.itemData == Content.PistolMag);
+        int rounds = dropped.ammo.Value;
+
+        // A pickup reply that finds the backpack full (it filled after the request) drops the item again.
+        typeof(TacticalInventoryUI).GetMethod("TryPickupServerRpc", Any).Invoke(_inv, new object[] { dropped.NetworkObjectId, default(RpcParams) });
+        Engine.Step(1);
+        Assert.True(dropped == null);
+        Assert.Single(UnityEngine.Object.FindObjectsByType<PickupItem>(FindObjectsSortMode.None), p => p.itemData == Content.PistolMag && p.ammo.Value == rounds);
         Assert.Empty(Engine.Exceptions);
     }
 
