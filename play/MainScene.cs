@@ -158,16 +158,6 @@ namespace Highway.Play
             PlayerSoundManager sounds = player.AddComponent<PlayerSoundManager>();
             player.AddComponent<MatchDebriefManager>();
 
-            // The body the revive ray finds: PlayerCombat's interaction mask skips the "Player"
-            // layer (the shooter's own capsule), so a teammate is found by this trigger instead.
-            GameObject hitbox = new GameObject("Hitbox");
-            hitbox.transform.SetParent(player.transform, false);
-            CapsuleCollider body3d = hitbox.AddComponent<CapsuleCollider>();
-            body3d.isTrigger = true;
-            body3d.center = cc.center;
-            body3d.height = cc.height;
-            body3d.radius = cc.radius;
-
             GameObject visual = new GameObject("VisualSprite");
             visual.layer = player.layer;
             visual.transform.SetParent(player.transform, false);

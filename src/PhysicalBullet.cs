@@ -102,11 +102,13 @@ public class PhysicalBullet : MonoBehaviour
 
     private void CreateTrail()
     {
-        // Подключаем трейл к корневому объекту снаряда
+        // Подключаем трейл к дочернему объекту снаряда, чтобы он пережил попадание
         _trail = gameObject.GetComponent<TrailRenderer>();
         if (_trail == null)
         {
-            _trail = gameObject.AddComponent<TrailRenderer>();
+            GameObject trailObj = new GameObject("BulletTrail");
+            trailObj.transform.SetParent(transform, false);
+            _trail = trailObj.AddComponent<TrailRenderer>();
         }
 
         // Увеличили время тлеи плазмы хвоста для плавного исчезновения на дистанции
@@ -180,8 +182,8 @@ public class PhysicalBullet : MonoBehaviour
                 // Эффект плавного угасания хвоста в конце полета 
                 if (_trail != null)
                 {
-                    // The trail lives on the bullet object itself, so this detaches the bullet's
-                    // root transform before the object is destroyed.
+                    // The trail lives on a child, so detaching it lets it fade out and destroy
+                    // itself after the bullet object is gone.
                     _trail.transform.SetParent(null);
                     _trail.autodestruct = true;
                 }

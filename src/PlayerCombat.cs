@@ -13,6 +13,9 @@ public class PlayerCombat : NetworkBehaviour
     public NetworkVariable<float> currentWater = new NetworkVariable<float>(100f);
 
     public NetworkVariable<bool> isDowned = new NetworkVariable<bool>(false);
+    // Netcode syncs only the variables of spawned objects, so the match state lives on the host's
+    // player (matchLost) and IsMatchLost points at it once that player spawns.
+    public NetworkVariable<bool> matchLost = new NetworkVariable<bool>(false);
     public static NetworkVariable<bool> IsMatchLost = new NetworkVariable<bool>(false);
     [HideInInspector] public float fogTimer = 0f;
     private const float MAX_FOG_TIME = 5.0f;
@@ -134,9 +137,9 @@ public class PlayerCombat : NetworkBehaviour
         _tacticalLight.cullingMask = ~0; // cast beams on ALL surfaces including walls, floor and ceilings
         _tacticalLight.enabled = false;
 
+        if (NetworkObject.OwnerClientId == NetworkManager.ServerClientId) IsMatchLost = matchLost;
         if (IsServer)
         {
-            IsMatchLost.Value = false;
             currentHP.Value = GetMaxHP();
         }
     }
@@ -756,7 +759,7 @@ public class PlayerCombat : NetworkBehaviour
 
         RaycastHit hit;
         // Raycast downed bodies (ignoring Loot and Ignore Raycast layers)
-        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out hit, 3.5f, _combatIgnoreMask))
+        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out hit, 3.5f, _combatIgnoreMask | (1 << LayerMask.NameToLayer("Player"))))
         {
             PlayerCombat targetCombat = hit.collider.GetComponentInParent<PlayerCombat>();
 
@@ -828,9 +831,10 @@ public class PlayerCombat : NetworkBehaviour
 
             if (highestZoomMult > 0.1f) zoomFactor /= highestZoomMult;
             
-            if (_skinManager != null)
+            int skinIdx = (_skinManager != null && _skinManager.availableSkins != null) ? _skinManager.currentSkinIndex.Value : -1;
+            if (skinIdx >= 0 && skinIdx < _skinManager.availableSkins.Length)
             {
-                var mastery = _skinManager.availableSkins[_skinManager.currentSkinIndex.Value].GetMasteryFor(wData.category);
+                var mastery = _skinManager.availableSkins[skinIdx].GetMasteryFor(wData.category);
                 adsSpeed *= mastery.adsSpeedMult;
             }
         }
@@ -872,11 +876,11 @@ public class PlayerCombat : NetworkBehaviour
 
         actionEndTime = Time.time + actionDuration;
 
-        // Play the equip sound of the weapon currently in hand
+        // Play the unequip sound of the weapon being put away
         InventoryItem w = GetActiveWeapon();
         if (w != null && w.data != null)
         {
-            PlayHandlingSoundServerRpc(0, w.data.itemName);
+            PlayHandlingSoundServerRpc(1, w.data.itemName);
         }
         
         // Play weapon switching operator voice
@@ -1120,9 +1124,10 @@ public class PlayerCombat : NetworkBehaviour
             }
         }
 
-        if (_skinManager != null)
+        int skinIdx = (_skinManager != null && _skinManager.availableSkins != null) ? _skinManager.currentSkinIndex.Value : -1;
+        if (skinIdx >= 0 && skinIdx < _skinManager.availableSkins.Length)
         {
-            var mastery = _skinManager.availableSkins[_skinManager.currentSkinIndex.Value].GetMasteryFor(wData.category);
+            var mastery = _skinManager.availableSkins[skinIdx].GetMasteryFor(wData.category);
             currentSpread *= mastery.spreadMult;
             currentVerticalRecoil *= mastery.recoilMult;
             currentHorizontalRecoil *= mastery.recoilMult;
@@ -1320,8 +1325,13 @@ public class PlayerCombat : NetworkBehaviour
         currentHP.Value = Mathf.Clamp(currentHP.Value + hpAmt, 0f, GetMaxHP());
         currentHunger.Value = Mathf.Clamp(currentHunger.Value + hungerAmt, 0f, 100f);
         currentWater.Value = Mathf.Clamp(currentWater.Value + waterAmt, 0f, 100f);
+        PlayHealingVoiceOwnerRpc();
+    }
 
-        if (IsOwner && _soundManager != null)
+    [Rpc(SendTo.Owner)]
+    private void PlayHealingVoiceOwnerRpc()
+    {
+        if (_soundManager != null)
         {
             _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.Healing, isImmediate: false);
         }

@@ -30,9 +30,10 @@ public class PlayerSkinManager : NetworkBehaviour
     /// </summary>
     public NetworkVariable<int> currentSkinIndex = new NetworkVariable<int>(0, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
     /// <summary>
-    /// FixedString32Bytes holds 32 bytes of UTF-8, so item names longer than that do not fit.
+    /// FixedString128Bytes holds 125 bytes of UTF-8, so long item names (two bytes a Cyrillic
+    /// letter) fit whole.
     /// </summary>
-    public NetworkVariable<FixedString32Bytes> currentWeaponName = new NetworkVariable<FixedString32Bytes>("", NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
+    public NetworkVariable<FixedString128Bytes> currentWeaponName = new NetworkVariable<FixedString128Bytes>("", NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
     public NetworkVariable<bool> isCrouchingNet = new NetworkVariable<bool>(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
     
     private Vector3 _baseScale;
@@ -103,6 +104,8 @@ public class PlayerSkinManager : NetworkBehaviour
     {
         PlayerCombat combat = GetComponent<PlayerCombat>();
         combat.currentHP.OnValueChanged -= OnDamageTaken;
+        foreach (Sprite sp in _cachedWeaponSprites.Values) Destroy(sp);
+        _cachedWeaponSprites.Clear();
     }
 
     /// <summary>
@@ -140,7 +143,7 @@ public class PlayerSkinManager : NetworkBehaviour
             string wepName = (activeWep != null && activeWep.data != null) ? activeWep.data.itemName : "";
             if (currentWeaponName.Value.ToString() != wepName)
             {
-                currentWeaponName.Value = new FixedString32Bytes(wepName);
+                currentWeaponName.Value = new FixedString128Bytes(wepName);
             }
         }
 
@@ -354,8 +357,8 @@ public class PlayerSkinManager : NetworkBehaviour
         {
             if (item != null && item.itemName == wepName && item.icon != null)
             {
-                // Sprites are made once per name and kept for the component's life, so repeated
-                // weapon swaps do not create new sprite objects.
+                // Sprites are made once per name and kept until despawn, so repeated weapon swaps
+                // do not create new sprite objects.
                 if (!_cachedWeaponSprites.ContainsKey(wepName))
                 {
                     Rect rect = new Rect(0f, 0f, item.icon.width, item.icon.height);

@@ -112,6 +112,8 @@ public class PlayerWeaponViewModel : NetworkBehaviour
     private GameObject _flashObj;
     private Light _flashLight;
     private SpriteRenderer _flashSR;
+    private Sprite _defaultFlashSprite;
+    private Sprite _iconHandSprite;
     private float _flashTimer;
     private Vector3 _flashJitterOffset;
     private Transform _cachedFlashPoint;
@@ -394,6 +396,7 @@ public class PlayerWeaponViewModel : NetworkBehaviour
             // sprite spans 0.32 units before flashSize scaling.
             _flashSR.sprite = Sprite.Create(FallbackTexture(), new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
         }
+        _defaultFlashSprite = _flashSR.sprite;
         
         _flashObj.transform.localScale = new Vector3(flashSize, flashSize, flashSize);
 
@@ -428,6 +431,7 @@ public class PlayerWeaponViewModel : NetworkBehaviour
         if (targetPrefab == null)
         {
             if (_currentInstantiatedPrefab != null) Destroy(_currentInstantiatedPrefab);
+            _flashSR.sprite = _defaultFlashSprite;
             _cachedFlashPoint = null;
             _instantiatedMuzzleAttachment = null;
             return;
@@ -452,7 +456,12 @@ public class PlayerWeaponViewModel : NetworkBehaviour
                 if (spriteR != null)
                 {
                     if (activeVariant.handSprite != null) spriteR.sprite = activeVariant.handSprite;
-                    else if (activeVariant.icon != null) spriteR.sprite = Sprite.Create(activeVariant.icon, new Rect(0, 0, activeVariant.icon.width, activeVariant.icon.height), new Vector2(0.5f, 0.5f), 100f);
+                    else if (activeVariant.icon != null)
+                    {
+                        // Only the body in hand shows a sprite made from an icon, so the last one goes.
+                        if (_iconHandSprite != null) Destroy(_iconHandSprite);
+                        spriteR.sprite = _iconHandSprite = Sprite.Create(activeVariant.icon, new Rect(0, 0, activeVariant.icon.width, activeVariant.icon.height), new Vector2(0.5f, 0.5f), 100f);
+                    }
                 }
             }
             DisableBillboardEffects(_currentInstantiatedPrefab);
@@ -475,6 +484,7 @@ public class PlayerWeaponViewModel : NetworkBehaviour
                 bodyRenderers[i].receiveShadows = false;
             }
 
+            _flashSR.sprite = _defaultFlashSprite;
             Transform customMuzzlePoint = FindChildRecursive(_currentInstantiatedPrefab.transform, "Socket_Muzzle");
             if (customMuzzlePoint == null) customMuzzlePoint = FindChildRecursive(_currentInstantiatedPrefab.transform, "MuzzleFlashPoint");
 
@@ -484,8 +494,8 @@ public class PlayerWeaponViewModel : NetworkBehaviour
                 if (customFlash != null && customFlash.sprite != null) 
                 {
                     // A sprite placed on the weapon's muzzle socket replaces the flash sprite and
-                    // is hidden on the body itself, so only one flash shows. The override stays in
-                    // effect after later swaps to other weapons.
+                    // is hidden on the body itself, so only one flash shows. The next body starts
+                    // from the default sprite again.
                     _flashSR.sprite = customFlash.sprite;
                     customFlash.enabled = false; 
                 }

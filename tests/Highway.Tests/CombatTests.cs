@@ -77,10 +77,11 @@ public class CombatTests : SceneTest
         InventoryItem rifle = inv.equippedPrimary;
         inv.equippedSecondary = new InventoryItem(Content.Shotgun, 0, 0, 6);
 
-        // Pistol in 0.5 s, the long guns in 1.5 s, each with its equip sound and the voice line.
+        // Pistol in 0.5 s, the long guns in 1.5 s: the unequip sound of the one put away and the
+        // voice line, then the equip sound of the one drawn.
         var heard = Tap(KeyCode.Alpha3);
         Assert.True(combat.isSwitching);
-        Assert.True(Heard(heard, "voice_SwitchWeapon") && Heard(heard, "wpn_Equip_M4_Carbine"));
+        Assert.True(Heard(heard, "voice_SwitchWeapon") && Heard(heard, "wpn_Unequip_M4_Carbine"));
         Engine.Wait(0.45f);
         Assert.Equal(0, combat.activeSlot);
         heard = Run(6);
@@ -193,6 +194,12 @@ public class CombatTests : SceneTest
         var heard = Shoot();
         Assert.True(Heard(heard, "voice_OutOfAmmo"));
         Assert.False(Heard(heard, "wpn_Fire_M4_Carbine"));
+
+        // A player without skins aims and fires with no mastery: hip recoil 1, crouched x0.75.
+        combat.GetComponent<PlayerSkinManager>().availableSkins = new SkinData[0];
+        rifle.attachedMagazine.currentAmmo = 30;
+        Engine.Wait(0.5f);
+        Assert.Equal(0.75f, Kick(), 3);
         Assert.Empty(Engine.Exceptions);
     }
 

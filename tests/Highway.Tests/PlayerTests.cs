@@ -306,6 +306,10 @@ public class PlayerTests : SceneTest
         Key(KeyCode.Alpha3);
         Engine.Wait(2f);
         Assert.Equal("P226 Pistol", skin.currentWeaponName.Value.ToString());
+        // A name past 29 UTF-8 bytes (a Cyrillic letter takes two) goes out whole.
+        Highway.Play.Content.Pistol.itemName = "Пистолет Макарова";
+        Engine.Step(1);
+        Assert.Equal("Пистолет Макарова", skin.currentWeaponName.Value.ToString());
 
         // A pick made in the menu during the match reaches the variable and the stats.
         NetworkMenu.SelectedSkinIndex = 1;
