@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine, written for this project: Renderer, SpriteRenderer and
-// TrailRenderer, plain holders of the values the code sets and reads.
+// TrailRenderer, plain holders of the values the code sets and reads. A trail draws no points
+// here, so one set to autodestruct destroys its object once its time has run out.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -26,7 +27,8 @@ namespace UnityEngine
         public float startWidth = 1f;
         public float endWidth = 1f;
         public float minVertexDistance = 0.1f;
-        public bool autodestruct;
+        private bool m_Autodestruct;
+        public bool autodestruct { get { return m_Autodestruct; } set { m_Autodestruct = value; if (value) Object.Destroy(gameObject, time); } }
         public Gradient colorGradient = new Gradient();
     }
 }
