@@ -1519,8 +1519,9 @@ public class PlayerCombat : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    private void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default")
+    private void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default", RpcParams rpcParams = default)
     {
+        if (rpcParams.Receive.SenderClientId != NetworkObject.OwnerClientId) return;
         ItemData targetData = null;
         if (_inv != null && _inv.allGameItems != null)
         {
