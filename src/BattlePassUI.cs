@@ -498,8 +498,7 @@ public class BattlePassUI : MonoBehaviour
         for (int i = 0; i < bp.rewards.Count; i++)
         {
             // A new row is opened each time a full row of cards has been placed. The first row
-            // opens before the loop, and the last one is closed after it only if at least one card
-            // was placed.
+            // opens before the loop, and the last one is closed after it.
             if (placedInRow > 0 && placedInRow % columns == 0)
             {
                 GUILayout.EndHorizontal();
@@ -640,12 +639,9 @@ public class BattlePassUI : MonoBehaviour
             GUILayout.Space(12f);
         }
 
-        // With no rewards, the row opened before the loop is never closed here, so the begin and
-        // end calls no longer match.
-        if (placedInRow > 0)
-        {
-            GUILayout.EndHorizontal();
-        }
+        // The row opened before the loop is closed here even with no rewards, so the begin and end
+        // calls always match.
+        GUILayout.EndHorizontal();
 
         GUILayout.Space(40f);
         GUILayout.EndScrollView();

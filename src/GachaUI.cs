@@ -367,8 +367,8 @@ public class GachaUI : MonoBehaviour
         GUILayout.Space(6);
 
         // Sorts a copy so the asset's own order stays untouched. List.Sort is not stable, so cards
-        // of equal rarity can appear in any order.
-        List<GachaItemEntry> lootPool = new List<GachaItemEntry>(currentBanner.lootPool);
+        // of equal rarity can appear in any order. An empty slot or a missing pool gives no cards.
+        List<GachaItemEntry> lootPool = (currentBanner != null && currentBanner.lootPool != null) ? new List<GachaItemEntry>(currentBanner.lootPool) : new List<GachaItemEntry>();
         // Sort items by rarity level so the rarest items come first in the grid
         lootPool.Sort((a, b) => ((int)b.rarity).CompareTo((int)a.rarity));
 
@@ -385,6 +385,8 @@ public class GachaUI : MonoBehaviour
         GUILayout.BeginHorizontal(GUILayout.Height(32));
         for (int b = 0; b < allBanners.Length; b++)
         {
+            // An empty slot gets no tab, as the main menu widget draws nothing for it.
+            if (allBanners[b] == null) continue;
             bool isActive = (b == _currentBannerIndex);
             if (GUILayout.Button(allBanners[b].bannerTitle.ToUpper(), isActive ? _btnPrimary : _btnSecondary, GUILayout.Height(30), GUILayout.Width(200)))
             {

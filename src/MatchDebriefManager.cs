@@ -96,6 +96,7 @@ public partial class MatchDebriefManager : NetworkBehaviour
         else
         {
             Destroy(gameObject);
+            return;
         }
 
         ResetMatchStats();

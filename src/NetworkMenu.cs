@@ -130,6 +130,7 @@ public class NetworkMenu : NetworkBehaviour
     private string _fullDescTitle = "";
     private string _fullDescBody = "";
     private Vector2 _fullDescScrollPos = Vector2.zero;
+    private ModalState _fullDescReturnState = ModalState.Operators;
 
     /// <summary>
     /// This affects the current URP asset globally and stays in effect after leaving the menu.
@@ -312,6 +313,8 @@ public class NetworkMenu : NetworkBehaviour
                 IsEscMenuOpen = false;
                 IsGateKeeperMode = false;
                 _msgSetupDone = false;
+                _lobbySkins.Clear();
+                UpdateDuplicateStatus();
                 _currentState = MenuState.PressAnyKey;
                 _nextModalState = ModalState.None;
                 Cursor.lockState = CursorLockMode.None;
@@ -518,11 +521,12 @@ public class NetworkMenu : NetworkBehaviour
         yield return null;
         _transport.ConnectionData.Address = _ipAddress;
         // The timeout clock starts only if StartClient accepted the request. A refused start
-        // leaves no pending attempt.
+        // leaves no pending attempt and hides the loading screen at once.
         if (_networkManager.StartClient())
         {
             _isAttemptingConnection = true; _connectionTimer = 0f;
         }
+        else if (LoadingScreen.Instance != null) LoadingScreen.Instance.Hide();
     }
 
     private IEnumerator DeploySequence()
@@ -752,7 +756,7 @@ public class NetworkMenu : NetworkBehaviour
         // neither client nor server running, it returns to the title screen and allows messaging
         // to re-register.
         if (_currentState == MenuState.InGame && !_networkManager.IsClient && !_networkManager.IsServer)
-        { _currentState = MenuState.PressAnyKey; IsGameActive = false; IsEscMenuOpen = false; IsGateKeeperMode = false; _msgSetupDone = false; Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
+        { _currentState = MenuState.PressAnyKey; IsGameActive = false; IsEscMenuOpen = false; IsGateKeeperMode = false; _msgSetupDone = false; _lobbySkins.Clear(); UpdateDuplicateStatus(); Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
     }
 
     private bool _stylesInitialized = false;
@@ -1511,6 +1515,7 @@ public class NetworkMenu : NetworkBehaviour
                     _fullDescTitle = inspect.GetBaseOperatorName().ToUpper() + " // DOSSIER";
                     _fullDescBody = desc;
                     _fullDescScrollPos = Vector2.zero;
+                    _fullDescReturnState = ModalState.Operators;
                     _nextModalState = ModalState.FullDesc;
                 }
             }
@@ -1561,9 +1566,8 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.FlexibleSpace();
         if (DrawLayoutBtn("CLOSE DOSSIER", _militaryBtnPrimary, "btn_close_fulldesc", GUILayout.Height(45f)))
         {
-            // Closing always returns to the operator list, even if the text was opened from the
-            // weapons view.
-            _nextModalState = ModalState.Operators;
+            // Closing returns to the list the text was opened from, operators or weapons.
+            _nextModalState = _fullDescReturnState;
         }
 
         GUILayout.EndVertical();
@@ -1988,6 +1992,7 @@ public class NetworkMenu : NetworkBehaviour
                     _fullDescTitle = inspect.itemName.ToUpper() + " // SPECIFICATION";
                     _fullDescBody = desc;
                     _fullDescScrollPos = Vector2.zero;
+                    _fullDescReturnState = ModalState.Weapons;
                     _nextModalState = ModalState.FullDesc;
                 }
             }

@@ -284,6 +284,13 @@ public class RetroTerminalVisuals : MonoBehaviour
     {
         if (!enabled || !IsEffectEnabled) return;
 
+        // Without the lock the height follows the screen aspect, so a resolution change rebuilds
+        // the buffer.
+        if (!lock16x9Aspect && _cachedHeight != Mathf.RoundToInt(_cachedWidth * ((float)Screen.height / (float)Mathf.Max(1, Screen.width))))
+        {
+            RebuildRenderPipeline();
+        }
+
         // Something else may clear the camera target, so it is reassigned each frame.
         if (_camera != null && _camera.targetTexture != _lowResBuffer)
         {

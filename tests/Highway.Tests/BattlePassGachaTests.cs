@@ -86,6 +86,16 @@ public class BattlePassGachaTests : SceneTest
         Assert.Equal(new List<string> { "BP_SEASON_1" }, Saved().unlockedBattlePasses);
         Assert.Equal(500, Saved().totalMoney);
         Assert.True(OnScreen("CLAIM: $500"));
+
+        // A pass with no rewards, like the default one Awake adds, inspects and goes back.
+        UnityEngine.Object.FindFirstObjectByType<BattlePassUI>().battlePasses.Add(new BattlePassData { passId = "BP_EMPTY", passTitle = "EMPTY PASS" });
+        Press("< BACK TO CATALOG");
+        Press("INSPECT REWARDS");
+        Assert.True(OnScreen("[ WARBOND NOT PURCHASED - REWARDS LOCKED ]"));
+        // The (empty) 420 px dossier panel stands right of the reward tray, not inside it.
+        Assert.Contains(GUISystem.Screen, e => e.kind == "texture" && e.rect.width == 420f && e.rect.x == 1430f);
+        Press("< BACK TO CATALOG");
+        Assert.True(OnScreen("INSPECT REWARDS"));
         Assert.Empty(Engine.Exceptions);
     }
 
@@ -162,6 +172,20 @@ public class BattlePassGachaTests : SceneTest
         Assert.True(OnScreen("TYPE: WEAPON SKIN (M870 SHOTGUN)"));
         Press("[ ] SHOW DETAILED STATS");
         Assert.True(OnScreen("--- TACTICAL SPECS ---"));
+        Press("[X] EXIT TO MENU");
+        Assert.False(GachaUI.IsOpen);
+
+        // An empty slot gets no tab and the widget skips it; the terminal opened there (IsOpen is
+        // shared with outside code) or on a banner without a pool shows no lots.
+        market.lootPool = null;
+        gacha.allBanners = new[] { gacha.allBanners[0], market, null };
+        Engine.Wait(12.2f);
+        Assert.False(OnScreen("SUPPLY REQUISITION //"));
+        GachaUI.IsOpen = true;
+        Engine.Step(2);
+        Assert.True(OnScreen("[ PROGRESS: 0 / 0 UNLOCKED ]"));
+        Press("BLACK MARKET");
+        Assert.True(OnScreen("[ PROGRESS: 0 / 0 UNLOCKED ]"));
         Press("[X] EXIT TO MENU");
         Assert.False(GachaUI.IsOpen);
         Assert.Empty(Engine.Exceptions);

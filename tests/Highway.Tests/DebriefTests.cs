@@ -44,6 +44,12 @@ public class DebriefTests : SceneTest
         combat.currentHP.Value = 50f;
         Key(KeyCode.Alpha4);
         Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
+
+        // Another player's object spawning mid-match leaves the local counters alone.
+        Object.Instantiate(Net.NetworkConfig.PlayerPrefab, new Vector3(3f, 0f, 0f), Quaternion.identity);
+        Engine.Step(1);
+        Assert.Equal(1, MatchDebriefManager.MatchBulletsFired);
+        Assert.Equal(1, MatchDebriefManager.MatchRevivesAndMeds);
         Assert.Empty(Engine.Exceptions);
     }
 

@@ -121,6 +121,17 @@ public class LobbyTests : SceneTest
         Click("< BACK");
         Engine.Step(1);
         Assert.True(Enabled("OPEN LOBBY"));
+
+        // While hosting, the join is refused and the loading screen goes away with it.
+        Click("OPEN LOBBY");
+        Engine.Wait(1f);
+        Click("CONNECT VIA IP");
+        Engine.Step(1);
+        Click("ACCEPT");
+        Engine.Step(2);
+        Assert.True(Net.IsHost);
+        Assert.False(OnScreen("> ESTABLISHING DIRECT LINK..."));
+        Assert.True(OnScreen("ENTER TARGET IP ADDRESS:"));
         Assert.Empty(Engine.Exceptions);
     }
 
@@ -207,12 +218,18 @@ public class LobbyTests : SceneTest
     public void ShutdownGoesToTitleAndTheNextLobbyWorks()
     {
         Host();
+        // Client 1 was in the lobby on the host's operator.
+        var w = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe(NetworkMenu.SelectedSkinIndex);
+        Deliver("UpdateSkin", 1, w);
         Net.Shutdown();
         Engine.Step(1);
         Assert.True(OnScreen("PRESS ANY KEY OR CLICK TO START"));
 
         Host();
         Assert.True(Net.IsHost);
+        Assert.Equal(new[] { 0UL }, Get<Dictionary<ulong, int>>(Menu, "_lobbySkins").Keys);
+        Assert.False(OnScreen("ERROR: DUPLICATE OPERATORS!"));
         Deploy();
         OpenEscMenu();
         Click("RETURN TO LOBBY");
