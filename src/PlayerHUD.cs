@@ -1311,7 +1311,7 @@ public class PlayerHUD : NetworkBehaviour
                 {
                     clientId = NetworkManager.Singleton.LocalClientId,
                     callsign = (Unity.Collections.FixedString64Bytes)NetworkMenu.Callsign,
-                    operativeName = (Unity.Collections.FixedString64Bytes)(_skinManager != null && _skinManager.availableSkins.Length > 0 ? _skinManager.availableSkins[_skinManager.currentSkinIndex.Value].GetBaseOperatorName() : "Operative"),
+                    operativeName = (Unity.Collections.FixedString64Bytes)(_skinManager != null && _skinManager.availableSkins != null && _skinManager.currentSkinIndex.Value < _skinManager.availableSkins.Length ? _skinManager.availableSkins[_skinManager.currentSkinIndex.Value].GetBaseOperatorName() : "Operative"),
                     kills = MatchDebriefManager.MatchKills,
                     bulletsFired = MatchDebriefManager.MatchBulletsFired,
                     distanceWalked = MatchDebriefManager.MatchDistance,
