@@ -524,10 +524,9 @@ public class PlayerCombat : NetworkBehaviour
         // Play ADS sound effect when starting to aim
         if (isADS && !_wasADS)
         {
-            InventoryItem w_ads = currentWeaponState;
-            if (w_ads != null && w_ads.data != null)
+            if (currentWeaponState != null && currentWeaponState.data != null)
             {
-                PlayHandlingSoundServerRpc(4, w_ads.data.itemName);
+                PlayHandlingSoundServerRpc(4, currentWeaponState.data.itemName);
             }
         }
 
@@ -618,8 +617,8 @@ public class PlayerCombat : NetworkBehaviour
         if (isReloading && !_isInternalReload)
         {
             // Save target stack references to safe local variables BEFORE resetting loop states!
-            InventoryItem magA = _magToLoad;
-            InventoryItem magT = _tempMag;
+            InventoryItem magToLoad = _magToLoad;
+            InventoryItem tempMag = _tempMag;
             int saveX = _magSwapX;
             int saveY = _magSwapY;
 
@@ -642,26 +641,26 @@ public class PlayerCombat : NetworkBehaviour
             }
 
             // Safely return or drop old mag rounds
-            if (magT != null && _inv != null)
+            if (tempMag != null && _inv != null)
             {
-                if (!_inv.TryAddExistingItem(magT))
+                if (!_inv.TryAddExistingItem(tempMag))
                 {
                     // DEDICATED SERVER DROP NOTICE: Server owns the NetworkObject spawning loop.
-                    SpawnDropServerRpc(magT.data.itemName, magT.currentAmmo, magT.isInspected, -1, "", magT.skinId);
+                    SpawnDropServerRpc(tempMag.data.itemName, tempMag.currentAmmo, tempMag.isInspected, -1, "", tempMag.skinId);
                 }
             }
 
             // Safely return or drop replacement mag inside the old grid coordinates
-            if (magA != null && _inv != null)
+            if (magToLoad != null && _inv != null)
             {
-                if (!_inv.backpackItems.Contains(magA))
+                if (!_inv.backpackItems.Contains(magToLoad))
                 {
-                    magA.gridX = saveX; 
-                    magA.gridY = saveY;
-                    if (!_inv.TryAddExistingItem(magA))
+                    magToLoad.gridX = saveX; 
+                    magToLoad.gridY = saveY;
+                    if (!_inv.TryAddExistingItem(magToLoad))
                     {
                         // DEDICATED SERVER DROP NOTICE: Server owns the NetworkObject spawning loop.
-                        SpawnDropServerRpc(magA.data.itemName, magA.currentAmmo, magA.isInspected, -1, "", magA.skinId);
+                        SpawnDropServerRpc(magToLoad.data.itemName, magToLoad.currentAmmo, magToLoad.isInspected, -1, "", magToLoad.skinId);
                     }
                 }
             }
