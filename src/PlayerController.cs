@@ -604,12 +604,10 @@ public class PlayerController : NetworkBehaviour
         float shakeY = UnityEngine.Random.Range(-_flinchIntensity, _flinchIntensity);
         float shakeRoll = UnityEngine.Random.Range(-_flinchIntensity, _flinchIntensity);
 
-        Vector3 idleSway = new Vector3(_currentLeanPos + _smoothBobVector.x, _currentCameraHeight + _smoothBobVector.y - _landingOffset, 0f);
-        _cam.transform.localPosition = idleSway;
+        _cam.transform.localPosition = new Vector3(_currentLeanPos + _smoothBobVector.x, _currentCameraHeight + _smoothBobVector.y - _landingOffset, 0f);
 
         float combinedRotZ = _currentLeanRot + _currentStrafeTilt + _currentMouseTilt + handMomentumTilt + shakeRoll;
-        Quaternion idleRotation = Quaternion.Euler(_verticalRotation + _currentAccelPitch + shakeX, shakeY, combinedRotZ);
-        _cam.transform.localRotation = idleRotation;
+        _cam.transform.localRotation = Quaternion.Euler(_verticalRotation + _currentAccelPitch + shakeX, shakeY, combinedRotZ);
 
         if (_cam != null)
         {
