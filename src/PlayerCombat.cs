@@ -6,7 +6,7 @@ public class PlayerCombat : NetworkBehaviour
 {
     [HideInInspector] public PlayerCombat targetToRevive;
     [HideInInspector] public float reviveTimer = 0f;
-    private const float REVIVE_TIME_REQUIRED = 5.0f; 
+    public const float REVIVE_TIME_REQUIRED = 5.0f; 
 
     public NetworkVariable<float> currentHP = new NetworkVariable<float>(100f);
     public NetworkVariable<float> currentHunger = new NetworkVariable<float>(100f);
@@ -18,7 +18,7 @@ public class PlayerCombat : NetworkBehaviour
     public NetworkVariable<bool> matchLost = new NetworkVariable<bool>(false);
     public static NetworkVariable<bool> IsMatchLost = new NetworkVariable<bool>(false);
     [HideInInspector] public float fogTimer = 0f;
-    private const float MAX_FOG_TIME = 5.0f;
+    public const float MAX_FOG_TIME = 5.0f;
 
     // Tactical light server replicated state
     public NetworkVariable<bool> isTacticalLightOn = new NetworkVariable<bool>(false);

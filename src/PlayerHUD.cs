@@ -624,14 +624,14 @@ public class PlayerHUD : NetworkBehaviour
                 // The capacity is at least 1 to avoid dividing by zero for magazines with no
                 // capacity set.
                 int maxCap = Mathf.Max(1, item.data.maxCapacity);
-                float top = (float)item.currentAmmo / maxCap;
+                float fillRatio = (float)item.currentAmmo / maxCap;
                 
                 // Bands: at least 95% is full, 65% high, 35% mid, anything above zero low, and
                 // zero empty. Example: 20 of 30 rounds is 0.67, counted as high.
-                if (top >= 0.95f) fullCount++;
-                else if (top >= 0.65f) highCount++;
-                else if (top >= 0.35f) midCount++;
-                else if (top > 0f) lowCount++;
+                if (fillRatio >= 0.95f) fullCount++;
+                else if (fillRatio >= 0.65f) highCount++;
+                else if (fillRatio >= 0.35f) midCount++;
+                else if (fillRatio > 0f) lowCount++;
                 else emptyCount++;
             }
         }
@@ -831,8 +831,8 @@ public class PlayerHUD : NetworkBehaviour
             string caliberLabel = equippedWeapon.data.caliber.ToString().Replace("Caliber_", "").Replace("Shell_", "").Replace("_", ".");
             if (caliberLabel == "None") caliberLabel = "TACTICAL";
 
-            float runningLeftColW = 210f;
-            float leftColX = dockX + dockW - runningLeftColW;
+            float weaponColW = 210f;
+            float leftColX = dockX + dockW - weaponColW;
             float frameY = dockY + 36f;
 
             // ATTACHMENTS PORT (5-SLOT GRID RENDER)
@@ -902,13 +902,12 @@ public class PlayerHUD : NetworkBehaviour
             DrawBorderedBox(caliberBadgeRect, new Color(0.24f, 0.38f, 0.24f, 0.90f), new Color(0.08f, 0.12f, 0.08f, 0.85f), 1f);
             GUI.Label(caliberBadgeRect, caliberLabel, _badgeCaliberStyle);
 
-            WeaponData wdData = equippedWeapon.data as WeaponData;
-            if (wdData != null && wdData.allowedFireModes != null && wdData.allowedFireModes.Count > 0)
+            if (wd != null && wd.allowedFireModes != null && wd.allowedFireModes.Count > 0)
             {
                 int fmIdx = equippedWeapon.currentFireModeIndex;
                 // An out-of-range fire mode index falls back to the first allowed mode.
-                if (fmIdx >= wdData.allowedFireModes.Count) fmIdx = 0;
-                FireMode fmEnum = wdData.allowedFireModes[fmIdx];
+                if (fmIdx >= wd.allowedFireModes.Count) fmIdx = 0;
+                FireMode fmEnum = wd.allowedFireModes[fmIdx];
                 string modeString = fmEnum == FireMode.Auto ? "AUTO [>>>]" : (fmEnum == FireMode.Burst ? "BURST [3]" : "SEMI [1]");
 
                 Rect fireModeBadgeRect = new Rect(leftColX + 102f, topMetaRowY, 108f, 22f);
@@ -1014,15 +1013,14 @@ public class PlayerHUD : NetworkBehaviour
             }
 
             // MAIN WEAPON PREVIEW FRAME
-            Rect weaponFrameRect = new Rect(leftColX, frameY, runningLeftColW, 105f);
+            Rect weaponFrameRect = new Rect(leftColX, frameY, weaponColW, 105f);
             DrawBorderedBox(weaponFrameRect, new Color(0.24f, 0.38f, 0.24f, 0.85f), new Color(0.02f, 0.04f, 0.02f, 0.50f), 1.2f);
 
             Texture2D wpnIcon = equippedWeapon.data.icon;
-            WeaponData wdSkinUpdate = equippedWeapon.data as WeaponData;
-            if (wdSkinUpdate != null)
+            if (wd != null)
             {
                 // A matching skin variant icon replaces the base weapon icon.
-                WeaponSkinVariant matchedVar = wdSkinUpdate.GetVariantById(equippedWeapon.skinId);
+                WeaponSkinVariant matchedVar = wd.GetVariantById(equippedWeapon.skinId);
                 if (matchedVar != null && matchedVar.icon != null)
                 {
                     wpnIcon = matchedVar.icon;
@@ -1033,7 +1031,7 @@ public class PlayerHUD : NetworkBehaviour
                 GUI.DrawTexture(new Rect(weaponFrameRect.x + 6f, weaponFrameRect.y + 6f, weaponFrameRect.width - 12f, weaponFrameRect.height - 12f), wpnIcon, ScaleMode.ScaleToFit);
             }
 
-            GUI.Label(new Rect(leftColX, frameY + 105f + 8f, runningLeftColW, 20f), wpnName, _wpnNameStyle);
+            GUI.Label(new Rect(leftColX, frameY + 105f + 8f, weaponColW, 20f), wpnName, _wpnNameStyle);
 
             // AMMO COUNTERS ROW
             float ammoRowY = frameY + 34f;
@@ -1069,20 +1067,20 @@ public class PlayerHUD : NetworkBehaviour
                 {
                     // For weapons without magazines, reserves are loose ammo boxes of the same
                     // caliber: total rounds and the number of boxes.
-                    int loseTotal = 0;
-                    int loseBundleCount = 0;
+                    int looseTotal = 0;
+                    int looseBoxCount = 0;
                     if (inv != null && inv.backpackItems != null)
                     {
                         foreach (var item in inv.backpackItems)
                         {
                             if (item != null && item.data != null && item.data.type == ItemType.AmmoBox && item.data.caliber == wd.caliber)
                             {
-                                loseTotal += item.currentAmmo;
-                                loseBundleCount++;
+                                looseTotal += item.currentAmmo;
+                                looseBoxCount++;
                             }
                         }
                     }
-                    GUI.Label(new Rect(breakdownX, spareRowY, breakdownW, 16f), $"RES: <color=#FFD700>{loseTotal} RND</color> ({loseBundleCount}B)", _magBreakdownStyle);
+                    GUI.Label(new Rect(breakdownX, spareRowY, breakdownW, 16f), $"RES: <color=#FFD700>{looseTotal} RND</color> ({looseBoxCount}B)", _magBreakdownStyle);
                 }
                 else
                 {
@@ -1146,8 +1144,7 @@ public class PlayerHUD : NetworkBehaviour
         // Revive Hold [F]
         if (_combat.targetToRevive != null && !_combat.isDowned.Value)
         {
-            // The revive display assumes a 5-second hold.
-            float rProg = Mathf.Clamp01(_combat.reviveTimer / 5f);
+            float rProg = Mathf.Clamp01(_combat.reviveTimer / PlayerCombat.REVIVE_TIME_REQUIRED);
             float w = 280f, bH = 48f;
             float x = (vW - w) * 0.5f;
             float y = vH * 0.5f + 60f;
@@ -1160,7 +1157,7 @@ public class PlayerHUD : NetworkBehaviour
         }
 
         // CROSSHAIRS & LASERS
-        bool showLaser = false;
+        bool showCrosshair = false;
         InventoryItem equippedWpn = _combat.GetActiveWeapon();
         if (equippedWpn != null && equippedWpn.attachments != null)
         {
@@ -1173,10 +1170,10 @@ public class PlayerHUD : NetworkBehaviour
                 if (att.data.attachmentArchetype == AttachmentArchetype.Laser && !att.data.isFlashlight) hasLaser = true;
                 if (att.data.attachmentArchetype == AttachmentArchetype.Sight && att.data.showCrosshairInADS) hasCrosshair = true;
             }
-            if (!_combat.isADS && hasLaser) showLaser = true;
-            if (_combat.isADS && hasCrosshair) showLaser = true;
+            if (!_combat.isADS && hasLaser) showCrosshair = true;
+            if (_combat.isADS && hasCrosshair) showCrosshair = true;
         }
-        if (showLaser)
+        if (showCrosshair)
         {
             GUI.Label(new Rect((vW - 50f) / 2f, (vH - 50f) / 2f, 50f, 50f), "[ + ]", _crosshairStyle);
         }
@@ -1196,8 +1193,7 @@ public class PlayerHUD : NetworkBehaviour
         // Fog Alert
         if (_combat.fogTimer > 0f && !_combat.isDowned.Value && !PlayerCombat.IsMatchLost.Value)
         {
-            // The fog countdown assumes a 5-second limit.
-            float fRemaining = 5f - _combat.fogTimer;
+            float fRemaining = PlayerCombat.MAX_FOG_TIME - _combat.fogTimer;
             // PingPong pulses the alpha between the base value and base plus 0.5.
             float pulse = Mathf.PingPong(Time.time * 4f, 0.5f);
             
@@ -1310,15 +1306,15 @@ public class PlayerHUD : NetworkBehaviour
                 new MatchPlayerReport()
                 {
                     clientId = NetworkManager.Singleton.LocalClientId,
-                    callsign = (Unity.Collections.FixedString64Bytes)NetworkMenu.Callsign,
-                    operativeName = (Unity.Collections.FixedString64Bytes)(_skinManager != null && _skinManager.availableSkins != null && _skinManager.currentSkinIndex.Value < _skinManager.availableSkins.Length ? _skinManager.availableSkins[_skinManager.currentSkinIndex.Value].GetBaseOperatorName() : "Operative"),
+                    callsign = NetworkMenu.Callsign,
+                    operativeName = _skinManager != null && _skinManager.availableSkins != null && _skinManager.currentSkinIndex.Value < _skinManager.availableSkins.Length ? _skinManager.availableSkins[_skinManager.currentSkinIndex.Value].GetBaseOperatorName() : "Operative",
                     kills = MatchDebriefManager.MatchKills,
                     bulletsFired = MatchDebriefManager.MatchBulletsFired,
                     distanceWalked = MatchDebriefManager.MatchDistance,
                     downs = MatchDebriefManager.MatchDowns,
                     revivesAndMeds = MatchDebriefManager.MatchRevivesAndMeds,
                     moneySpent = MatchDebriefManager.MatchMoneySpent,
-                    favoriteWeapon = (Unity.Collections.FixedString64Bytes)localFavWpn,
+                    favoriteWeapon = localFavWpn,
                     wonKills = false,
                     wonBullets = false,
                     wonDistance = false,
