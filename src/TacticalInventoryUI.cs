@@ -509,8 +509,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             // Auto-refresh tactical slot [G]
             if (equippedTactical == null || equippedTactical.data == null || equippedTactical.currentAmmo <= 0 || (equippedTactical != _draggedItem && !backpackItems.Contains(equippedTactical)))
             {
-                InventoryItem newTactical = backpackItems.Find(b => b != null && b.data != null && b.currentAmmo > 0 && (b.data.type == ItemType.Explosive || b.data is ExplosiveData));
-                equippedTactical = newTactical;
+                equippedTactical = backpackItems.Find(b => b != null && b.data != null && b.currentAmmo > 0 && (b.data.type == ItemType.Explosive || b.data is ExplosiveData));
             }
         }
 
@@ -549,8 +548,7 @@ public class TacticalInventoryUI : NetworkBehaviour
 
         if (_currentAction != ActionType.None)
         {
-            float progress = Mathf.Clamp01((Time.time - _actionStartTime) / Mathf.Max(0.001f, _actionDuration));
-            _visualProgress = progress;
+            _visualProgress = Mathf.Clamp01((Time.time - _actionStartTime) / Mathf.Max(0.001f, _actionDuration));
 
             // Apply continuous survival recovery if Medkit/Food/Drink
             if (_currentAction == ActionType.UseMedkit && _actionTargetItem != null && _actionTargetItem.data != null)
@@ -559,7 +557,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                 if (med != null)
                 {
                     bool anyRestored = false;
-                    PlayerController pcUseCheck = GetComponent<PlayerController>();
+                    PlayerController pc = GetComponent<PlayerController>();
                     float maxHP = _combat.maxHP;
 
                     // 1. Health Recovery
@@ -629,10 +627,10 @@ public class TacticalInventoryUI : NetworkBehaviour
                     }
 
                     // 4. Stamina Recovery
-                    if (med.staminaRestore > 0 && _actionTargetItem.currentAmmo > 0 && pcUseCheck != null && pcUseCheck.currentStamina < pcUseCheck.maxStamina)
+                    if (med.staminaRestore > 0 && _actionTargetItem.currentAmmo > 0 && pc != null && pc.currentStamina < pc.maxStamina)
                     {
                         float requested = med.staminaRestore * Time.deltaTime;
-                        float missing = pcUseCheck.maxStamina - pcUseCheck.currentStamina;
+                        float missing = pc.maxStamina - pc.currentStamina;
                         requested = Mathf.Min(requested, missing);
                         requested = Mathf.Min(requested, _actionTargetItem.currentAmmo);
                         if (requested > 0f)
@@ -642,7 +640,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                             if (deduction > 0)
                             {
                                 _staminaActionAccumulator -= deduction;
-                                pcUseCheck.currentStamina = Mathf.Clamp(pcUseCheck.currentStamina + deduction, 0, pcUseCheck.maxStamina);
+                                pc.currentStamina = Mathf.Clamp(pc.currentStamina + deduction, 0, pc.maxStamina);
                                 _actionTargetItem.currentAmmo -= deduction;
                                 _actionTargetItem.isInspected = true;
                                 anyRestored = true;
@@ -674,7 +672,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                     bool healComplete = med.healthPerSecond <= 0 || _combat.currentHP.Value >= maxHP;
                     bool hungerComplete = med.hungerPerSecond <= 0 || _combat.currentHunger.Value >= 100f;
                     bool waterComplete = med.waterPerSecond <= 0 || _combat.currentWater.Value >= 100f;
-                    bool staminaComplete = pcUseCheck == null || med.staminaRestore <= 0 || pcUseCheck.currentStamina >= pcUseCheck.maxStamina;
+                    bool staminaComplete = pc == null || med.staminaRestore <= 0 || pc.currentStamina >= pc.maxStamina;
                     bool allMetricsComplete = healComplete && hungerComplete && waterComplete && staminaComplete;
 
                     if (_actionTargetItem.currentAmmo <= 0)
@@ -694,10 +692,10 @@ public class TacticalInventoryUI : NetworkBehaviour
                 _ammoActionAccumulator += Time.deltaTime;
                 
                 float roundDuration = 0.05f;
-                WeaponData tWeaponProgress = _actionTargetItem.data as WeaponData;
-                if (tWeaponProgress != null && tWeaponProgress.noMagazineRequired)
+                WeaponData targetWeapon = _actionTargetItem.data as WeaponData;
+                if (targetWeapon != null && targetWeapon.noMagazineRequired)
                 {
-                    roundDuration = tWeaponProgress.insertRoundDuration;
+                    roundDuration = targetWeapon.insertRoundDuration;
                 }
 
                 if (_ammoActionAccumulator >= roundDuration)
@@ -958,11 +956,11 @@ public class TacticalInventoryUI : NetworkBehaviour
                             {
                                 int bindIndex = int.Parse(segments[0]);
                                 string attName = segments[1];
-                                foreach (ItemData attData2 in allGameItems)
+                                foreach (ItemData attItem in allGameItems)
                                 {
-                                    if (attData2.itemName == attName)
+                                    if (attItem.itemName == attName)
                                     {
-                                        newItem.attachments[bindIndex] = new InventoryItem(attData2, -1, -1, 0);
+                                        newItem.attachments[bindIndex] = new InventoryItem(attItem, -1, -1, 0);
                                         break;
                                     }
                                 }
@@ -1002,7 +1000,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         Color khaki = new Color(0.92f, 0.82f, 0.55f, 1f);
         Color textLight = new Color(0.96f, 0.98f, 0.96f, 1f);
         Color dimText = new Color(0.7f, 0.8f, 0.7f, 1f);
-        Color borderGrey = new Color(0.24f, 0.38f, 0.24f, 0.95f); // Olive outline
+        Color borderOlive = new Color(0.24f, 0.38f, 0.24f, 0.95f); // Olive outline
 
         _slotHeaderStyle = new GUIStyle(GUI.skin.label) { fontSize = 13, fontStyle = FontStyle.Bold, normal = { textColor = gold }, alignment = TextAnchor.UpperLeft, clipping = TextClipping.Overflow };
         _slotSubStyle = new GUIStyle(GUI.skin.label) { fontSize = 12, fontStyle = FontStyle.Bold, normal = { textColor = khaki }, alignment = TextAnchor.LowerRight, clipping = TextClipping.Overflow };
@@ -1014,7 +1012,7 @@ public class TacticalInventoryUI : NetworkBehaviour
 
         _btnStyle = new GUIStyle(GUI.skin.button)
         {
-            normal = { background = MakeBorderTex(8, 8, borderGrey, new Color(0.12f, 0.18f, 0.12f, 0.95f)), textColor = khaki },
+            normal = { background = MakeBorderTex(8, 8, borderOlive, new Color(0.12f, 0.18f, 0.12f, 0.95f)), textColor = khaki },
             hover = { background = MakeBorderTex(8, 8, gold, new Color(0.22f, 0.32f, 0.22f, 1f)), textColor = Color.white },
             active = { background = MakeTex(2, 2, gold), textColor = Color.black },
             border = new RectOffset(2, 2, 2, 2),
@@ -1177,8 +1175,8 @@ public class TacticalInventoryUI : NetworkBehaviour
 
         DrawRightBackpackLayout(rightX, rightY, rightW, rightH, out float backY, out Rect[] hotbarRects, out Rect pRect, out Rect sRect, out Rect pistolRect, out Rect hRect, out Rect vRect, out Rect tacRect);
 
-        Event e_evt = Event.current; 
-        Vector2 m = e_evt.mousePosition;
+        Event evt = Event.current; 
+        Vector2 m = evt.mousePosition;
         InventoryItem hoveredItem = null;
 
         float gX = rightX + 20f;
@@ -1196,7 +1194,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             if (hotbarRects[i].Contains(m) && quickHotbars[i] != null) hoveredItem = quickHotbars[i];
         }
 
-        if (e_evt.type == EventType.MouseDown && !_showContext && hoveredItem != null)
+        if (evt.type == EventType.MouseDown && !_showContext && hoveredItem != null)
         {
             bool inHotbar = false;
             for (int i = 0; i < 5; i++)
@@ -1204,23 +1202,23 @@ public class TacticalInventoryUI : NetworkBehaviour
                 if (hotbarRects[i].Contains(m) && quickHotbars[i] != null) inHotbar = true;
             }
 
-            if (!inHotbar || e_evt.button != 0)
+            if (!inHotbar || evt.button != 0)
             {
-                if (e_evt.button == 0)
+                if (evt.button == 0)
                 {
-                    if (e_evt.clickCount == 2)
+                    if (evt.clickCount == 2)
                     {
                         TryEquipItem(hoveredItem);
-                        e_evt.Use();
+                        evt.Use();
                     }
                     else
                     {
-                        StartDrag(hoveredItem); e_evt.Use(); 
+                        StartDrag(hoveredItem); evt.Use(); 
                     }
                 }
-                else if (e_evt.button == 1) 
+                else if (evt.button == 1) 
                 { 
-                    _showContext = true; _contextPos = m; _contextTarget = hoveredItem; e_evt.Use(); 
+                    _showContext = true; _contextPos = m; _contextTarget = hoveredItem; evt.Use(); 
                 }
             }
         }
@@ -1229,10 +1227,10 @@ public class TacticalInventoryUI : NetworkBehaviour
         {
             Rect dragRect = new Rect(m.x - _dragOffset.x, m.y - _dragOffset.y, _draggedItem.data.gridWidth * cellSize, _draggedItem.data.gridHeight * cellSize);
             DrawItem(_draggedItem, dragRect);
-            if (e_evt.type == EventType.MouseUp && e_evt.button == 0) 
+            if (evt.type == EventType.MouseUp && evt.button == 0) 
             { 
                 EndDrag(m, dragRect, gX, backY, pRect, sRect, hRect, vRect, pistolRect, tacRect, hoveredItem); 
-                e_evt.Use(); 
+                evt.Use(); 
             }
         }
 
@@ -1327,7 +1325,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         // Main right outer container
         DrawBorderedBox(new Rect(dockX, dockY, dockW, dockH), new Color(0.24f, 0.38f, 0.24f, 0.95f), new Color(0.04f, 0.06f, 0.04f, 0.92f), 2f);
         
-        // Top utility session row (MENU, SHOP & CLOSE buttons)
+        // Top utility row (MENU, SHOP & CLOSE buttons)
         GUILayout.BeginArea(new Rect(dockX + 20f, dockY + 14f, dockW - 40f, 36f));
         GUILayout.BeginHorizontal();
         GUILayout.Label("TACTICAL STORAGE & RIG", _titleGoldStyle, GUILayout.Width(360f));
@@ -1464,18 +1462,18 @@ public class TacticalInventoryUI : NetworkBehaviour
         // BELOW EQUIPPED: Notification Status Box & Auto-Pack small buttons on the right
         float notifY = gearSlotY + gearSlotH + 10f;
         float gridPixelWidth = backpackCols * cellSize;
-        Rect incBox = new Rect(dockX + 20f, notifY, gridPixelWidth, 32f);
-        DrawBorderedBox(incBox, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.05f, 0.07f, 0.05f, 0.85f), 1f);
+        Rect notifBox = new Rect(dockX + 20f, notifY, gridPixelWidth, 32f);
+        DrawBorderedBox(notifBox, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.05f, 0.07f, 0.05f, 0.85f), 1f);
         
         if (Time.time < _notifTimer) 
         {
-            GUI.Label(new Rect(incBox.x + 14f, incBox.y + 6f, incBox.width - 28f, 22f), ">> " + _notification.ToUpper(), _headerKhakiStyle);
+            GUI.Label(new Rect(notifBox.x + 14f, notifBox.y + 6f, notifBox.width - 28f, 22f), ">> " + _notification.ToUpper(), _headerKhakiStyle);
         }
         else if (_currentAction != ActionType.None)
         {
             string actText = $"ACTION: {_currentAction.ToString().ToUpper()}";
-            GUI.Label(new Rect(incBox.x + 14f, incBox.y + 6f, 220f, 22f), actText, _textLightStyle);
-            Rect progBarBg = new Rect(incBox.x + 240f, incBox.y + 8f, incBox.width - 256f, 16f);
+            GUI.Label(new Rect(notifBox.x + 14f, notifBox.y + 6f, 220f, 22f), actText, _textLightStyle);
+            Rect progBarBg = new Rect(notifBox.x + 240f, notifBox.y + 8f, notifBox.width - 256f, 16f);
             DrawBorderedBox(progBarBg, new Color(0.12f, 0.18f, 0.12f, 0.5f), new Color(0.05f, 0.07f, 0.05f, 0.85f), 1f);
             if (_visualProgress > 0.001f)
             {
@@ -1485,22 +1483,22 @@ public class TacticalInventoryUI : NetworkBehaviour
         }
         else
         {
-            GUI.Label(new Rect(incBox.x + 14f, incBox.y + 6f, incBox.width - 28f, 22f), "RUCK READY // DOUBLE-CLICK: EQUIP // RMB: ACTIONS", _textDimStyle);
+            GUI.Label(new Rect(notifBox.x + 14f, notifBox.y + 6f, notifBox.width - 28f, 22f), "RUCK READY // DOUBLE-CLICK: EQUIP // RMB: ACTIONS", _textDimStyle);
         }
 
         // SMALL BUTTONS directly below right edge of the notification box, small and pretty
-        float actionAreaY = incBox.y + incBox.height + 6f;
+        float actionAreaY = notifBox.y + notifBox.height + 6f;
         float sortBtnW = 100f;
         float autoBtnW = 160f;
         float actionBtnH = 26f;
 
-        Rect sortBtnRect = new Rect(incBox.x + incBox.width - sortBtnW - autoBtnW - 8f, actionAreaY, sortBtnW, actionBtnH);
+        Rect sortBtnRect = new Rect(notifBox.x + notifBox.width - sortBtnW - autoBtnW - 8f, actionAreaY, sortBtnW, actionBtnH);
         if (DrawBtn(sortBtnRect, "[1] SORT", _subtleBtnStyle, "btn_inv_sort_below"))
         {
             AutoSortBackpack();
         }
 
-        Rect autoBtnRect = new Rect(incBox.x + incBox.width - autoBtnW, actionAreaY, autoBtnW, actionBtnH);
+        Rect autoBtnRect = new Rect(notifBox.x + notifBox.width - autoBtnW, actionAreaY, autoBtnW, actionBtnH);
         string autoLbl = autoLoadMags ? "[2] AUTO-LOAD [ON]" : "[2] AUTO-LOAD [OFF]";
         GUIStyle autoStyle = autoLoadMags ? _subtleActiveBtnStyle : _subtleBtnStyle;
         if (DrawBtn(autoBtnRect, autoLbl, autoStyle, "btn_inv_autoload_below"))
@@ -1530,9 +1528,9 @@ public class TacticalInventoryUI : NetworkBehaviour
         if (item == null || item.data == null) return;
 
         bool isTacticalSlot = equippedTactical == item;
-        Color cyan = isTacticalSlot ? new Color(0.25f, 0.95f, 0.35f, 0.95f) : new Color(1f, 0.78f, 0.2f, 0.95f); 
+        Color borderCol = isTacticalSlot ? new Color(0.25f, 0.95f, 0.35f, 0.95f) : new Color(1f, 0.78f, 0.2f, 0.95f); 
         Color fillCol = isTacticalSlot ? new Color(0.08f, 0.22f, 0.1f, 0.92f) : new Color(0.1f, 0.15f, 0.1f, 0.92f);
-        DrawBorderedBox(r, cyan, fillCol, 1.2f);
+        DrawBorderedBox(r, borderCol, fillCol, 1.2f);
         
         Texture2D displayIcon = item.data.icon;
         if (item.data is WeaponData wd)
@@ -1781,7 +1779,7 @@ public class TacticalInventoryUI : NetworkBehaviour
             {
                 Notify("NO SPACE FOR OLD ITEM! DROPPED.");
                 string attData = "";
-                if (oldEquipped.attachments != null) foreach (var attacKvp in oldEquipped.attachments) attData += (attData != "" ? "," : "") + $"{attacKvp.Key}:{attacKvp.Value.data.itemName}";
+                if (oldEquipped.attachments != null) foreach (var kvp in oldEquipped.attachments) attData += (attData != "" ? "," : "") + $"{kvp.Key}:{kvp.Value.data.itemName}";
                 SpawnDropServerRpc(oldEquipped.data.itemName, oldEquipped.currentAmmo, oldEquipped.isInspected, oldEquipped.attachedMagazine != null ? oldEquipped.attachedMagazine.currentAmmo : -2, attData, oldEquipped.skinId);
             }
         }
@@ -1836,7 +1834,7 @@ public class TacticalInventoryUI : NetworkBehaviour
     {
         if (_draggedItem == null || _draggedItem.data == null) return;
 
-        bool smolDone = false;
+        bool handled = false;
         float hbGap = 16f;
         float hbSlotW = 84f;
         float firstHbX = gX;
@@ -1856,7 +1854,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                     }
                     quickHotbars[i] = _draggedItem; 
                     Notify("BOUND TO QUICK POUCH [" + (i + 4) + "]"); 
-                    smolDone = true; 
+                    handled = true; 
                 }
                 else 
                 { 
@@ -1879,7 +1877,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                 _draggedItem.currentAmmo -= toMove;
                 if (_draggedItem.currentAmmo <= 0) { if (backpackItems.Contains(_draggedItem)) backpackItems.Remove(_draggedItem); }
                 else ReturnItem();
-                smolDone = true; _draggedItem = null;
+                handled = true; _draggedItem = null;
                 if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Place);
                 return;
             }
@@ -1888,13 +1886,12 @@ public class TacticalInventoryUI : NetworkBehaviour
         {
             if (hoveredItem.data.type == ItemType.Magazine)
             {
-                InventoryItem msw = hoveredItem;
-                if (_draggedItem.data.caliber == msw.data.caliber) 
+                if (_draggedItem.data.caliber == hoveredItem.data.caliber) 
                 { 
-                    if (msw.currentAmmo < msw.data.maxCapacity) { ReturnItem(); StartAction(ActionType.LoadMag, msw, _draggedItem); smolDone = true; }
-                    else { Notify("MAGAZINE IS ALREADY FULL!"); ReturnItem(); smolDone = true; }
+                    if (hoveredItem.currentAmmo < hoveredItem.data.maxCapacity) { ReturnItem(); StartAction(ActionType.LoadMag, hoveredItem, _draggedItem); handled = true; }
+                    else { Notify("MAGAZINE IS ALREADY FULL!"); ReturnItem(); handled = true; }
                 }
-                else { Notify("CALIBER MISMATCH!"); ReturnItem(); smolDone = true; }
+                else { Notify("CALIBER MISMATCH!"); ReturnItem(); handled = true; }
             }
             else if (hoveredItem.data.type == ItemType.Weapon)
             {
@@ -1903,12 +1900,12 @@ public class TacticalInventoryUI : NetworkBehaviour
                 {
                     if (_draggedItem.data.caliber == hoveredItem.data.caliber) 
                     { 
-                        if (hoveredItem.currentAmmo < hoveredItem.data.maxCapacity) { ReturnItem(); StartAction(ActionType.LoadMag, hoveredItem, _draggedItem); smolDone = true; }
-                        else { Notify("WEAPON IS ALREADY FULL!"); ReturnItem(); smolDone = true; }
+                        if (hoveredItem.currentAmmo < hoveredItem.data.maxCapacity) { ReturnItem(); StartAction(ActionType.LoadMag, hoveredItem, _draggedItem); handled = true; }
+                        else { Notify("WEAPON IS ALREADY FULL!"); ReturnItem(); handled = true; }
                     }
-                    else { Notify("CALIBER MISMATCH!"); ReturnItem(); smolDone = true; }
+                    else { Notify("CALIBER MISMATCH!"); ReturnItem(); handled = true; }
                 }
-                else { Notify("DETACH MAGAZINE TO LOAD AMMO!"); ReturnItem(); smolDone = true; }
+                else { Notify("DETACH MAGAZINE TO LOAD AMMO!"); ReturnItem(); handled = true; }
             }
         }
         else if (hoveredItem != null && hoveredItem.data != null && _draggedItem.data.type == ItemType.Magazine && hoveredItem.data.type == ItemType.Weapon)
@@ -1916,31 +1913,31 @@ public class TacticalInventoryUI : NetworkBehaviour
             WeaponData wd = hoveredItem.data as WeaponData;
             if (wd != null && wd.noMagazineRequired)
             {
-                Notify("THIS WEAPON DOES NOT ACCEPT MAGAZINES!"); ReturnItem(); smolDone = true;
+                Notify("THIS WEAPON DOES NOT ACCEPT MAGAZINES!"); ReturnItem(); handled = true;
             }
             else if (_draggedItem.data.caliber == hoveredItem.data.caliber)
             {
-                ReturnItem(); StartAction(ActionType.InsertMag, hoveredItem, _draggedItem); smolDone = true;
+                ReturnItem(); StartAction(ActionType.InsertMag, hoveredItem, _draggedItem); handled = true;
             }
-            else { Notify("CALIBER MISMATCH!"); ReturnItem(); smolDone = true; }
+            else { Notify("CALIBER MISMATCH!"); ReturnItem(); handled = true; }
         }
 
-        if (!smolDone)
+        if (!handled)
         {
-            if (pR.Contains(m)) { if (_draggedItem.data.type == ItemType.Weapon) { if (equippedPrimary == null || equippedPrimary.data == null) { equippedPrimary = _draggedItem; smolDone = true; } else Notify("PRIMARY SLOT OCCUPIED!"); } else Notify("NOT A VALID WEAPON CLASS!"); }
-            else if (sR.Contains(m)) { if (_draggedItem.data.type == ItemType.Weapon) { if (equippedSecondary == null || equippedSecondary.data == null) { equippedSecondary = _draggedItem; smolDone = true; } else Notify("SECONDARY SLOT OCCUPIED!"); } else Notify("NOT A VALID WEAPON CLASS!"); }
-            else if (pistolRect.Contains(m)) { if (_draggedItem.data.type == ItemType.Weapon && _draggedItem.data is WeaponData && (_draggedItem.data as WeaponData).category == WeaponCategory.Pistol) { if (equippedPistol == null || equippedPistol.data == null) { equippedPistol = _draggedItem; smolDone = true; } else Notify("PISTOL SLOT OCCUPIED!"); } else Notify("SLOT EXCLUSIVELY FOR PISTOLS!"); }
-            else if (hR.Contains(m)) { if (_draggedItem.data.equipSlot == EquipSlot.Helmet) { if (equippedHelmet == null || equippedHelmet.data == null) { equippedHelmet = _draggedItem; smolDone = true; } else Notify("HELMET SLOT OCCUPIED!"); } else Notify("NOT A HELMET ITEM!"); }
-            else if (vR.Contains(m)) { if (_draggedItem.data.equipSlot == EquipSlot.Vest) { if (equippedVest == null || equippedVest.data == null) { equippedVest = _draggedItem; smolDone = true; } else Notify("VEST SLOT OCCUPIED!"); } else Notify("NOT A VEST ITEM!"); }
-            else if (tacRect.Contains(m)) { if (_draggedItem.data.type == ItemType.Explosive || _draggedItem.data is ExplosiveData) { backpackItems.Add(_draggedItem); equippedTactical = _draggedItem; smolDone = true; } else Notify("NOT A TACTICAL ITEM!"); }
+            if (pR.Contains(m)) { if (_draggedItem.data.type == ItemType.Weapon) { if (equippedPrimary == null || equippedPrimary.data == null) { equippedPrimary = _draggedItem; handled = true; } else Notify("PRIMARY SLOT OCCUPIED!"); } else Notify("NOT A VALID WEAPON CLASS!"); }
+            else if (sR.Contains(m)) { if (_draggedItem.data.type == ItemType.Weapon) { if (equippedSecondary == null || equippedSecondary.data == null) { equippedSecondary = _draggedItem; handled = true; } else Notify("SECONDARY SLOT OCCUPIED!"); } else Notify("NOT A VALID WEAPON CLASS!"); }
+            else if (pistolRect.Contains(m)) { if (_draggedItem.data.type == ItemType.Weapon && _draggedItem.data is WeaponData && (_draggedItem.data as WeaponData).category == WeaponCategory.Pistol) { if (equippedPistol == null || equippedPistol.data == null) { equippedPistol = _draggedItem; handled = true; } else Notify("PISTOL SLOT OCCUPIED!"); } else Notify("SLOT EXCLUSIVELY FOR PISTOLS!"); }
+            else if (hR.Contains(m)) { if (_draggedItem.data.equipSlot == EquipSlot.Helmet) { if (equippedHelmet == null || equippedHelmet.data == null) { equippedHelmet = _draggedItem; handled = true; } else Notify("HELMET SLOT OCCUPIED!"); } else Notify("NOT A HELMET ITEM!"); }
+            else if (vR.Contains(m)) { if (_draggedItem.data.equipSlot == EquipSlot.Vest) { if (equippedVest == null || equippedVest.data == null) { equippedVest = _draggedItem; handled = true; } else Notify("VEST SLOT OCCUPIED!"); } else Notify("NOT A VEST ITEM!"); }
+            else if (tacRect.Contains(m)) { if (_draggedItem.data.type == ItemType.Explosive || _draggedItem.data is ExplosiveData) { backpackItems.Add(_draggedItem); equippedTactical = _draggedItem; handled = true; } else Notify("NOT A TACTICAL ITEM!"); }
             else if (m.x >= gX && m.x <= gX + (backpackCols * cellSize) && m.y >= backY && m.y <= backY + (backpackRows * cellSize)) 
             { 
                 int nx = Mathf.FloorToInt((m.x - gX) / cellSize); int ny = Mathf.FloorToInt((m.y - backY) / cellSize); 
-                if (CanFit(_draggedItem, nx, ny, backpackItems, backpackCols, backpackRows)) { _draggedItem.gridX = nx; _draggedItem.gridY = ny; backpackItems.Add(_draggedItem); smolDone = true; } 
+                if (CanFit(_draggedItem, nx, ny, backpackItems, backpackCols, backpackRows)) { _draggedItem.gridX = nx; _draggedItem.gridY = ny; backpackItems.Add(_draggedItem); handled = true; } 
                 else Notify("NO SPACE IN BACKPACK!"); 
             }
 
-            if (!smolDone) ReturnItem();
+            if (!handled) ReturnItem();
             else if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Place);
         }
         _draggedItem = null;
@@ -2175,8 +2172,8 @@ public class TacticalInventoryUI : NetworkBehaviour
         }
 
         ItemData globalMatch = allGameItems.Find(x => x != null && x.itemName == _contextTarget.data.itemName);
-        int spAmt = (globalMatch != null && globalMatch.price > 0) ? globalMatch.price : _contextTarget.data.price;
-        int payout = Mathf.Max(1, Mathf.RoundToInt(spAmt * 0.15f));
+        int basePrice = (globalMatch != null && globalMatch.price > 0) ? globalMatch.price : _contextTarget.data.price;
+        int payout = Mathf.Max(1, Mathf.RoundToInt(basePrice * 0.15f));
 
         if (DrawBtn(new Rect(menu.x + 2, menu.y + currentBtnY, menuW - 4, btnH), $"• SELL (+${payout:N0})", _contextBtnStyle, "ctx_sell"))
         {
@@ -2228,10 +2225,10 @@ public class TacticalInventoryUI : NetworkBehaviour
             string attData = "";
             if (_contextTarget.attachments != null)
             {
-                foreach (var attacKvp in _contextTarget.attachments)
+                foreach (var kvp in _contextTarget.attachments)
                 {
                     if (attData != "") attData += ",";
-                    attData += $"{attacKvp.Key}:{attacKvp.Value.data.itemName}";
+                    attData += $"{kvp.Key}:{kvp.Value.data.itemName}";
                 }
             }
             SpawnDropServerRpc(_contextTarget.data.itemName, _contextTarget.currentAmmo, _contextTarget.isInspected, magAmmo, attData, _contextTarget.skinId);
@@ -2303,14 +2300,14 @@ public class TacticalInventoryUI : NetworkBehaviour
             // Cap duration by remaining item charges safety net
             float urgentRate = (med != null) ? Mathf.Max(med.healthPerSecond, Mathf.Max(med.hungerPerSecond, Mathf.Max(med.waterPerSecond, med.staminaRestore))) : 0f;
             if (urgentRate <= 0f) urgentRate = 20f;
-            float maxDurationByCharges = (float)target.currentAmmo / urgentRate;
+            float maxDurationByCharges = target.currentAmmo / urgentRate;
 
             _actionDuration = Mathf.Min(requiredDuration, maxDurationByCharges);
 
             // If metrics are full but item allows calorie consumption (e.g. Protein Bar/MRE)
             if (_actionDuration <= 0.1f || (med != null && med.allowUseAtFullMetrics))
             {
-                _actionDuration = (float)target.currentAmmo / urgentRate;
+                _actionDuration = target.currentAmmo / urgentRate;
             }
             _actionDuration = Mathf.Max(1.0f, _actionDuration); // Enforce safety floor
 

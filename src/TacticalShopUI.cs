@@ -202,7 +202,7 @@ public class TacticalShopUI : NetworkBehaviour
         Color khaki = new Color(0.92f, 0.82f, 0.55f, 1f);
         Color textLight = new Color(0.96f, 0.98f, 0.96f, 1f);
         Color dimText = new Color(0.7f, 0.8f, 0.7f, 1f);
-        Color borderGrey = new Color(0.24f, 0.38f, 0.24f, 0.95f);
+        Color borderOlive = new Color(0.24f, 0.38f, 0.24f, 0.95f);
 
         _titleGoldStyle = new GUIStyle(GUI.skin.label) { fontSize = 24, fontStyle = FontStyle.Bold, normal = { textColor = gold }, clipping = TextClipping.Overflow };
         _headerKhakiStyle = new GUIStyle(GUI.skin.label) { fontSize = 16, fontStyle = FontStyle.Bold, normal = { textColor = khaki }, clipping = TextClipping.Overflow };
@@ -213,7 +213,7 @@ public class TacticalShopUI : NetworkBehaviour
 
         _btnStyle = new GUIStyle(GUI.skin.button)
         {
-            normal = { background = _inv.MakeBorderTex(8, 8, borderGrey, new Color(0.12f, 0.18f, 0.12f, 0.95f)), textColor = khaki },
+            normal = { background = _inv.MakeBorderTex(8, 8, borderOlive, new Color(0.12f, 0.18f, 0.12f, 0.95f)), textColor = khaki },
             hover = { background = _inv.MakeBorderTex(8, 8, gold, new Color(0.22f, 0.32f, 0.22f, 1f)), textColor = Color.white },
             active = { background = _inv.MakeTex(2, 2, gold), textColor = Color.black },
             border = new RectOffset(2, 2, 2, 2),
