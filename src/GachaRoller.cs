@@ -69,7 +69,7 @@ public static class GachaRoller
         GachaItemEntry picked = pool[pool.Count - 1];
         if (totalWeight > 0)
         {
-            float roll = UnityEngine.Random.Range(0f, (float)totalWeight);
+            float roll = UnityEngine.Random.Range(0f, totalWeight);
             float acc = 0f;
             foreach (GachaItemEntry e in pool)
             {

@@ -43,7 +43,7 @@ public class GachaUI : MonoBehaviour
     /// Holds the rewardName of the card under the mouse, so the hover sound plays once per entry
     /// rather than every frame. Entries that share a name share this state.
     /// </summary>
-    private string _lastHoveredRewardId = "";
+    private string _lastHoveredRewardName = "";
 
     // Military HUD styles
     private GUIStyle _titleStyle;
@@ -463,22 +463,22 @@ public class GachaUI : MonoBehaviour
                         hovered = cardRect.Contains(mousePos);
                         if (hovered)
                         {
-                            if (_lastHoveredRewardId != entry.rewardName)
+                            if (_lastHoveredRewardName != entry.rewardName)
                             {
-                                _lastHoveredRewardId = entry.rewardName;
+                                _lastHoveredRewardName = entry.rewardName;
                                 // Falls back to the click sound at 30% volume when no hover clip
                                 // is assigned.
                                 PlaySound(hoverSound != null ? hoverSound : clickSound, 0.3f);
                             }
                         }
-                        else if (_lastHoveredRewardId == entry.rewardName)
+                        else if (_lastHoveredRewardName == entry.rewardName)
                         {
-                            _lastHoveredRewardId = "";
+                            _lastHoveredRewardName = "";
                         }
                     }
                     else if (!_showResultModal)
                     {
-                        hovered = (_lastHoveredRewardId == entry.rewardName);
+                        hovered = (_lastHoveredRewardName == entry.rewardName);
                     }
 
                     Color rarityCol = GetRarityColor(entry.rarity);
@@ -649,10 +649,10 @@ public class GachaUI : MonoBehaviour
 
             // 5. Image preview / Stats Panel container
             float actionBtnH = 46f;
-            float actionBtnY_local = contentRect.y + contentRect.height - actionBtnH; // Global Y of the bottom button
+            float actionBtnY = contentRect.y + contentRect.height - actionBtnH; // Global Y of the bottom button
             // The stats or preview box fills the space down to 10 px above the spin button. The
             // minimum of 120 px applies even when the text above has used more room.
-            float availH = actionBtnY_local - 10f - currentY;
+            float availH = actionBtnY - 10f - currentY;
             availH = Mathf.Max(availH, 120f); // Minimum 120px height so stats area fits beautifully
 
             Rect statsPanelRect = new Rect(contentRect.x, currentY, contentRect.width, availH);
@@ -769,7 +769,7 @@ public class GachaUI : MonoBehaviour
             // click cannot chain a second spin.
             bool canAfford = EconomyManager.Profile != null && EconomyManager.Profile.totalMoney >= banner.spinCost && !isBannerClaimed && !_showResultModal;
 
-            Rect actionBtnRect = new Rect(contentRect.x, actionBtnY_local, contentRect.width, actionBtnH);
+            Rect actionBtnRect = new Rect(contentRect.x, actionBtnY, contentRect.width, actionBtnH);
 
             if (isBannerClaimed)
             {
