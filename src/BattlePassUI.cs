@@ -523,7 +523,7 @@ public class BattlePassUI : MonoBehaviour
                 }
             }
 
-            Rect insRect = GUILayoutUtility.GetRect(cardW, cardH);
+            Rect cardRect = GUILayoutUtility.GetRect(cardW, cardH);
 
             bool isHoveredCard = false;
             // Hover state is worked out only during Repaint, where the hover sound is also played
@@ -531,7 +531,7 @@ public class BattlePassUI : MonoBehaviour
             // layout and input passes see the same highlight.
             if (Event.current.type == EventType.Repaint)
             {
-                isHoveredCard = insRect.Contains(mousePos);
+                isHoveredCard = cardRect.Contains(mousePos);
                 // Hover is tracked by rewardId rather than index. Two rewards with the same id
                 // would share hover and claimed state.
                 if (isHoveredCard && _lastHoveredRewardId != reward.rewardId)
@@ -554,13 +554,13 @@ public class BattlePassUI : MonoBehaviour
             Color cardCol = isInspected ? new Color(1f, 0.85f, 0.2f, 1f) : (isHoveredCard ? Color.white : rarityCol * 0.8f);
             Color fillCol = isInspected ? new Color(0.22f, 0.25f, 0.15f, 0.98f) : new Color(0.1f, 0.13f, 0.1f, 0.95f);
 
-            DrawBorderedBox(insRect, cardCol, fillCol, 1f);
+            DrawBorderedBox(cardRect, cardCol, fillCol, 1f);
 
             // Clicks are read from raw MouseDown rather than a button, so one handler gives both
             // select (single click) and claim (double click). A second click on the same card
             // within 0.35 s counts as a double click. For example, clicks at 10.00 s and 10.30 s
             // give a delta of 0.30 and buy the reward.
-            if (Event.current.type == EventType.MouseDown && insRect.Contains(mousePos))
+            if (Event.current.type == EventType.MouseDown && cardRect.Contains(mousePos))
             {
                 float clickDelta = Time.time - _lastRewardClickTime;
                 bool isDoubleClick = (_lastRewardClickIndex == i && clickDelta < DOUBLE_CLICK_THRESHOLD);
@@ -597,11 +597,11 @@ public class BattlePassUI : MonoBehaviour
             }
 
             // Draw Order Number #XX
-            Rect orderRect = new Rect(insRect.x + 4f, insRect.y + 4f, 38f, 20f);
+            Rect orderRect = new Rect(cardRect.x + 4f, cardRect.y + 4f, 38f, 20f);
             GUI.Box(orderRect, $"#{reward.indexNumber:D2}", _orderBadgeStyle);
 
             // Draw Fitted Name Label (clipped, wordwrapped inside the card)
-            Rect titleRect = new Rect(insRect.x + 44f, insRect.y + 4f, insRect.width - 48f, 22f);
+            Rect titleRect = new Rect(cardRect.x + 44f, cardRect.y + 4f, cardRect.width - 48f, 22f);
             string rName = reward.GetSkinName();
             // The shared card title style is recoloured for each card, so every label has to set
             // the colour before it draws.
@@ -609,7 +609,7 @@ public class BattlePassUI : MonoBehaviour
             GUI.Label(titleRect, rName.ToUpper(), _cardTitleStyle);
 
             // Icon Box (inside card, fitted safely)
-            Rect iconRect = new Rect(insRect.x + 6f, insRect.y + 28f, insRect.width - 12f, insRect.height - 64f);
+            Rect iconRect = new Rect(cardRect.x + 6f, cardRect.y + 28f, cardRect.width - 12f, cardRect.height - 64f);
             Color preIconCol = GUI.color;
             // Claimed rewards are never dimmed. Unclaimed ones are dimmed when either the pass or
             // the previous reward is locked.
@@ -621,7 +621,7 @@ public class BattlePassUI : MonoBehaviour
             GUI.color = preIconCol;
 
             // Claim Button / Claimed Badge / Locked Badge
-            Rect statusRect = new Rect(insRect.x + 6f, insRect.y + insRect.height - 32f, insRect.width - 12f, 26f);
+            Rect statusRect = new Rect(cardRect.x + 6f, cardRect.y + cardRect.height - 32f, cardRect.width - 12f, 26f);
             if (isClaimed)
             {
                 GUI.Box(statusRect, "CLAIMED ✓", _badgeClaimedStyle);
@@ -771,7 +771,7 @@ public class BattlePassUI : MonoBehaviour
                     WeaponData wd = reward.weaponData;
                     // The caliber label is made by stripping the enum prefixes and turning the
                     // remaining underscores into dots.
-                    string rawCalibName = wd.caliber.ToString().Replace("Caliber_", "").Replace("Shell_", "").Replace("_", ".");
+                    string caliberName = wd.caliber.ToString().Replace("Caliber_", "").Replace("Shell_", "").Replace("_", ".");
                     // The RPM is 60 divided by the seconds per shot, with the divisor clamped to
                     // at least 0.001 to avoid dividing by zero. For example, a fireRate of 0.1
                     // gives 600 RPM.
@@ -780,7 +780,7 @@ public class BattlePassUI : MonoBehaviour
                     _bpStatsScrollPos = GUI.BeginScrollView(scrollInner, _bpStatsScrollPos, new Rect(0, 0, scrollInner.width - 20f, 220f));
 
                     GUI.Label(new Rect(0, 0, scrollInner.width, 20f), "--- TACTICAL SPECS ---", _brightHeaderStyle);
-                    GUI.Label(new Rect(0, 20, scrollInner.width, 18f), $"• CALIBER & AMMO : {rawCalibName}", _dimLabelStyle);
+                    GUI.Label(new Rect(0, 20, scrollInner.width, 18f), $"• CALIBER & AMMO : {caliberName}", _dimLabelStyle);
                     GUI.Label(new Rect(0, 38, scrollInner.width, 18f), $"• BULLET DAMAGE  : {wd.damage:0.##} HP", _dimLabelStyle);
                     GUI.Label(new Rect(0, 56, scrollInner.width, 18f), $"• FIRE RATE (RPM): {rpmVal:F0} RPM", _dimLabelStyle);
                     GUI.Label(new Rect(0, 74, scrollInner.width, 18f), $"• RANGE / AP     : {wd.range:0.##}M / {wd.armorPenetration} AP", _dimLabelStyle);
