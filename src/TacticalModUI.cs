@@ -545,8 +545,8 @@ public class TacticalModUI : NetworkBehaviour
                 if (sR.Contains(Event.current.mousePosition))
                 {
                     GUI.Box(sR, "", _detachOverlayStyle);
-                    GUIStyle saveSt = new GUIStyle(_titleGoldStyle) { alignment = TextAnchor.MiddleCenter, normal = { textColor = Color.white }, fontSize = 14 };
-                    GUI.Label(sR, "DETACH\n[ CLICK ]", saveSt);
+                    GUIStyle detachLabelStyle = new GUIStyle(_titleGoldStyle) { alignment = TextAnchor.MiddleCenter, normal = { textColor = Color.white }, fontSize = 14 };
+                    GUI.Label(sR, "DETACH\n[ CLICK ]", detachLabelStyle);
                     if (Event.current.type == EventType.MouseDown && Event.current.button == 0)
                     {
                         DetachModule(idx);
@@ -612,21 +612,21 @@ public class TacticalModUI : NetworkBehaviour
                 if (att.data.adsZoomMultiplier > 1.0f) tags += $"{att.data.adsZoomMultiplier:F1}x ";
                 GUI.Label(new Rect(itR.x + 82, itR.y + 48, itR.width - 175, 18), $"<color=#5CD65C>{tags}</color>", _textDimStyle);
 
-                bool alreadyP = false;
+                bool archetypeMounted = false;
                 if (TargetWeapon.attachments != null) {
                     foreach (var kvp in TargetWeapon.attachments) {
                         // The label is SWAP when any slot of this archetype is already filled,
                         // matching which slot TryInstallModule will replace.
                         if (wd.availableSlots != null && kvp.Key < wd.availableSlots.Count && wd.availableSlots[kvp.Key] == att.data.attachmentArchetype) {
-                            alreadyP = true; break;
+                            archetypeMounted = true; break;
                         }
                     }
                 }
 
-                string mBtnT = alreadyP ? "SWAP" : "MOUNT";
-                GUIStyle mBtnS = alreadyP ? _btnSwapStyle : _btnInstallStyle;
+                string mountBtnText = archetypeMounted ? "SWAP" : "MOUNT";
+                GUIStyle mountBtnStyle = archetypeMounted ? _btnSwapStyle : _btnInstallStyle;
                 // The ids are per row, so hover sounds stay separate for each listed module.
-                if (DrawBtn(new Rect(itR.width - 86, itR.y + 24, 78, 34), mBtnT, mBtnS, $"btn_inst_{j}")) {
+                if (DrawBtn(new Rect(itR.width - 86, itR.y + 24, 78, 34), mountBtnText, mountBtnStyle, $"btn_inst_{j}")) {
                     TryInstallModule(att);
                 }
             }
