@@ -132,7 +132,7 @@ public class RetroTerminalVisuals : MonoBehaviour
         {
             // Without the lock, height follows the screen aspect; Max(1) avoids division by zero
             // width.
-            float screenAspect = (float)Screen.height / (float)Mathf.Max(1, Screen.width);
+            float screenAspect = (float)Screen.height / Mathf.Max(1, Screen.width);
             h = Mathf.RoundToInt(w * screenAspect);
         }
 
@@ -259,8 +259,8 @@ public class RetroTerminalVisuals : MonoBehaviour
                 float d = Vector2.Distance(new Vector2(x, y), center) / maxDistance;
                 // Power 2.6 keeps the middle nearly clear; at half radius d of 0.5 gives about
                 // 0.16 of vignetteDepth.
-                float dist = Mathf.Pow(d, 2.6f) * vignetteDepth;
-                pixels[y * size + x] = new Color(0f, 0f, 0f, Mathf.Clamp01(dist));
+                float alpha = Mathf.Pow(d, 2.6f) * vignetteDepth;
+                pixels[y * size + x] = new Color(0f, 0f, 0f, Mathf.Clamp01(alpha));
             }
         }
         _lensVignetteTex.SetPixels(pixels);
@@ -286,7 +286,7 @@ public class RetroTerminalVisuals : MonoBehaviour
 
         // Without the lock the height follows the screen aspect, so a resolution change rebuilds
         // the buffer.
-        if (!lock16x9Aspect && _cachedHeight != Mathf.RoundToInt(_cachedWidth * ((float)Screen.height / (float)Mathf.Max(1, Screen.width))))
+        if (!lock16x9Aspect && _cachedHeight != Mathf.RoundToInt(_cachedWidth * ((float)Screen.height / Mathf.Max(1, Screen.width))))
         {
             RebuildRenderPipeline();
         }
