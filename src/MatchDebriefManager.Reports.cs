@@ -1,6 +1,6 @@
 using Unity.Netcode;
 
-// Second part of MatchDebriefManager: the server collects every player's end-of-match report.
+// MatchDebriefManager's report intake: the server collects every player's end-of-match report.
 public partial class MatchDebriefManager
 {
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]

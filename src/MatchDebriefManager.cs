@@ -197,7 +197,7 @@ public partial class MatchDebriefManager : NetworkBehaviour
         {
             // 1. Убийства
             ulong topKiller = ulong.MaxValue;
-            int maxKills = 2;
+            int maxKills = REQ_KILLS - 1;
             foreach (var p in allReports) { if (p.kills > maxKills) { maxKills = p.kills; topKiller = p.clientId; } }
 
             // 2. Марафонец
@@ -207,12 +207,12 @@ public partial class MatchDebriefManager : NetworkBehaviour
 
             // 3. Штурмовик
             ulong topShooter = ulong.MaxValue;
-            int maxBullets = 59;
+            int maxBullets = REQ_BULLETS - 1;
             foreach (var p in allReports) { if (p.bulletsFired > maxBullets) { maxBullets = p.bulletsFired; topShooter = p.clientId; } }
 
             // 4. Медсанбат
             ulong topMedic = ulong.MaxValue;
-            int maxMeds = 1;
+            int maxMeds = REQ_MEDS - 1;
             foreach (var p in allReports) { if (p.revivesAndMeds > maxMeds) { maxMeds = p.revivesAndMeds; topMedic = p.clientId; } }
 
             // 5. Стальной (попадает ли в дистанционный лимит)
@@ -229,7 +229,7 @@ public partial class MatchDebriefManager : NetworkBehaviour
 
             // 6. Коллекционер
             ulong topSpender = ulong.MaxValue;
-            int maxMoney = 1499;
+            int maxMoney = REQ_MONEY - 1;
             foreach (var p in allReports) { if (p.moneySpent > maxMoney) { maxMoney = p.moneySpent; topSpender = p.clientId; } }
 
             // Считаем звезды
@@ -271,10 +271,10 @@ public partial class MatchDebriefManager : NetworkBehaviour
                 MatchPlayerReport report = allReports[i];
                 report.isOverallMVP = (report.clientId == overallMVP);
 
-                int bonusStars = report.totalStarsWon * 5000;
+                int starBonus = report.totalStarsWon * 5000;
                 int mvpBonus = report.isOverallMVP ? 10000 : 0;
 
-                report.totalBonusEarned = bonusStars + mvpBonus;
+                report.totalBonusEarned = starBonus + mvpBonus;
                 allReports[i] = report;
             }
         }
