@@ -36,7 +36,7 @@ public class PlayerStatsData
     public List<StatEntry> biomeKills = new List<StatEntry>();
     public List<StatEntry> itemsBought = new List<StatEntry>();
     public List<StatEntry> operatorDeployments = new List<StatEntry>();
-    // Method: Get Value
+
     public static int GetValue(List<StatEntry> list, string key)
     {
         // A null list counts as empty, so a missing key or list both read as 0.
@@ -46,7 +46,6 @@ public class PlayerStatsData
         return 0;
     }
 
-    // Method: Increment
     public static void Increment(List<StatEntry> list, string key, int amount = 1)
     {
         if (list == null) return;
@@ -63,7 +62,6 @@ public class PlayerStatsData
         list.Add(new StatEntry(key, amount));
     }
 
-    // Method: Get Top Key
     public static string GetTopKey(List<StatEntry> list, string fallback = "NONE")
     {
         if (list == null || list.Count == 0) return fallback;
