@@ -29,14 +29,14 @@ public class LobbyMutatorsUI : MonoBehaviour
     /// Drawn inside NetworkMenu's GUILayout area; width is the area's inner width. The last style
     /// is used for the status notes under the columns.
     /// </summary>
-    public void DrawMutatorsColumn(float width, GUIStyle boxStyle, GUIStyle labelStyle, GUIStyle dimLabelStyle, GUIStyle settingsLabelStyle, GUIStyle dimLabelStyle2)
+    public void DrawMutatorsColumn(float width, GUIStyle boxStyle, GUIStyle labelStyle, GUIStyle dimLabelStyle, GUIStyle settingsLabelStyle, GUIStyle noteStyle)
     {
         bool canEdit = CanEditRules();
         bool lastEnabled = GUI.enabled;
         float gap = 15f;
         float colW = (width - gap * 2f) / 3f;
 
-        GUILayout.Label(canEdit ? "HOST AUTHORITY // RULES APPLY TO THE WHOLE SQUAD" : "RULES ARE SET BY THE HOST // READ ONLY", dimLabelStyle2);
+        GUILayout.Label(canEdit ? "HOST AUTHORITY // RULES APPLY TO THE WHOLE SQUAD" : "RULES ARE SET BY THE HOST // READ ONLY", noteStyle);
         GUILayout.Space(10f);
 
         GUILayout.BeginHorizontal(GUILayout.Width(width));
@@ -129,7 +129,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUI.enabled = lastEnabled;
         GUILayout.Space(6f);
         // With no biome selected the highway rotates through all of them.
-        GUILayout.Label(enabledCount == 0 ? "NO BIOME SELECTED // ALL BIOMES ROTATE" : $"ACTIVE ROUTE: {enabledCount} / {biomeCount} BIOMES", dimLabelStyle2);
+        GUILayout.Label(enabledCount == 0 ? "NO BIOME SELECTED // ALL BIOMES ROTATE" : $"ACTIVE ROUTE: {enabledCount} / {biomeCount} BIOMES", noteStyle);
         GUILayout.EndVertical();
 
         GUILayout.EndHorizontal();
