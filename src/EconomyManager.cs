@@ -11,8 +11,8 @@ public class EconomyManager : MonoBehaviour
     public static EconomyManager Instance;
     public static PlayerProfileData Profile;
 
-    private const int XP_PER_LEVEL = 1500;
-    private const int MAX_LEVEL = 999;
+    public const int XP_PER_LEVEL = 1500;
+    public const int MAX_LEVEL = 999;
 
     private static string ProfilePath => Application.persistentDataPath + "/profile.json";
 

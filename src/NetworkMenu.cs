@@ -1016,8 +1016,8 @@ public class NetworkMenu : NetworkBehaviour
         
         int lvl = EconomyManager.Profile != null ? EconomyManager.Profile.currentLevel : 1;
         int xp = EconomyManager.Profile != null ? EconomyManager.Profile.currentXP : 0;
-        int target = 1500;
-        string xpStr = lvl >= 999 ? "MAX RANK" : $"XP: {xp} / {target}";
+        int target = EconomyManager.XP_PER_LEVEL;
+        string xpStr = lvl >= EconomyManager.MAX_LEVEL ? "MAX RANK" : $"XP: {xp} / {target}";
 
         GUIStyle lvlTitleStyle = new GUIStyle(_brightHeaderStyle) { fontSize = 16, fontStyle = FontStyle.Bold };
         GUIStyle lvlBadgeStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.18f, 0.25f, 0.18f, 0.95f)), textColor = new Color(1f, 0.78f, 0.2f, 1f) }, fontSize = 15, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
@@ -1152,7 +1152,7 @@ public class NetworkMenu : NetworkBehaviour
             GUIStyle ttStyle = new GUIStyle(GUI.skin.label) { normal = { textColor = Color.white }, fontSize = 13, wordWrap = true, richText = true, alignment = TextAnchor.UpperLeft, padding = new RectOffset(14,14,12,12) };
             string ttText = $@"<b>OPERATIVE RANK & PROGRESSION</b>
 --------------------------------------------------
-• Current Rank        : Level {lvl} / 999
+• Current Rank        : Level {lvl} / {EconomyManager.MAX_LEVEL}
 • Level Progress      : {xp} / {target} XP
 
 <b>EARNING EXPERIENCE (XP):</b>
