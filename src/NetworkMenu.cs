@@ -215,8 +215,8 @@ public class NetworkMenu : NetworkBehaviour
     /// </summary>
     private int _selectedHzIndex = 3;
 
-    private float _myVol = 1.0f;
-    private float _teamVol = 0.6f;
+    private float _myMoveVol = 1.0f;
+    private float _teamMoveVol = 0.6f;
     private float _enemyMoveVol = 1.0f;
     private float _myHitVol = 0.8f;
     private float _teamHitVol = 0.8f;
@@ -447,7 +447,7 @@ public class NetworkMenu : NetworkBehaviour
         PlayerProfileData p = EconomyManager.Profile;
         if (p != null)
         {
-            _myVol = p.myMoveVol; _teamVol = p.teamMoveVol; _enemyMoveVol = p.enemyMoveVol;
+            _myMoveVol = p.myMoveVol; _teamMoveVol = p.teamMoveVol; _enemyMoveVol = p.enemyMoveVol;
             _myHitVol = p.myHitVol; _teamHitVol = p.teamHitVol; _enemyHitVol = p.enemyHitVol;
             _myWpnVol = p.myWpnVol; _teamWpnVol = p.teamWpnVol; _enemyWpnVol = p.enemyWpnVol;
             _uiVol = p.uiVol; _worldEnvVol = p.worldEnvVol; _lootImpactVol = p.lootImpactVol;
@@ -686,14 +686,13 @@ public class NetworkMenu : NetworkBehaviour
         // Capacity is exact for the layout below: 4 bytes for the int count, then 12 bytes per
         // entry (an 8-byte ulong client id and a 4-byte int skin index). With three clients that
         // is 4 + 3 * 12 = 40 bytes. Changing the entry format means changing this size.
-        int count = 4 + (_lobbySkins.Count * 12);
-        FastBufferWriter writer = new FastBufferWriter(count, Unity.Collections.Allocator.Temp);
-        int s = _lobbySkins.Count;
-        writer.WriteValueSafe(s);
+        int capacity = 4 + (_lobbySkins.Count * 12);
+        FastBufferWriter writer = new FastBufferWriter(capacity, Unity.Collections.Allocator.Temp);
+        writer.WriteValueSafe(_lobbySkins.Count);
         foreach (var entry in _lobbySkins)
         {
-            ulong id = entry.Key; writer.WriteValueSafe(id);
-            int val = entry.Value; writer.WriteValueSafe(val);
+            writer.WriteValueSafe(entry.Key);
+            writer.WriteValueSafe(entry.Value);
         }
         _networkManager.CustomMessagingManager.SendNamedMessageToAll("SyncLobby", writer, NetworkDelivery.ReliableSequenced);
     }
@@ -878,7 +877,7 @@ public class NetworkMenu : NetworkBehaviour
     {
         if (_stylesInitialized) return;
 
-        Color accentGreen = new Color(0.92f, 0.82f, 0.55f, 1f); 
+        Color accentKhaki = new Color(0.92f, 0.82f, 0.55f, 1f); 
         Color brightGold = new Color(1f, 0.78f, 0.2f, 1f);      
         Color panelBg = new Color(0.10f, 0.13f, 0.10f, 0.98f); 
         Color modalBg = new Color(0.04f, 0.05f, 0.04f, 0.88f);  
@@ -891,7 +890,7 @@ public class NetworkMenu : NetworkBehaviour
         _cardBoxStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.18f, 0.22f, 0.18f, 0.9f)) } };
 
         _titleStyle = new GUIStyle(GUI.skin.label) { fontSize = 38, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = brightGold } };
-        _subTitleStyle = new GUIStyle(GUI.skin.label) { fontSize = 22, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = accentGreen } };
+        _subTitleStyle = new GUIStyle(GUI.skin.label) { fontSize = 22, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = accentKhaki } };
         _brightHeaderStyle = new GUIStyle(GUI.skin.label) { fontSize = 20, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, normal = { textColor = brightGold } };
         _centeredHeaderStyle = new GUIStyle(GUI.skin.label) { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = brightGold } };
         _pressAnyKeyStyle = new GUIStyle(GUI.skin.label) { fontSize = 28, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = brightText } };
@@ -908,9 +907,9 @@ public class NetworkMenu : NetworkBehaviour
 
         _militaryBtnSecondary = new GUIStyle(GUI.skin.button)
         {
-            normal = { background = MakeTex(2, 2, new Color(0.20f, 0.26f, 0.20f, 0.95f)), textColor = accentGreen },
+            normal = { background = MakeTex(2, 2, new Color(0.20f, 0.26f, 0.20f, 0.95f)), textColor = accentKhaki },
             hover = { background = MakeTex(2, 2, new Color(0.32f, 0.42f, 0.32f, 1f)), textColor = Color.white },
-            active = { background = MakeTex(2, 2, new Color(0.14f, 0.18f, 0.14f, 1f)), textColor = accentGreen },
+            active = { background = MakeTex(2, 2, new Color(0.14f, 0.18f, 0.14f, 1f)), textColor = accentKhaki },
             fontSize = 16, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter,
             padding = new RectOffset(10, 10, 5, 5)
         };
@@ -920,14 +919,14 @@ public class NetworkMenu : NetworkBehaviour
 
         _militaryInput = new GUIStyle(GUI.skin.textField)
         {
-            normal = { background = MakeTex(2, 2, new Color(0.16f, 0.20f, 0.16f, 1f)), textColor = accentGreen },
+            normal = { background = MakeTex(2, 2, new Color(0.16f, 0.20f, 0.16f, 1f)), textColor = accentKhaki },
             focused = { background = MakeTex(2, 2, new Color(0.25f, 0.32f, 0.25f, 1f)), textColor = Color.white },
             fontSize = 22, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft,
             padding = new RectOffset(10, 10, 5, 5)
         };
 
         _settingsBoxStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.15f, 0.20f, 0.15f, 0.95f)) }, padding = new RectOffset(18, 18, 14, 14) };
-        _settingsLabelStyle = new GUIStyle(GUI.skin.label) { fontSize = 17, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, normal = { textColor = accentGreen } };
+        _settingsLabelStyle = new GUIStyle(GUI.skin.label) { fontSize = 17, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, normal = { textColor = accentKhaki } };
         _tabInactiveStyle = new GUIStyle(_militaryBtnSecondary) { fontSize = 16 };
         _tabActiveStyle = new GUIStyle(_militaryBtnPrimary) { fontSize = 16, padding = new RectOffset(6, 6, 4, 4) };
 
@@ -1003,7 +1002,7 @@ public class NetworkMenu : NetworkBehaviour
         bool lastEnabled = GUI.enabled;
         if (anyModalActive) GUI.enabled = false;
 
-        bool isHoveringTopBtn = false;
+        bool isHoveringLevelBadge = false;
         float hoverX = 0f, hoverY = 0f;
 
         float topPadX = 40f;
@@ -1030,7 +1029,7 @@ public class NetworkMenu : NetworkBehaviour
         // place the tooltip in canvas space.
         if (badgeRect.Contains(Event.current.mousePosition))
         {
-            isHoveringTopBtn = true; hoverX = topPadX + badgeRect.x; hoverY = topPadY + badgeRect.y + badgeRect.height + 8f;
+            isHoveringLevelBadge = true; hoverX = topPadX + badgeRect.x; hoverY = topPadY + badgeRect.y + badgeRect.height + 8f;
         }
         
         GUILayout.Space(8f);
@@ -1144,7 +1143,7 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.EndVertical();
         GUILayout.EndArea();
 
-        if (isHoveringTopBtn && !anyModalActive)
+        if (isHoveringLevelBadge && !anyModalActive)
         {
             float ttW = 360f, ttH = 260f;
             Rect ttRect = new Rect(hoverX, hoverY, ttW, ttH);
@@ -1223,8 +1222,7 @@ public class NetworkMenu : NetworkBehaviour
             offsetIndex++;
         }
 
-        int lIdx = SelectedSkinIndex;
-        Sprite lSprite = GetSpriteForSkin(lIdx);
+        Sprite lSprite = GetSpriteForSkin(SelectedSkinIndex);
         if (lSprite != null && lSprite.texture != null)
         {
             DrawCharacterSprite(lSprite, baseCenter, 620f, delta, Color.white);
@@ -1238,13 +1236,13 @@ public class NetworkMenu : NetworkBehaviour
             SkinData opSkin = availableSkins[index];
             if (opSkin != null)
             {
-                SkinVariant aVariant = opSkin.GetActiveVariant();
-                if (aVariant != null)
+                SkinVariant activeVariant = opSkin.GetActiveVariant();
+                if (activeVariant != null)
                 {
                     // Fallback order is variant body, variant portrait, operator skin sprite,
                     // operator portrait.
-                    if (aVariant.bodySprite != null) return aVariant.bodySprite;
-                    if (aVariant.portraitSprite != null) return aVariant.portraitSprite;
+                    if (activeVariant.bodySprite != null) return activeVariant.bodySprite;
+                    if (activeVariant.portraitSprite != null) return activeVariant.portraitSprite;
                 }
                 return opSkin.skinSprite != null ? opSkin.skinSprite : opSkin.portraitSprite;
             }
@@ -1256,7 +1254,7 @@ public class NetworkMenu : NetworkBehaviour
     {
         Texture2D tex = sprite.texture;
         Rect tr = sprite.textureRect;
-        float ar = (float)tr.width / (float)tr.height;
+        float ar = tr.width / tr.height;
         // Height shrinks while width grows by the same factor, giving a squash-and-stretch
         // breathing motion.
         float hDisp = baseHeight * (1f - breatheDelta);
@@ -1364,8 +1362,8 @@ public class NetworkMenu : NetworkBehaviour
                 }
 
                 GUILayout.Space(4f);
-                GUIStyle cb = new GUIStyle(isSelected ? _labelStyle : _dimLabelStyle) { fontSize = 12, alignment = TextAnchor.MiddleCenter };
-                GUILayout.Label(op.GetBaseOperatorName(), cb, GUILayout.Width(123f));
+                GUIStyle nameStyle = new GUIStyle(isSelected ? _labelStyle : _dimLabelStyle) { fontSize = 12, alignment = TextAnchor.MiddleCenter };
+                GUILayout.Label(op.GetBaseOperatorName(), nameStyle, GUILayout.Width(123f));
                 GUILayout.EndVertical();
 
                 Rect finalCardRect = GUILayoutUtility.GetLastRect();
@@ -1440,13 +1438,13 @@ public class NetworkMenu : NetworkBehaviour
             Rect pRect = GUILayoutUtility.GetRect(detailW - 36f, portraitH);
             DrawBorderedBox(pRect, new Color(0.25f, 0.35f, 0.25f, 0.8f), new Color(0.06f, 0.08f, 0.06f, 0.98f), 2f);
 
-            SkinVariant invV = inspect.GetActiveVariant();
-            Sprite portS = invV != null && invV.bodySprite != null ? invV.bodySprite : (invV != null && invV.portraitSprite != null ? invV.portraitSprite : (inspect.skinSprite != null ? inspect.skinSprite : inspect.portraitSprite));
+            SkinVariant inspectVar = inspect.GetActiveVariant();
+            Sprite portS = inspectVar != null && inspectVar.bodySprite != null ? inspectVar.bodySprite : (inspectVar != null && inspectVar.portraitSprite != null ? inspectVar.portraitSprite : (inspect.skinSprite != null ? inspect.skinSprite : inspect.portraitSprite));
 
             if (portS != null && portS.texture != null)
             {
                 Texture2D tex = portS.texture; Rect tr = portS.textureRect;
-                float ar = (float)tr.width / tr.height;
+                float ar = tr.width / tr.height;
                 float hS = pRect.height - 12f; float wS = hS * ar;
                 // Fit by height first, then shrink to the width if too wide, keeping aspect. A 1:2
                 // sprite in a 444x268 box gives 128x256.
@@ -1619,9 +1617,9 @@ public class NetworkMenu : NetworkBehaviour
             Color bCol = isInspected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
             Color fillCol = isInspected ? new Color(0.25f, 0.22f, 0.12f, 0.95f) : new Color(0.12f, 0.16f, 0.12f, 0.85f);
             Texture2D cardBg = MakeTex(2, 2, fillCol);
-            GUIStyle cS_st = new GUIStyle(GUI.skin.box) { normal = { background = cardBg }, padding = new RectOffset(6, 6, 6, 6) };
+            GUIStyle cardStyle = new GUIStyle(GUI.skin.box) { normal = { background = cardBg }, padding = new RectOffset(6, 6, 6, 6) };
 
-            GUILayout.BeginVertical(cS_st, GUILayout.Width(cW), GUILayout.Height(170f));
+            GUILayout.BeginVertical(cardStyle, GUILayout.Width(cW), GUILayout.Height(170f));
             Rect pr = GUILayoutUtility.GetRect(123f, 123f);
             GUI.DrawTexture(pr, MakeTex(2, 2, bCol));
             Rect ir = new Rect(pr.x + 2f, pr.y + 2f, pr.width - 4f, pr.height - 4f);
@@ -1667,8 +1665,8 @@ public class NetworkMenu : NetworkBehaviour
             }
 
             GUILayout.Space(4f);
-            GUIStyle cb = new GUIStyle(_dimLabelStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
-            GUILayout.Label(var.GetFormattedName(), cb, GUILayout.Width(123f));
+            GUIStyle nameStyle = new GUIStyle(_dimLabelStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
+            GUILayout.Label(var.GetFormattedName(), nameStyle, GUILayout.Width(123f));
             GUILayout.EndVertical();
             GUILayout.Space(12f);
             itemsInRow++;
@@ -1696,7 +1694,7 @@ public class NetworkMenu : NetworkBehaviour
             if (port != null && port.texture != null)
             {
                 Texture2D tex = port.texture; Rect tr = port.textureRect;
-                float ar = (float)tr.width / tr.height;
+                float ar = tr.width / tr.height;
                 float hS = pRect.height - 20f; float wS = hS * ar;
                 if (wS > pRect.width - 20f) { wS = pRect.width - 20f; hS = wS / ar; }
                 Rect dr = new Rect(pRect.x + (pRect.width - wS) * 0.5f, pRect.y + (pRect.height - hS) * 0.5f, wS, hS);
@@ -1846,10 +1844,10 @@ public class NetworkMenu : NetworkBehaviour
 
                 Color bCol = isSel ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnl ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
                 Color fill = isSel ? new Color(0.22f, 0.25f, 0.15f, 0.98f) : (isUnl ? new Color(0.12f, 0.16f, 0.12f, 0.85f) : new Color(0.15f, 0.08f, 0.08f, 0.85f));
-                Texture2D cb = MakeTex(2, 2, fill);
-                GUIStyle cS_st = new GUIStyle(GUI.skin.box) { normal = { background = cb }, padding = new RectOffset(6, 6, 6, 6) };
+                Texture2D cardBg = MakeTex(2, 2, fill);
+                GUIStyle cardStyle = new GUIStyle(GUI.skin.box) { normal = { background = cardBg }, padding = new RectOffset(6, 6, 6, 6) };
 
-                GUILayout.BeginVertical(cS_st, GUILayout.Width(cW), GUILayout.Height(155f));
+                GUILayout.BeginVertical(cardStyle, GUILayout.Width(cW), GUILayout.Height(155f));
                 Rect pr = GUILayoutUtility.GetRect(cW - 12f, 110f);
                 DrawBorderedBox(new Rect(pr.x - 2f, pr.y - 2f, pr.width + 4f, pr.height + 4f), bCol, Color.clear, 1f);
 
@@ -1860,8 +1858,8 @@ public class NetworkMenu : NetworkBehaviour
                 GUI.Label(new Rect(pr.x + 4f, pr.y + 2f, pr.width - 8f, 18f), $"[{tLabel}] AP:{wd.armorPenetration}", taS);
 
                 Rect ir = new Rect(pr.x + 6f, pr.y + 22f, pr.width - 12f, 82f);
-                WeaponSkinVariant aVid = wd.GetActiveVariant();
-                Texture2D iT = aVid != null && aVid.icon != null ? aVid.icon : wd.icon;
+                WeaponSkinVariant activeVar = wd.GetActiveVariant();
+                Texture2D iT = activeVar != null && activeVar.icon != null ? activeVar.icon : wd.icon;
                 if (iT != null)
                 {
                     Color orig = GUI.color;
@@ -1876,8 +1874,8 @@ public class NetworkMenu : NetworkBehaviour
                 }
 
                 GUILayout.Space(6f);
-                GUIStyle nb = new GUIStyle(isSel ? _labelStyle : _dimLabelStyle) { fontSize = 12, alignment = TextAnchor.MiddleCenter, wordWrap = true, clipping = TextClipping.Clip };
-                GUILayout.Label(wd.itemName.ToUpper(), nb, GUILayout.Width(cW - 12f), GUILayout.Height(32f));
+                GUIStyle nameStyle = new GUIStyle(isSel ? _labelStyle : _dimLabelStyle) { fontSize = 12, alignment = TextAnchor.MiddleCenter, wordWrap = true, clipping = TextClipping.Clip };
+                GUILayout.Label(wd.itemName.ToUpper(), nameStyle, GUILayout.Width(cW - 12f), GUILayout.Height(32f));
                 GUILayout.EndVertical();
 
                 Rect fRect = GUILayoutUtility.GetLastRect();
@@ -1913,11 +1911,11 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.BeginVertical(_settingsBoxStyle, GUILayout.Width(detailW), GUILayout.Height(bodyH));
 
         // Same hover-else-selection rule as the operators view.
-        int activeWD = _hoveredWeaponModalIndex >= 0 && _hoveredWeaponModalIndex < availableWeapons.Length ? _hoveredWeaponModalIndex : _selectedWeaponIndex;
+        int activeIdx = _hoveredWeaponModalIndex >= 0 && _hoveredWeaponModalIndex < availableWeapons.Length ? _hoveredWeaponModalIndex : _selectedWeaponIndex;
 
-        if (availableWeapons != null && activeWD >= 0 && activeWD < availableWeapons.Length)
+        if (availableWeapons != null && activeIdx >= 0 && activeIdx < availableWeapons.Length)
         {
-            WeaponData inspect = availableWeapons[activeWD];
+            WeaponData inspect = availableWeapons[activeIdx];
             bool isUnl = IsWeaponUnlocked(inspect);
             // Enum prefixes are removed and underscores turned into dots. For example
             // "Caliber_9_19" becomes "9.19". "None" is shown as STANDARD.
@@ -2003,7 +2001,7 @@ public class NetworkMenu : NetworkBehaviour
             {
                 if (DrawLayoutBtn("WEAPON SKINS", _militaryBtnPrimary, "btn_open_weapon_skins_sub", GUILayout.Height(40f)))
                 {
-                    OpenWeaponSkinsSubModal(activeWD);
+                    OpenWeaponSkinsSubModal(activeIdx);
                 }
             }
             else
@@ -2028,17 +2026,17 @@ public class NetworkMenu : NetworkBehaviour
         if (_selectedWeaponIndex < 0 || _selectedWeaponIndex >= availableWeapons.Length) _selectedWeaponIndex = 0;
         // The index is reset to 0 if out of range before use, since it is shared with the list
         // view.
-        WeaponData op = availableWeapons[_selectedWeaponIndex];
+        WeaponData wd = availableWeapons[_selectedWeaponIndex];
 
         GUIStyle sh = new GUIStyle(_subTitleStyle) { fontSize = 22, alignment = TextAnchor.MiddleLeft, wordWrap = true };
-        GUILayout.Label("WEAPON SKINS // <color=#FFD700>" + op.itemName.ToUpper() + "</color> (" + op.category.ToString().ToUpper() + ")", sh);
+        GUILayout.Label("WEAPON SKINS // <color=#FFD700>" + wd.itemName.ToUpper() + "</color> (" + wd.category.ToString().ToUpper() + ")", sh);
         GUILayout.Space(12f);
 
-        List<WeaponSkinVariant> variants = op.skins;
+        List<WeaponSkinVariant> variants = wd.skins;
         if (variants == null || variants.Count == 0)
         {
             variants = new List<WeaponSkinVariant>();
-            variants.Add(new WeaponSkinVariant { skinId = "weapon_default", skinName = "Standard Issue", rarity = SkinRarity.Common, icon = op.icon });
+            variants.Add(new WeaponSkinVariant { skinId = "weapon_default", skinName = "Standard Issue", rarity = SkinRarity.Common, icon = wd.icon });
         }
         if (_inspectWeaponVariantIndex < 0 || _inspectWeaponVariantIndex >= variants.Count) _inspectWeaponVariantIndex = 0;
 
@@ -2064,14 +2062,14 @@ public class NetworkMenu : NetworkBehaviour
             Color bCol = isInspected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
             Color fillCol = isInspected ? new Color(0.25f, 0.22f, 0.12f, 0.95f) : new Color(0.12f, 0.16f, 0.12f, 0.85f);
             Texture2D cardBg = MakeTex(2, 2, fillCol);
-            GUIStyle cS_st = new GUIStyle(GUI.skin.box) { normal = { background = cardBg }, padding = new RectOffset(6, 6, 6, 6) };
+            GUIStyle cardStyle = new GUIStyle(GUI.skin.box) { normal = { background = cardBg }, padding = new RectOffset(6, 6, 6, 6) };
 
-            GUILayout.BeginVertical(cS_st, GUILayout.Width(cW), GUILayout.Height(155f));
+            GUILayout.BeginVertical(cardStyle, GUILayout.Width(cW), GUILayout.Height(155f));
             Rect pr = GUILayoutUtility.GetRect(cW - 12f, 110f);
             GUI.DrawTexture(pr, MakeTex(2, 2, bCol));
             Rect ir = new Rect(pr.x + 2f, pr.y + 2f, pr.width - 4f, pr.height - 4f);
 
-            Texture2D vT = var.icon != null ? var.icon : op.icon;
+            Texture2D vT = var.icon != null ? var.icon : wd.icon;
             if (vT != null)
             {
                 Color orig = GUI.color;
@@ -2096,19 +2094,19 @@ public class NetworkMenu : NetworkBehaviour
 
                 // Weapon skins are stored per weapon name, and equipping does not touch the lobby
                 // skin sync.
-                if (isDoubleClick && isUnlocked && IsWeaponUnlocked(op))
+                if (isDoubleClick && isUnlocked && IsWeaponUnlocked(wd))
                 {
                     if (EconomyManager.Profile != null)
                     {
-                        EconomyManager.Profile.SetEquippedWeaponSkinId(op.itemName, var.skinId);
+                        EconomyManager.Profile.SetEquippedWeaponSkinId(wd.itemName, var.skinId);
                         EconomyManager.SaveProfile();
                     }
                 }
             }
 
             GUILayout.Space(4f);
-            GUIStyle cb = new GUIStyle(_dimLabelStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
-            GUILayout.Label(var.GetFormattedName(), cb, GUILayout.Width(cW - 12f));
+            GUIStyle nameStyle = new GUIStyle(_dimLabelStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
+            GUILayout.Label(var.GetFormattedName(), nameStyle, GUILayout.Width(cW - 12f));
             GUILayout.EndVertical(); GUILayout.Space(12f);
             itemsInRow++;
         }
@@ -2123,13 +2121,13 @@ public class NetworkMenu : NetworkBehaviour
             WeaponSkinVariant iv = variants[_inspectWeaponVariantIndex];
             bool ivUnl = _inspectWeaponVariantIndex == 0 || iv.skinId == "weapon_default" || iv.skinId == "default" || (EconomyManager.Profile != null && EconomyManager.Profile.unlockedSkins.Contains(iv.skinId));
             GUILayout.Label("SKIN: " + iv.GetFormattedName(), _brightHeaderStyle);
-            GUILayout.Label("RARITY: " + iv.rarity.ToString().ToUpper() + " | WEAPON: " + op.itemName.ToUpper(), _dimLabelStyle);
+            GUILayout.Label("RARITY: " + iv.rarity.ToString().ToUpper() + " | WEAPON: " + wd.itemName.ToUpper(), _dimLabelStyle);
             GUILayout.Label("--------------------------------------------------", _dimLabelStyle);
             GUILayout.Space(6f);
 
             Rect pRect = GUILayoutUtility.GetRect(detailW - 30f, 320f);
             DrawBorderedBox(pRect, new Color(0.2f, 0.3f, 0.2f, 0.9f), new Color(0.06f, 0.08f, 0.06f, 0.95f), 1f);
-            Texture2D vT = iv.icon != null ? iv.icon : op.icon;
+            Texture2D vT = iv.icon != null ? iv.icon : wd.icon;
             if (vT != null)
             {
                 Color orig = GUI.color;
@@ -2148,8 +2146,8 @@ public class NetworkMenu : NetworkBehaviour
 
             if (ivUnl)
             {
-                bool wUnl = IsWeaponUnlocked(op);
-                string cEq = EconomyManager.Profile != null ? EconomyManager.Profile.GetEquippedWeaponSkinId(op.itemName) : "weapon_default";
+                bool wUnl = IsWeaponUnlocked(wd);
+                string cEq = EconomyManager.Profile != null ? EconomyManager.Profile.GetEquippedWeaponSkinId(wd.itemName) : "weapon_default";
                 // Equipped compares only the saved id for this weapon.
                 bool isEquipped = cEq == iv.skinId;
 
@@ -2168,7 +2166,7 @@ public class NetworkMenu : NetworkBehaviour
                     {
                         if (EconomyManager.Profile != null)
                         {
-                            EconomyManager.Profile.SetEquippedWeaponSkinId(op.itemName, iv.skinId);
+                            EconomyManager.Profile.SetEquippedWeaponSkinId(wd.itemName, iv.skinId);
                             EconomyManager.SaveProfile();
                         }
                         if (menuClickSound != null) _menuAudio.PlayOneShot(menuClickSound, _uiVol);
@@ -2245,7 +2243,7 @@ public class NetworkMenu : NetworkBehaviour
         _settingsScrollPos = GUILayout.BeginScrollView(_settingsScrollPos, GUILayout.Height(mh - 270f));
         if (_settingsCategoryTab == 0)
         {
-            DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myVol, "LOCAL", ref _teamVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
+            DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myMoveVol, "LOCAL", ref _teamMoveVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
             DrawSliderBlock("COMBAT (HITS/DEATH)", ref _myHitVol, "LOCAL", ref _teamHitVol, "SQUAD", ref _enemyHitVol, "ENEMY");
             DrawSliderBlock("WEAPONS (FIRE/RELOAD)", ref _myWpnVol, "LOCAL", ref _teamWpnVol, "SQUAD", ref _enemyWpnVol, "ENEMY");
 
@@ -2398,7 +2396,7 @@ public class NetworkMenu : NetworkBehaviour
         {
             // Edited values reach the profile only here. Cancel leaves the local copies, which are
             // reloaded next time settings opens.
-            EconomyManager.Profile.myMoveVol = _myVol; EconomyManager.Profile.teamMoveVol = _teamVol; EconomyManager.Profile.enemyMoveVol = _enemyMoveVol;
+            EconomyManager.Profile.myMoveVol = _myMoveVol; EconomyManager.Profile.teamMoveVol = _teamMoveVol; EconomyManager.Profile.enemyMoveVol = _enemyMoveVol;
             EconomyManager.Profile.myHitVol = _myHitVol; EconomyManager.Profile.teamHitVol = _teamHitVol; EconomyManager.Profile.enemyHitVol = _enemyHitVol;
             EconomyManager.Profile.myWpnVol = _myWpnVol; EconomyManager.Profile.teamWpnVol = _teamWpnVol; EconomyManager.Profile.enemyWpnVol = _enemyWpnVol;
             EconomyManager.Profile.uiVol = _uiVol; EconomyManager.Profile.worldEnvVol = _worldEnvVol; EconomyManager.Profile.lootImpactVol = _lootImpactVol;

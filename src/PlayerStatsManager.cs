@@ -144,7 +144,7 @@ public class PlayerStatsManager : MonoBehaviour
         if (_stylesInit) return;
 
         // Same palette as NetworkMenu, so the panel reads as one of its modals.
-        Color accentGreen = new Color(0.92f, 0.82f, 0.55f, 1f);
+        Color accentKhaki = new Color(0.92f, 0.82f, 0.55f, 1f);
         Color brightGold = new Color(1f, 0.78f, 0.2f, 1f);
         Color modalBg = new Color(0.04f, 0.05f, 0.04f, 0.88f);
         Color brightText = new Color(0.96f, 0.98f, 0.96f, 1f);
@@ -154,8 +154,8 @@ public class PlayerStatsManager : MonoBehaviour
         _sectionBoxStyle = new GUIStyle(GUI.skin.box) { normal = { background = _menu.MakeTex(2, 2, new Color(0.15f, 0.20f, 0.15f, 0.95f)) }, padding = new RectOffset(18, 18, 14, 14) };
 
         _titleStyle = new GUIStyle(GUI.skin.label) { fontSize = 34, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = brightGold } };
-        _subTitleStyle = new GUIStyle(GUI.skin.label) { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = accentGreen } };
-        _sectionLabelStyle = new GUIStyle(GUI.skin.label) { fontSize = 17, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, normal = { textColor = accentGreen } };
+        _subTitleStyle = new GUIStyle(GUI.skin.label) { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = accentKhaki } };
+        _sectionLabelStyle = new GUIStyle(GUI.skin.label) { fontSize = 17, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, normal = { textColor = accentKhaki } };
         _labelStyle = new GUIStyle(GUI.skin.label) { fontSize = 19, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, normal = { textColor = brightText } };
         _dimLabelStyle = new GUIStyle(GUI.skin.label) { fontSize = 15, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, wordWrap = false, clipping = TextClipping.Overflow, normal = { textColor = dimText } };
         _valueStyle = new GUIStyle(GUI.skin.label) { fontSize = 17, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleRight, normal = { textColor = brightGold } };
