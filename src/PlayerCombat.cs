@@ -1010,8 +1010,8 @@ public class PlayerCombat : NetworkBehaviour
         if (_burstShotsRemaining > 0 && Time.time >= _nextBurstShotTime)
         {
             var w = _burstWeapon;
-            int w_ammo = GetCurrentWeaponAmmo(w);
-            if (w != null && w_ammo > 0)
+            int weaponAmmo = GetCurrentWeaponAmmo(w);
+            if (w != null && weaponAmmo > 0)
             {
                 WeaponData wData = w.data as WeaponData;
                 float currentFireRate = wData.burstFireRate;
@@ -1042,9 +1042,9 @@ public class PlayerCombat : NetworkBehaviour
         InventoryItem w = GetActiveWeapon();
         if (w == null || w.data == null || !(w.data is WeaponData wData)) return;
 
-        int w_ammo = GetCurrentWeaponAmmo(w);
+        int weaponAmmo = GetCurrentWeaponAmmo(w);
 
-        if (Input.GetMouseButtonDown(0) && w_ammo <= 0)
+        if (Input.GetMouseButtonDown(0) && weaponAmmo <= 0)
         {
             if (_soundManager != null) _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.OutOfAmmo);
             return;
@@ -1067,12 +1067,12 @@ public class PlayerCombat : NetworkBehaviour
         }
 
         if ((currentFireMode == FireMode.Auto ? Input.GetMouseButton(0) : Input.GetMouseButtonDown(0)) 
-            && Time.time >= _nextFireTime && w_ammo > 0)
+            && Time.time >= _nextFireTime && weaponAmmo > 0)
         {
             if (currentFireMode == FireMode.Burst)
             {
                 _burstWeapon = w;
-                _burstShotsRemaining = Mathf.Min(3, w_ammo);
+                _burstShotsRemaining = Mathf.Min(3, weaponAmmo);
                 _nextBurstShotTime = Time.time;
                 _nextFireTime = Time.time + (currentFireRate * 2.0f); 
             }
@@ -1100,8 +1100,8 @@ public class PlayerCombat : NetworkBehaviour
         MatchDebriefManager.RegisterShot(wData.itemName);
 
         // Low Ammo Oral Radio Chatter Trigger (only when ammo drops below 15%)
-        int w_ammo_now = GetCurrentWeaponAmmo(w);
-        if (w_ammo_now > 0 && w_ammo_now <= Mathf.CeilToInt(wData.maxCapacity * 0.15f) && _soundManager != null)
+        int ammoLeft = GetCurrentWeaponAmmo(w);
+        if (ammoLeft > 0 && ammoLeft <= Mathf.CeilToInt(wData.maxCapacity * 0.15f) && _soundManager != null)
         {
             _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.LowAmmo, isImmediate: false);
         }
