@@ -1298,7 +1298,7 @@ public class TacticalInventoryUI : NetworkBehaviour
 
         if (targetSprite != null && targetSprite.texture != null)
         {
-            Texture2D b = targetSprite.texture;
+            Texture2D tex = targetSprite.texture;
             Rect r = targetSprite.textureRect;
             float aspectRatio = r.width / r.height;
 
@@ -1315,8 +1315,8 @@ public class TacticalInventoryUI : NetworkBehaviour
             }
 
             Rect drawRect = new Rect(portraitArea.x + (portraitArea.width - targetW) * 0.5f, portraitArea.y + (portraitArea.height - targetH) * 0.5f, targetW, targetH);
-            Rect texCoords = new Rect(r.x / b.width, r.y / b.height, r.width / b.width, r.height / b.height);
-            GUI.DrawTextureWithTexCoords(drawRect, b, texCoords, true);
+            Rect texCoords = new Rect(r.x / tex.width, r.y / tex.height, r.width / tex.width, r.height / tex.height);
+            GUI.DrawTextureWithTexCoords(drawRect, tex, texCoords, true);
         }
     }
 
@@ -2262,14 +2262,14 @@ public class TacticalInventoryUI : NetworkBehaviour
             else 
             { 
                 target.isInspected = true; 
-                string uName = "ROUNDS";
-                if (target.data.itemName == "Zip Ties") uName = "PCS";
-                else if (target.data.type == ItemType.Medkit) uName = "HP LEFT";
-                else if (target.data.type == ItemType.Food || target.data.type == ItemType.Drink) uName = "UNITS LEFT";
-                else if (target.data.type == ItemType.Armor) uName = "HITS LEFT";
-                else if (target.data.equipSlot == EquipSlot.Tactical) uName = "PCS";
+                string unitName = "ROUNDS";
+                if (target.data.itemName == "Zip Ties") unitName = "PCS";
+                else if (target.data.type == ItemType.Medkit) unitName = "HP LEFT";
+                else if (target.data.type == ItemType.Food || target.data.type == ItemType.Drink) unitName = "UNITS LEFT";
+                else if (target.data.type == ItemType.Armor) unitName = "HITS LEFT";
+                else if (target.data.equipSlot == EquipSlot.Tactical) unitName = "PCS";
                 
-                Notify($"CAPACITY: {target.currentAmmo} {uName}."); 
+                Notify($"CAPACITY: {target.currentAmmo} {unitName}."); 
                 CancelAction(); 
             }
         }
@@ -2324,14 +2324,14 @@ public class TacticalInventoryUI : NetworkBehaviour
     {
         if (_currentAction == ActionType.Inspect) { 
             _actionTargetItem.isInspected = true; 
-            string uName = "ROUNDS";
-            if (_actionTargetItem.data.itemName == "Zip Ties") uName = "PCS";
-            else if (_actionTargetItem.data.type == ItemType.Medkit) uName = "HP LEFT";
-            else if (_actionTargetItem.data.type == ItemType.Food || _actionTargetItem.data.type == ItemType.Drink) uName = "UNITS LEFT";
-            else if (_actionTargetItem.data.type == ItemType.Armor) uName = "HITS LEFT";
-            else if (_actionTargetItem.data.equipSlot == EquipSlot.Tactical) uName = "PCS";
+            string unitName = "ROUNDS";
+            if (_actionTargetItem.data.itemName == "Zip Ties") unitName = "PCS";
+            else if (_actionTargetItem.data.type == ItemType.Medkit) unitName = "HP LEFT";
+            else if (_actionTargetItem.data.type == ItemType.Food || _actionTargetItem.data.type == ItemType.Drink) unitName = "UNITS LEFT";
+            else if (_actionTargetItem.data.type == ItemType.Armor) unitName = "HITS LEFT";
+            else if (_actionTargetItem.data.equipSlot == EquipSlot.Tactical) unitName = "PCS";
             
-            Notify($"CAPACITY: {_actionTargetItem.currentAmmo} {uName}."); 
+            Notify($"CAPACITY: {_actionTargetItem.currentAmmo} {unitName}."); 
         }
         else if (_currentAction == ActionType.InsertMag) 
         { 
@@ -2455,12 +2455,12 @@ public class TacticalInventoryUI : NetworkBehaviour
 
         if (_combat != null && _combat.isReloading && _combat.TempMag != null && _combat.TempMag.data != null)
         {
-            int tx2 = _combat.MagSwapX;
-            int ty2 = _combat.MagSwapY;
-            int tw2 = _combat.TempMag.data.gridWidth;
-            int th2 = _combat.TempMag.data.gridHeight;
+            int magX = _combat.MagSwapX;
+            int magY = _combat.MagSwapY;
+            int magW = _combat.TempMag.data.gridWidth;
+            int magH = _combat.TempMag.data.gridHeight;
 
-            if (tx < tx2 + tw2 && tx + i.data.gridWidth > tx2 && ty < ty2 + th2 && ty + i.data.gridHeight > ty2)
+            if (tx < magX + magW && tx + i.data.gridWidth > magX && ty < magY + magH && ty + i.data.gridHeight > magY)
             {
                 return false;
             }
