@@ -556,8 +556,8 @@ public class TacticalModUI : NetworkBehaviour
             }
             else
             {
-                GUIStyle emptyMt = new GUIStyle(_textDimStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
-                GUI.Label(new Rect(sR.x, sR.y + 30, sR.width, 30), "[ OPEN ]", emptyMt);
+                GUIStyle openLabelStyle = new GUIStyle(_textDimStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
+                GUI.Label(new Rect(sR.x, sR.y + 30, sR.width, 30), "[ OPEN ]", openLabelStyle);
             }
         }
     }
