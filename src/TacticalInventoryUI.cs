@@ -71,14 +71,14 @@ public class TacticalInventoryUI : NetworkBehaviour
     private EnemyAI _hoveredCivilian;
     public LayerMask pickupLayer; 
 
-    private GUIStyle _slotHeaderStyle;
+    internal GUIStyle _slotHeaderStyle;
     private GUIStyle _slotSubStyle;
-    private GUIStyle _titleGoldStyle;
-    private GUIStyle _headerKhakiStyle;
-    private GUIStyle _textLightStyle;
-    private GUIStyle _textDimStyle;
+    internal GUIStyle _titleGoldStyle;
+    internal GUIStyle _headerKhakiStyle;
+    internal GUIStyle _textLightStyle;
+    internal GUIStyle _textDimStyle;
     private GUIStyle _hpStatusStyle;
-    private GUIStyle _btnStyle;
+    internal GUIStyle _btnStyle;
     private GUIStyle _subtleBtnStyle;
     private GUIStyle _subtleActiveBtnStyle;
     private GUIStyle _contextBtnStyle;

@@ -38,13 +38,7 @@ public class TacticalShopUI : NetworkBehaviour
     private TacticalInventoryUI _inv;
     private PlayerSoundManager _soundManager;
 
-    private GUIStyle _titleGoldStyle;
-    private GUIStyle _headerKhakiStyle;
-    private GUIStyle _slotHeaderStyle;
-    private GUIStyle _textLightStyle;
-    private GUIStyle _textDimStyle;
     private GUIStyle _priceStyle;
-    private GUIStyle _btnStyle;
     private GUIStyle _buyBtnStyle;
     private GUIStyle _tabStyle;
     private GUIStyle _tabActiveStyle;
@@ -200,27 +194,8 @@ public class TacticalShopUI : NetworkBehaviour
 
         Color gold = new Color(1f, 0.78f, 0.2f, 1f);
         Color khaki = new Color(0.92f, 0.82f, 0.55f, 1f);
-        Color textLight = new Color(0.96f, 0.98f, 0.96f, 1f);
-        Color dimText = new Color(0.7f, 0.8f, 0.7f, 1f);
-        Color borderOlive = new Color(0.24f, 0.38f, 0.24f, 0.95f);
 
-        _titleGoldStyle = new GUIStyle(GUI.skin.label) { fontSize = 24, fontStyle = FontStyle.Bold, normal = { textColor = gold }, clipping = TextClipping.Overflow };
-        _headerKhakiStyle = new GUIStyle(GUI.skin.label) { fontSize = 16, fontStyle = FontStyle.Bold, normal = { textColor = khaki }, clipping = TextClipping.Overflow };
-        _slotHeaderStyle = new GUIStyle(GUI.skin.label) { fontSize = 13, fontStyle = FontStyle.Bold, normal = { textColor = gold }, alignment = TextAnchor.UpperLeft, clipping = TextClipping.Overflow };
-        _textLightStyle = new GUIStyle(GUI.skin.label) { fontSize = 15, fontStyle = FontStyle.Bold, normal = { textColor = textLight }, clipping = TextClipping.Overflow };
-        _textDimStyle = new GUIStyle(GUI.skin.label) { fontSize = 14, fontStyle = FontStyle.Bold, normal = { textColor = dimText }, clipping = TextClipping.Overflow };
         _priceStyle = new GUIStyle(GUI.skin.label) { fontSize = 17, fontStyle = FontStyle.Bold, normal = { textColor = gold }, alignment = TextAnchor.MiddleRight, clipping = TextClipping.Overflow };
-
-        _btnStyle = new GUIStyle(GUI.skin.button)
-        {
-            normal = { background = _inv.MakeBorderTex(8, 8, borderOlive, new Color(0.12f, 0.18f, 0.12f, 0.95f)), textColor = khaki },
-            hover = { background = _inv.MakeBorderTex(8, 8, gold, new Color(0.22f, 0.32f, 0.22f, 1f)), textColor = Color.white },
-            active = { background = _inv.MakeTex(2, 2, gold), textColor = Color.black },
-            border = new RectOffset(2, 2, 2, 2),
-            fontSize = 14,
-            fontStyle = FontStyle.Bold,
-            alignment = TextAnchor.MiddleCenter
-        };
 
         _buyBtnStyle = new GUIStyle(GUI.skin.button)
         {
@@ -282,11 +257,11 @@ public class TacticalShopUI : NetworkBehaviour
         bool goBack = false;
         GUILayout.BeginArea(new Rect(pX + 24f, pY + 16f, panelW - 48f, 36f));
         GUILayout.BeginHorizontal();
-        GUILayout.Label("TACTICAL SUPPLY DEPOT // REQUISITION", _titleGoldStyle, GUILayout.Width(620f));
+        GUILayout.Label("TACTICAL SUPPLY DEPOT // REQUISITION", _inv._titleGoldStyle, GUILayout.Width(620f));
         GUILayout.FlexibleSpace();
-        GUILayout.Label($"FUNDS: <color=#5CD65C>${funds:N0}</color>", _headerKhakiStyle, GUILayout.Width(220f), GUILayout.Height(34f));
+        GUILayout.Label($"FUNDS: <color=#5CD65C>${funds:N0}</color>", _inv._headerKhakiStyle, GUILayout.Width(220f), GUILayout.Height(34f));
         GUILayout.Space(8f);
-        if (_inv.DrawBtn(GUILayoutUtility.GetRect(100f, 34f), "BACK", _btnStyle, "btn_shop_back")) goBack = true;
+        if (_inv.DrawBtn(GUILayoutUtility.GetRect(100f, 34f), "BACK", _inv._btnStyle, "btn_shop_back")) goBack = true;
         GUILayout.EndHorizontal();
         GUILayout.EndArea();
 
@@ -309,7 +284,7 @@ public class TacticalShopUI : NetworkBehaviour
     {
         if (tabs == null || tabs.Count == 0)
         {
-            GUI.Label(new Rect(x, y + 10f, w, 24f), "NO SUPPLY CATALOGUE AVAILABLE.", _textDimStyle);
+            GUI.Label(new Rect(x, y + 10f, w, 24f), "NO SUPPLY CATALOGUE AVAILABLE.", _inv._textDimStyle);
             return;
         }
         _activeTab = Mathf.Clamp(_activeTab, 0, tabs.Count - 1);
@@ -328,7 +303,7 @@ public class TacticalShopUI : NetworkBehaviour
             }
         }
 
-        GUI.Label(new Rect(x, y + 44f, w, 18f), "// AVAILABLE SUPPLIES", _slotHeaderStyle);
+        GUI.Label(new Rect(x, y + 44f, w, 18f), "// AVAILABLE SUPPLIES", _inv._slotHeaderStyle);
 
         ShopTab tab = tabs[_activeTab];
         List<ShopEntry> entries = tab != null && tab.entries != null ? tab.entries : new List<ShopEntry>();
@@ -358,12 +333,12 @@ public class TacticalShopUI : NetworkBehaviour
 
             float textX = iconRect.x + iconRect.width + 14f;
             float textW = row.width - (textX - row.x) - 260f;
-            GUI.Label(new Rect(textX, row.y + 10f, textW, 22f), e.itemData.itemName.ToUpper(), _headerKhakiStyle);
+            GUI.Label(new Rect(textX, row.y + 10f, textW, 22f), e.itemData.itemName.ToUpper(), _inv._headerKhakiStyle);
             string info = $"{e.itemData.type.ToString().ToUpper()}  •  {e.itemData.gridWidth}x{e.itemData.gridHeight} CELLS  •  x{GetQuantity(e)}";
-            GUI.Label(new Rect(textX, row.y + 40f, textW, 20f), info, _textDimStyle);
+            GUI.Label(new Rect(textX, row.y + 40f, textW, 20f), info, _inv._textDimStyle);
 
             GUI.Label(new Rect(row.x + row.width - 250f, row.y + 26f, 130f, 30f), $"${GetEntryPrice(e):N0}", _priceStyle);
-            if (_inv.DrawBtn(new Rect(row.x + row.width - 108f, row.y + 24f, 96f, 36f), "ADD", _btnStyle, "btn_shop_add_" + _activeTab + "_" + i))
+            if (_inv.DrawBtn(new Rect(row.x + row.width - 108f, row.y + 24f, 96f, 36f), "ADD", _inv._btnStyle, "btn_shop_add_" + _activeTab + "_" + i))
             {
                 AddToCart(_activeTab, i, e);
             }
@@ -375,7 +350,7 @@ public class TacticalShopUI : NetworkBehaviour
     private void DrawCartColumn(float x, float y, float w, float h)
     {
         _inv.DrawBorderedBox(new Rect(x, y, w, h), new Color(0.24f, 0.38f, 0.24f, 0.95f), new Color(0.04f, 0.06f, 0.04f, 0.92f), 2f);
-        GUI.Label(new Rect(x + 16f, y + 10f, w - 32f, 18f), "// REQUISITION CART", _slotHeaderStyle);
+        GUI.Label(new Rect(x + 16f, y + 10f, w - 32f, 18f), "// REQUISITION CART", _inv._slotHeaderStyle);
 
         // Footer: totals, notice line and CHECKOUT, bottom up.
         float footerH = 200f;
@@ -386,7 +361,7 @@ public class TacticalShopUI : NetworkBehaviour
 
         if (_cart.Count == 0)
         {
-            GUI.Label(new Rect(listRect.x + 14f, listRect.y + 12f, listRect.width - 28f, 22f), "CART EMPTY // PICK SUPPLIES ON THE LEFT", _textDimStyle);
+            GUI.Label(new Rect(listRect.x + 14f, listRect.y + 12f, listRect.width - 28f, 22f), "CART EMPTY // PICK SUPPLIES ON THE LEFT", _inv._textDimStyle);
         }
         else
         {
@@ -403,9 +378,9 @@ public class TacticalShopUI : NetworkBehaviour
                 Rect row = new Rect(6f, rowY, innerW - 12f, rowH);
                 _inv.DrawBorderedBox(row, new Color(0.18f, 0.28f, 0.18f, 0.8f), new Color(0.06f, 0.09f, 0.06f, 0.9f), 1f);
                 string itemName = line.entry != null && line.entry.itemData != null ? line.entry.itemData.itemName.ToUpper() : "UNKNOWN";
-                GUI.Label(new Rect(row.x + 10f, row.y + 6f, row.width - 130f, 22f), $"{itemName}  <color=#FFD700>x{line.quantity}</color>", _textLightStyle);
-                GUI.Label(new Rect(row.x + 10f, row.y + 30f, row.width - 130f, 20f), $"{GetLineItemCount(line)} PCS  •  ${GetLineCost(line):N0}", _textDimStyle);
-                if (_inv.DrawBtn(new Rect(row.x + row.width - 108f, row.y + 12f, 98f, 34f), "REMOVE", _btnStyle, "btn_shop_remove_" + i))
+                GUI.Label(new Rect(row.x + 10f, row.y + 6f, row.width - 130f, 22f), $"{itemName}  <color=#FFD700>x{line.quantity}</color>", _inv._textLightStyle);
+                GUI.Label(new Rect(row.x + 10f, row.y + 30f, row.width - 130f, 20f), $"{GetLineItemCount(line)} PCS  •  ${GetLineCost(line):N0}", _inv._textDimStyle);
+                if (_inv.DrawBtn(new Rect(row.x + row.width - 108f, row.y + 12f, 98f, 34f), "REMOVE", _inv._btnStyle, "btn_shop_remove_" + i))
                 {
                     toRemove = line;
                 }
@@ -418,14 +393,14 @@ public class TacticalShopUI : NetworkBehaviour
 
         int total = GetCartTotal();
         float fy = listY + listH + 12f;
-        GUI.Label(new Rect(x + 16f, fy + 26f, w - 32f, 24f), $"TOTAL: <color=#FFD700>${total:N0}</color>", _headerKhakiStyle);
+        GUI.Label(new Rect(x + 16f, fy + 26f, w - 32f, 24f), $"TOTAL: <color=#FFD700>${total:N0}</color>", _inv._headerKhakiStyle);
 
         Rect noticeBox = new Rect(x + 12f, fy + 84f, w - 24f, 32f);
         _inv.DrawBorderedBox(noticeBox, new Color(0.24f, 0.38f, 0.24f, 0.8f), new Color(0.05f, 0.07f, 0.05f, 0.85f), 1f);
         if (Time.time < _noticeTimer)
         {
             string hex = _noticeIsError ? "#FF4444" : "#5CD65C";
-            GUI.Label(new Rect(noticeBox.x + 12f, noticeBox.y + 6f, noticeBox.width - 24f, 22f), $"<color={hex}>>> {_notice}</color>", _textLightStyle);
+            GUI.Label(new Rect(noticeBox.x + 12f, noticeBox.y + 6f, noticeBox.width - 24f, 22f), $"<color={hex}>>> {_notice}</color>", _inv._textLightStyle);
         }
 
         if (_inv.DrawBtn(new Rect(x + 12f, fy + 128f, w - 24f, 50f), "CHECKOUT", _buyBtnStyle, "btn_shop_checkout"))
