@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
@@ -14,7 +13,6 @@ public class LoadingScreen : MonoBehaviour
 
     private GUIStyle _textStyle;
     private GUIStyle _overlayStyle;
-    private Dictionary<Color, Texture2D> _texCache = new Dictionary<Color, Texture2D>();
 
     private const float REFERENCE_HEIGHT = 1080f;
 
@@ -90,10 +88,8 @@ public class LoadingScreen : MonoBehaviour
 
     private Texture2D MakeTex(int width, int height, Color col)
     {
-        Texture2D cached;
-        if (_texCache.TryGetValue(col, out cached) && cached != null) return cached;
         Color[] pixels = new Color[width * height]; for (int i = 0; i < pixels.Length; i++) pixels[i] = col;
         Texture2D result = new Texture2D(width, height); result.SetPixels(pixels); result.Apply();
-        _texCache[col] = result; return result;
+        return result;
     }
 }
